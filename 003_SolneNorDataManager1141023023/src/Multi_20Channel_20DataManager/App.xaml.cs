@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace DataManagerMain
+{
+    public partial class App : Application
+    {
+    }
+}

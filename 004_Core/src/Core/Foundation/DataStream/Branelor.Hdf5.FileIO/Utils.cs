@@ -1,0 +1,53 @@
+using HDF.PInvoke;
+using Branelor.DataStream;
+using System;
+using System.Linq;
+using System.Text;
+using System.Runtime.InteropServices;
+namespace Branelor.Hdf5.FileIO
+{
+	static class H5Utils
+    {
+        public static void CreateLink(Hdf5Object parent, string linkName, string theFile, string linkObject)
+            { 
+               if (H5L.exists(parent.wt, linkName) > 0)
+                  { if (!DeletableLink(parent, linkName))
+                          throw new Hdf5LinkCreationFailedException();
+                    H5L.delete(parent.wt, linkName);
+                   }
+                int ret = H5P.set_char_encoding(H5P.create(H5P.LINK_CREATE), H5T.cset_t.UTF8);
+			    if (H5L.create_external (theFile, linkObject, parent.wt, linkName, H5P.DEFAULT, H5P.DEFAULT) < 0)
+				     throw new Hdf5LinkCreationFailedException();
+            }
+        public static bool DeletableLink(Hdf5Object parent, string linkName) 
+            { if (H5L.exists(parent.wt, linkName) > 0)
+                 { H5L.info_t li = new H5L.info_t();
+                   H5L.get_info(parent.wt, linkName, ref li);
+                   return li.type == H5L.type_t.EXTERNAL;
+				 }
+			    return false;
+		}
+		public static string GetExternalLinkName(Hdf5Object parent, string linkName)
+        {	bool e = DeletableLink(parent, linkName);
+            if (!e)
+                throw new Hdf5LinkAccessException(parent.wv.FullPath + linkName + " is not an external link");
+
+			H5L.info_t linkInfo = new H5L.info_t();
+            int ret = H5L.get_info(parent.wt, linkName, ref linkInfo);
+            int lenExternalLink = (int)linkInfo.u.val_size;
+
+			Encoding enc = Encoding.UTF8;
+			if (linkInfo.cset == H5T.cset_t.ASCII)
+				enc = Encoding.ASCII;
+			byte[] external_link = new byte[lenExternalLink];
+			GCHandle pinned = GCHandle.Alloc(external_link, GCHandleType.Pinned);
+			ret = H5L.get_val(parent.wt, linkName, pinned.AddrOfPinnedObject(), linkInfo.u.val_size);
+			string fileName = enc.GetString(external_link);
+			pinned.Free();
+			string[] s = fileName.Split(new char[1]);
+            if (s.Length == 0)
+                return null;
+            return s.First(x => x.Length > 0);
+        }
+      }
+}

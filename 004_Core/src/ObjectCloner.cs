@@ -1,0 +1,27 @@
+using System;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Runtime.Serialization;
+
+namespace Branelor.Hdf5.FileIO {
+  public static class ObjectCloner {
+    public static T Clone<T>(T source) {
+      if (!typeof(T).IsSerializable) {
+        throw new ArgumentException("The type must be serializable.", "source");
+      }
+
+      // Don't serialize a null object, simply return the default for that object
+      if (ReferenceEquals(source, null)) {
+        return default(T);
+      }
+
+      IFormatter formatter = new BinaryFormatter();
+      using (Stream stream = new MemoryStream()) {
+        formatter.Serialize(stream, source);
+        stream.Seek(0, SeekOrigin.Begin);
+        return (T)formatter.Deserialize(stream);
+      }
+    }
+
+  }
+}

@@ -1,0 +1,9 @@
+namespace NorneMex.Core.Instruments.Accessories
+{
+    public abstract class DeviceInstrumentSettings : InstrumentSettings
+    {
+        protected DeviceInstrumentSettings()
+        {
+        }
+    }
+}
