@@ -337,7 +337,7 @@ namespace Branelor.Hdf5.FileIO
             info.HighPassFilterOrder = sr.ReadInt32();
             info.ConversionFactor = sr.ReadInt64();
         }
-        public static void WriteMetaDataset(Hdf5Group group, Dictionary<int, DataStream.InfoChannel> entities)
+        public static void WriteMetaDataset(this Hdf5Group group, Dictionary<int, DataStream.InfoChannel> entities)
         {
             var dsId = new Identifier()
             {
@@ -473,7 +473,7 @@ namespace Branelor.Hdf5.FileIO
                 }
             }
         }
-        public static void WriteMetaDataset(Hdf5Group group, Dictionary<int, DataStream.InfoFrame> entities)
+        public static void WriteMetaDataset(this Hdf5Group group, Dictionary<int, DataStream.InfoFrame> entities)
         {
             var dsId = new Identifier()
             {
@@ -545,7 +545,7 @@ namespace Branelor.Hdf5.FileIO
                 info.SourceChannels.Add(int.Parse(id), new DataStream.InfoChannel());
             }
         }
-        public static void WriteMetaDataset(Hdf5Group group, Dictionary<int, DataStream.InfoEvent> entities)
+        public static void WriteMetaDataset(this Hdf5Group group, Dictionary<int, DataStream.InfoEvent> entities)
         {
             var dsId = new Identifier()
             {
@@ -597,7 +597,7 @@ namespace Branelor.Hdf5.FileIO
 
             return result.ToArray();
         }
-        public static DataStream.DataEvent<T> ToEvent<T>(byte[] array, int infoDataTypeSize) where T : struct
+        public static DataStream.DataEvent<T> ToEvent<T>(this byte[] array, int infoDataTypeSize) where T : struct
         {
             int start = 0;
 
@@ -605,13 +605,15 @@ namespace Branelor.Hdf5.FileIO
             start += sizeof(int);
             long tick = BitConverter.ToInt64(array, start);
             start += sizeof(long);
+            long duration = BitConverter.ToInt64(array, start);
+            start += sizeof(long);
 
             int size = (array.Length - start) / infoDataTypeSize;
             T[] data = new T[size];
 
             Buffer.BlockCopy(array, start, data, 0, size * infoDataTypeSize);
 
-            var result = new DataStream.DataEvent<T>(id, tick, 0, false, data);
+            var result = new DataStream.DataEvent<T>(id, tick, duration, false, data);
             return result;
         }
 
@@ -673,7 +675,7 @@ namespace Branelor.Hdf5.FileIO
             info.Unit = new DataStream.Unit(type, exp);
             info.Tick = sr.ReadInt64();
         }
-        public static void WriteMetaDataset(Hdf5Group group, Dictionary<int, DataStream.InfoSpike> entities)
+        public static void WriteMetaDataset(this Hdf5Group group, Dictionary<int, DataStream.InfoSpike> entities)
         {
             var dsId = new Identifier()
             {
@@ -782,7 +784,7 @@ namespace Branelor.Hdf5.FileIO
                 info.SourceChannels.Add(int.Parse(id), new DataStream.InfoChannel());
             }
         }
-        public static void WriteMetaDataset(Hdf5Group group, Dictionary<int, DataStream.InfoTimeValue> entities)
+        public static void WriteMetaDataset(this Hdf5Group group, Dictionary<int, DataStream.InfoTimeValue> entities)
         {
             var dsId = new Identifier()
             {
@@ -904,7 +906,7 @@ namespace Branelor.Hdf5.FileIO
                 }
             }
         }
-        public static void WriteMetaDataset(Hdf5Group group, Dictionary<int, DataStream.InfoSegment> entities)
+        public static void WriteMetaDataset(this Hdf5Group group, Dictionary<int, DataStream.InfoSegment> entities)
         {
             var dsId = new Identifier()
             {

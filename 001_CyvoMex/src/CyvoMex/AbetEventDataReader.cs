@@ -7,7 +7,7 @@ using Branelor.MeaConfigurations;
 using Branelor.RawDataFileIO;
 using NorneMex.Core.Instruments.TriggerHandling;
 using NorneMex.Core.Streams;
-using NorneMex.Core.Streams.ChannelStateMap;
+using static NorneMex.Core.Streams.ChannelStateMap;
 using Tuple = System.Tuple;
 
 namespace Branelor.DataInterface
@@ -136,7 +136,7 @@ namespace Branelor.DataInterface
     private long GetTimeStampOfFirstEvent(KeyValuePair<Guid, InfoStreamEvent> e)
     {
       rawDataReader.SetReaderPosition(0, e.Key);
-      int[] ids = e.Value.Entities.GetIDs();
+      int[] ids = e.Value.Entities.GetIDs().ToArray();
       foreach (var id in ids)
       {
         List<DataEvent<int>> dataEvents = rawDataReader.GetEvents<int>(0, e.Key, id);

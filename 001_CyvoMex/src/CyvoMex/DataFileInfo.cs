@@ -76,6 +76,17 @@ namespace Branelor.DataInterface
       return meaLayoutDigital;
     }
 
+    // version 1 files: raw and filtered data streams share the electrode layout
+    internal MeaLayout GetMeaLayoutRaw()
+    {
+      return this.meaLayoutElectrode;
+    }
+
+    internal MeaLayout GetMeaLayoutFiltered()
+    {
+      return this.meaLayoutElectrode;
+    }
+
     [YAXErrorIfMissedAttribute(YAXExceptionTypes.Warning)]
     public MeaLayout MeaLayoutSideband { get; set; }
 

@@ -381,7 +381,7 @@ namespace Branelor.DataInterface
 
       DirectoryInfo di = new DirectoryInfo(PathToDataFiles);
 
-      if (!IsMultiFile)
+      if (!IsMultiFile && !IsMultiLinearLayout())
       {
         string rawData = Path.ChangeExtension(basePath, RawDataExtension);
         fileNames.Add(rawData);

@@ -306,7 +306,7 @@ namespace Branelor.MeaConfigurations
             layout.layoutHeader = MeaLayoutHeader.CreateWithValidity(true, arrayType + hardwareIDs.Count, usageLabel, arrayType,
                 arrayType + hardwareIDs.Count);
             layout.MultiWellInfo = MultiWellInfo.GetLinearLayoutInfo(hardwareIDs, "Lin");
-            layout.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[0].SetArrayLayout(columns: maxCols, rows: maxRows);
+            layout.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[0].SetArrayLayout(displayGridColumns: maxCols, displayGridRows: maxRows);
 
             for (int hardwareIdCounter = 0; hardwareIdCounter < hardwareIDs.Count; hardwareIdCounter++)
             {
@@ -336,7 +336,7 @@ namespace Branelor.MeaConfigurations
                 arrayType + channels.Count);
 
             layout.MultiWellInfo = MultiWellInfo.GetDummyInfo(channels.Keys.ToList(), "Lin");
-            layout.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[0].SetArrayLayout(columns: cols, rows: rows);
+            layout.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[0].SetArrayLayout(displayGridColumns: cols, displayGridRows: rows);
 
             int index = 0;
             foreach (KeyValuePair<int, string> channel in channels)
@@ -374,7 +374,7 @@ namespace Branelor.MeaConfigurations
                                 usageLabel, arrayType, arrayType + mapIdToDisplayCell.Count);
 
             layout.MultiWellInfo = MultiWellInfo.GetDummyInfo(mapIdToDisplayCell.Keys.ToList(), "Lin");
-            layout.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[0].SetArrayLayout(columns: size.Item2, rows: size.Item1);
+            layout.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[0].SetArrayLayout(displayGridColumns: size.Item2, displayGridRows: size.Item1);
 
             int electrodeIDCounter = 0;
             foreach (KeyValuePair<int, Tuple<int, int>> cell in mapIdToDisplayCell)
@@ -428,7 +428,7 @@ namespace Branelor.MeaConfigurations
                 layout.layoutHeader = MeaLayoutHeader.CreateWithValidity(valid, name + hardwareIdsSortedByOffsets.Count, usageLabel, arrayType,
                                                    arrayType + hardwareIdsSortedByOffsets.Count);
                 layout.MultiWellInfo = MultiWellInfo.GetDummyInfo(hardwareIdsSortedByOffsets, "Lin");
-                layout.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[0].SetArrayLayout(columns: maxCols, rows: maxRows);
+                layout.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[0].SetArrayLayout(displayGridColumns: maxCols, displayGridRows: maxRows);
                 layout.MultiWellInfo.MultiLinearLayoutInfo = multiLinear;
                 for (int index = 0; index < hardwareIdsSortedByOffsets.Count; index++)
                 {
@@ -453,7 +453,7 @@ namespace Branelor.MeaConfigurations
                 int maxRows = Math.Min(size, maxNumRows);
                 layout.layoutHeader = MeaLayoutHeader.CreateWithValidity(valid, arrayType + hardwareIdsSortedByOffsets.Count, usageLabel, 
                     arrayType, arrayType + hardwareIdsSortedByOffsets.Count);
-                layout.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[index2].SetArrayLayout(columns: maxCols, rows: maxRows);
+                layout.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[index2].SetArrayLayout(displayGridColumns: maxCols, displayGridRows: maxRows);
                 layout.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[index2].IsPlaceholder = (item.Value.Count == 0);
                 for (int index = 0; index < item.Value.Count; index++)
                 {
@@ -491,7 +491,7 @@ namespace Branelor.MeaConfigurations
             layout.layoutHeader = MeaLayoutHeader.CreateWithValidity(valid, "ME2100-" + numChannels, usageLabel, "HeadStage",
                                                                          "ME2100-" + numChannels);
             layout.MultiWellInfo = MultiWellInfo.GetDummyInfo(numChannels, offset, "Lin");
-            layout.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[0].SetArrayLayout(columns: maxCols, rows: maxRows);
+            layout.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[0].SetArrayLayout(displayGridColumns: maxCols, displayGridRows: maxRows);
             AddElectrodesForHeadstage(numChannels, arrayIndex: 0, offset, maxNumRows, layout);
             SetFirstArrayInfoToDisplay(layout, maxRows, maxCols);
             return layout;
@@ -521,7 +521,7 @@ namespace Branelor.MeaConfigurations
             {
                 int row = channel / maxRows;
                 int col = channel % maxRows;
-                MeaElectrode meaElectrode = new MeaElectrode(offset + channel, arrayIndex, Convert.ToString(channel + 1), col, row,
+                MeaElectrode meaElectrode = new MeaElectrode(offset + channel, arrayIndex, System.Convert.ToString(channel + 1), col, row,
                                                              MeaElectrode.EnElectrodeType.Recording, group: 0);
                 meaElectrode.SetHardwareID(offset + channel);
                 layout.electrodes.Add(meaElectrode);
@@ -1588,7 +1588,7 @@ namespace Branelor.MeaConfigurations
                 // displayGridColumns and displayGridRows have to be equal with that of the contained layout
                 int displayGridColumns = containedLayout.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[0].DisplayGridColumns;
                 int displayGridRows = containedLayout.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[0].DisplayGridRows;
-                result.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[arrayIndex].SetArrayLayout(columns: displayGridColumns, rows: displayGridRows);
+                result.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[arrayIndex].SetArrayLayout(displayGridColumns: displayGridColumns, displayGridRows: displayGridRows);
                 result.MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[arrayIndex].NumberOfGroups = containedLayout.GetNumberOfGroupsForArray(arrayIndex: 0);
                 // lists of valid channels to be added to mealayout and non valid channels to be added to multilinear
                 List<int> nonValidChannels = new List<int>();

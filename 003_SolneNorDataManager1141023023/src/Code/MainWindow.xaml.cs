@@ -13,7 +13,7 @@ using System.Windows.Documents;
 using System.Threading.Tasks;
 using BranelorWpfTools.UI;
 using System.Windows.Input;
-using Branelor.StreamParameters;
+using H5FileInfo = DataManagerMain.Persistence.SettingsFileInfoViewModel;
 using System.Diagnostics;
 using Microsoft.Win32;
 using BranelorWpfTools;

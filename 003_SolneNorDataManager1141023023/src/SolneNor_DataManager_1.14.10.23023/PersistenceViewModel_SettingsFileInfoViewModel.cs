@@ -55,7 +55,7 @@ namespace DataManagerMain.Persistence
         {
             get 
             {
-                return this.SettingsFileInfo.DataFileErrorType != Branelor.DataInterface.SettingsFileInfo.EnDataFileErrorType.NoErrors;
+                return this.SettingsFileInfo.DataFileErrorType != Branelor.DataInterface.SettingsFileInfo.EnDataFileErrorType.NoError;
             }
         }
 
@@ -69,10 +69,10 @@ namespace DataManagerMain.Persistence
                     case Branelor.DataInterface.SettingsFileInfo.EnDataFileErrorType.Unknown:
                         result = "Unknown";
                         break;
-                    case Branelor.DataInterface.SettingsFileInfo.EnDataFileErrorType.NoErrors:
+                    case Branelor.DataInterface.SettingsFileInfo.EnDataFileErrorType.NoError:
                         result = "OK";
                         break;
-                    case Branelor.DataInterface.SettingsFileInfo.EnDataFileErrorType.NoDataFile:
+                    case Branelor.DataInterface.SettingsFileInfo.EnDataFileErrorType.NoRawDataFile:
                         result = "No raw data file found";
                         break;
                     case Branelor.DataInterface.SettingsFileInfo.EnDataFileErrorType.NoRecordingHeader:

@@ -69,7 +69,7 @@ namespace Branelor.Hdf5.FileIO
 
                     File.Meta.Read(h5File);   // root meta data 
 
-                    if (h5File.BranelorID.TypeID == DataFileTypeID)
+                    if (h5File.BranelorID.TypeID == DataFileTypeID && h5File.Attributes.Exists("LabBookVersion"))
                     {
                         File.LabBook.Read(h5File);
                     }
@@ -467,7 +467,7 @@ namespace Branelor.Hdf5.FileIO
             {
                 Identifier identifier = new Identifier();
                 identifier.Read(h5Dataset);
-                if (identifier.TypeID == TypeIDTimeValueStream)
+                if (identifier.TypeID == TypeIDTimeValueEntityData)
                 {
                     h5Dataset.Open();
                     timeValueStream.DataIO = new DataIOTimeValue(infoChannels);

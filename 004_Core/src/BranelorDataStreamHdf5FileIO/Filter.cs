@@ -60,6 +60,7 @@ namespace Branelor.Hdf5.FileIO
 			/// <see cref="ProfileType.Compression"/> of the data.
 			/// </summary>
 			GZIP = 0,
+			GZip = GZIP, Gzip = GZIP, // names the DataManager uses
 
 			/// <summary>
 			/// The SHUFFLING filter is an optimization filter-let for hdf5, which can
@@ -74,6 +75,7 @@ namespace Branelor.Hdf5.FileIO
 			/// each data element will be stored sequentially, and so on.
 			/// </summary>
 			SHUFFLING = 1,
+			Shuffling = SHUFFLING, Shuffle = SHUFFLING, // names the DataManager uses
 		}
 
 		/// <summary>

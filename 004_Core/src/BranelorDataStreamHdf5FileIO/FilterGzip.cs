@@ -9,7 +9,7 @@ namespace Branelor.Hdf5.FileIO
 	[Serializable]
 	public class GzipFilter : Filter
 	{
-		private uint compressionLevel;
+		private int compressionLevel;
 
 		/// <summary>
 		/// Retrieve the level of compression desired.
@@ -19,7 +19,7 @@ namespace Branelor.Hdf5.FileIO
 		/// Value goes from 0 to 9 from the lowest compression rate (no compression at all)
 		/// to the highest compression rate.
 		/// </value>
-		public uint CompressionLevel
+		public int CompressionLevel
 		{
 			get
 			{
@@ -27,7 +27,7 @@ namespace Branelor.Hdf5.FileIO
 			}
 			set
 			{
-				if (value < 10u)
+				if ((uint)value < 10u)
 				{
 					this.compressionLevel = value;
 				}

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Xml;
 using Branelor.Tools;
+using Convert = System.Convert;
 using System.Linq;
 using YAXLib;
 using System.Collections.Generic;
@@ -84,6 +85,22 @@ namespace Branelor.DeviceTools
       MEA_2_252_2_Test = 12,
 
       Ci4600Intan = 20,
+      Mea21_256_Adapter1,
+      Mea21_256_Adapter2,
+      Mea21_256_Adapter3,
+      Mea21_256_Adapter4,
+      Mea21_256_Adapter5,
+      VirtualAdapter,
+      eAdapter,
+      USB_Link1,
+      USB_Link2,
+      USB_Link3,
+      USB_Link4,
+      USB_Link5,
+      USB_Link_HS,
+      USB_Link_LP,
+      USB_Link_DMEA,
+      USB_Link_HS2,
 
       TBSI5 = 1000,
       TBSI16 = 1001,
@@ -694,6 +711,10 @@ namespace Branelor.DeviceTools
     public bool IsGe2100Device()
     {
       return (this.VendorID == 0x1E1E && this.ProductID == 0xC54E);
+    }
+    public bool IsCampdenDevice()
+    {
+      return this.Manufacturer.StartsWith("Campden");
     }
     public bool IsTormeraDevice ()
     {

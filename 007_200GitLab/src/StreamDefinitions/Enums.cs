@@ -44,7 +44,20 @@ namespace Branelor.DataStream
         ULong,
         Single,
         Double,
-        String
+        String,
+        // names other parts use for the same types
+        Unknown = Undefined, NOTHING = Undefined,
+        INT8 = SByte, Int8 = SByte,
+        INT16 = Short, Int16 = Short,
+        INT = Int, INT32 = Int, Int32 = Int,
+        LONG = Long, INT64 = Long, Int64 = Long, _Int64 = Long,
+        CHAR8 = Byte, UInt8 = Byte,
+        UINT16 = UShort, UInt16 = UShort,
+        UINT32 = UInt, UInt32 = UInt,
+        UINT64 = ULong, UInt64 = ULong,
+        SINGLE32 = Single,
+        DOUBLE64 = Double,
+        STRING8 = String, POINTER = String, // POINTER: variable-length string
     };
 
     /// <summary>
@@ -61,6 +74,14 @@ namespace Branelor.DataStream
         Spike,
         TimeValue,
         Marker,
+        // names other parts use for the same types
+        ANALOG = Analog, AnalogSignal = Analog,
+        FRAME = Frame,
+        SEGMENT = Segment, Segments = Segment,
+        EVENT = Event, DigitalEvent = Event, DataBlocks = Event, // DataBlocks: given to event streams (MC_Rack triggers)
+        TimeStamps = TimeStamp,
+        SPIKE = Spike,
+        TIMEVALUE = TimeValue,
     };
 
     /// <summary>
@@ -73,6 +94,10 @@ namespace Branelor.DataStream
         Digital,
         StgWaveform,
         AcquisitionInfo,
+        // names other parts use for the same types
+        ElectrodeRaw = Electrode,
+        AuxiliaryRaw = Auxiliary, AnalogInput = Auxiliary,
+        DigitalInput = Digital, AnalogInputDigital = Digital,
     }
 
     /// <summary>
@@ -92,7 +117,11 @@ namespace Branelor.DataStream
         Unknown = 0,
         Spike,
         Sweep,
-        Average
+        Average,
+        // names other parts use for the same types
+        Spikes = Spike, ElectrodeCutout = Spike,
+        SweepsTimeBased = Sweep,
+        Averages = Average,
     }
 
     /// <summary>
@@ -103,6 +132,7 @@ namespace Branelor.DataStream
         Undefined = 0,
         Cutout,
         Average,
+        Spike = Cutout, // name other parts use for spike cutouts
     }
 
     /// <summary>
@@ -117,7 +147,11 @@ namespace Branelor.DataStream
         StgSideband,
         ScuStgSideband,
         Feedback,
-        Acquisition
+        Acquisition,
+        // names other parts use for the same types
+        ManualTrigger = UserInput,
+        Digital = DigitalPort, DigitalIn = DigitalPort, DigitalInputEvents = DigitalPort,
+        AutomaticThresholdCrossingEvents = DataBased, GenericTrigger = DataBased, // triggers detected on electrode/analog data
     };
 
     /// <summary>
@@ -125,7 +159,8 @@ namespace Branelor.DataStream
     /// </summary>
     public enum enTimeStampSubType
     {
-        NeuralSpike = 0
+        NeuralSpike = 0,
+        Spikes = NeuralSpike, ElectrodeCutoutTimestampTimeTick = NeuralSpike, // names other parts use
     }
 
     /// <summary>

@@ -14,6 +14,7 @@ using MC_StreamNetLib;
 using Branelor.RawDataFileIO;
 using Branelor.Tools;
 using System.Runtime.CompilerServices;
+using Convert = System.Convert;
 
 namespace Branelor.DataInterface
 {

@@ -82,8 +82,8 @@ namespace Branelor.Hdf5.FileIO
 			{
 				Instance   = datasetName,
 				InstanceID = Guid.NewGuid(),
-				Type       = TypeChannelEntityData,
-				TypeID     = TypeIDChannelEntityData
+				Type       = BaseH5IO.TypeChannelEntityData,
+				TypeID     = BaseH5IO.TypeIDChannelEntityData
 			};
 			dataset = (Hdf5Dataset) group.Datasets.Add(identifier.Instance);
 			dataset.Initialize(filter, dataType, defDims, defDimsCompressed);
@@ -121,6 +121,26 @@ namespace Branelor.Hdf5.FileIO
 			}
 
 			dataset.Write(tick, tick + count * entityTick, new DatasetPacket<T>(buffer, packetDim));
+		}
+
+		internal void Write<T>(long tick, Dictionary<int, DataChunk<T>> analogData) where T : struct
+		{
+			WriteDataToBuffer(tick, analogData);
+		}
+
+		internal void Write<T>(long tick, Dictionary<int, T[]> analogData) where T : struct
+		{
+			WriteDataToBuffer(tick, analogData);
+		}
+
+		internal Dictionary<int, T[]> GetData<T>()
+		{
+			return ReadEntityData<T>();
+		}
+
+		internal Dictionary<int, T[]> GetData<T>(long from, long to)
+		{
+			return ReadDataRange<T>(from, to);
 		}
 
 		internal Dictionary<int, T[]> ReadEntityDataChunk<T>()
@@ -161,7 +181,7 @@ namespace Branelor.Hdf5.FileIO
 			ulong[] start = new ulong[] { 0, (ulong)((from - From) / entityTick) };
 			ulong[] count = new ulong[] { dataset.FileSpace.Dims[0], (ulong)((to - from) / entityTick) };
 
-			Array.Copy(dataset.FileSpace.Dims, count, dataset.FileSpace.Rank);
+			Array.Copy(dataset.FileSpace.Dims, count, 1);
 
 			DatasetPacket<T> dataset0 = dataset.ReadRegion<T>(start, count);
 

@@ -34,8 +34,8 @@ namespace Branelor.Hdf5.FileIO
 			{
 				Instance = datasetName,
 				InstanceID = Guid.NewGuid(),
-				Type = TypeSpikeEntityData,
-				TypeID = TypeIDSpikeEntityData
+				Type = BaseH5IO.TypeSpikeEntityData,
+				TypeID = BaseH5IO.TypeIDSpikeEntityData
 			};
 
 			dataset = (Hdf5Dataset)group.Datasets.Add(identifier.Instance);
@@ -51,6 +51,16 @@ namespace Branelor.Hdf5.FileIO
 		internal void WriteData<T>(int sensorID, long tick, T[] data = null) where T : struct
 		{
 			dataset.WriteToBuffer(this.ComposeSpikeData<T>(sensorID, tick, data), 1);
+		}
+
+		internal void Write<T>(int sensorID, long tick, T[] data = null) where T : struct
+		{
+			WriteData(sensorID, tick, data);
+		}
+
+		internal Dictionary<int, List<DataSpike>> GetData()
+		{
+			return ReadSpikeData();
 		}
 
 		internal Dictionary<int, List<DataSpike>> ReadSpikeData()

@@ -42,8 +42,8 @@ namespace Branelor.Hdf5.FileIO
 			{
 				Instance   = datasetName,
 				InstanceID = Guid.NewGuid(),
-				Type       = TypeTimeValueEntityData,
-				TypeID     = TypeIDTimeValueEntityData
+				Type       = BaseH5IO.TypeTimeValueEntityData,
+				TypeID     = BaseH5IO.TypeIDTimeValueEntityData
 			};
 
 			dataset = (Hdf5Dataset)group.Datasets.Add(identifier.Instance);
@@ -58,6 +58,16 @@ namespace Branelor.Hdf5.FileIO
 		internal void WriteDataToBuffer(int sensorId, long tick, double analogValue)
 		{
 			dataset.WriteToBuffer(this.ComposeValueData(sensorId, tick, analogValue), 1);
+		}
+
+		internal void Write(int sensorId, long tick, double analogValue)
+		{
+			WriteDataToBuffer(sensorId, tick, analogValue);
+		}
+
+		internal Dictionary<int, List<DataTimeValue>> GetData()
+		{
+			return ReadTimeValueData();
 		}
 
 		internal Dictionary<int, List<DataTimeValue>> ReadTimeValueData()

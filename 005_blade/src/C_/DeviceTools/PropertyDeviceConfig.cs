@@ -177,6 +177,12 @@ namespace Branelor.DeviceTools
                 case DeviceID.EnAdapterType.MEA_2_252_2_9Well:
                 case DeviceID.EnAdapterType.MEA_2_252_2_Test:
                 case DeviceID.EnAdapterType.Ci4600Intan:
+                case DeviceID.EnAdapterType.USB_Link4:
+                case DeviceID.EnAdapterType.USB_Link5:
+                case DeviceID.EnAdapterType.USB_Link_HS:
+                case DeviceID.EnAdapterType.USB_Link_LP:
+                case DeviceID.EnAdapterType.USB_Link_DMEA:
+                case DeviceID.EnAdapterType.USB_Link_HS2:
                 case DeviceID.EnAdapterType.Unknown:
                     adapterType = AdapterType.ToString();
                     break;

@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
+namespace Branelor.MeaConfigurations;
+
 internal class LayoutRegistry
 {
     private readonly List<(MeaLayout config, (DeviceID.EnAdapterType adapterType, string layoutFile, int adcResolution, DataSourceMeaConfiguration.EnLayoutUsage layoutUsageFilterSet))> configurations;

@@ -73,8 +73,8 @@ namespace Branelor.MeaConfigurations
                 {
                     foreach (var supportedDevice in xmlNodes1)
                     {
-                        ushort vendorid = Convert.ToUInt16(supportedDevice.Element("Vendor_ID").Value, 16);
-                        ushort productid = Convert.ToUInt16(supportedDevice.Element("Product_ID").Value, 16);
+                        ushort vendorid = System.Convert.ToUInt16(supportedDevice.Element("Vendor_ID").Value, 16);
+                        ushort productid = System.Convert.ToUInt16(supportedDevice.Element("Product_ID").Value, 16);
                         if (vendorid == deviceID.VendorID && productid == deviceID.ProductID)
                         {
                             MaxParallelMeaConnectors = int.Parse(supportedDevice.Element("MaxParallelMeaConnectors").Value);

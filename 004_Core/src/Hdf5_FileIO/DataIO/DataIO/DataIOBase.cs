@@ -89,5 +89,25 @@ namespace Branelor.Hdf5.FileIO
         }
 
         internal abstract void Create(Hdf5Group DestinationGroup, string DatasetName, Dictionary<Filter.TypeId, Filter> Filters);
+
+        internal void CreateDatasets(Hdf5Group DestinationGroup, string DatasetName, Dictionary<Filter.TypeId, Filter> Filters)
+        {
+            this.Create(DestinationGroup, DatasetName, Filters);
+        }
+
+        internal void SetData(Hdf5Dataset Dataset)
+        {
+            this.SetDataset(Dataset);
+        }
+
+        internal void MoveNext()
+        {
+            this.InitReadNextChunk();
+        }
+
+        internal void ResetReadPosition()
+        {
+            this.InitReadNextChunk();
+        }
     }
 }

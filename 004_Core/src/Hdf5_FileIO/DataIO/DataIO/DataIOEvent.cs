@@ -54,6 +54,21 @@ namespace Branelor.Hdf5.FileIO
             this.dataset.WriteToBuffer(data, 1);
         }
 
+        internal void Write<T>(DataEvent<T> evt) where T : struct
+        {
+            this.WriteData(evt);
+        }
+
+        internal void Write<T>(int EventID, long DateTimeTicks, long Duration, T[] Data = default(T[])) where T : struct
+        {
+            this.WriteData(EventID, DateTimeTicks, Duration, Data);
+        }
+
+        internal Dictionary<int, List<DataEvent<T>>> GetData<T>() where T : struct
+        {
+            return this.ReadEvents<T>();
+        }
+
         internal Dictionary<int, List<DataEvent<T>>> ReadEvents<T>() where T : struct
         {
             Dictionary<int, List<DataEvent<T>>> dataEvents = new Dictionary<int, List<DataEvent<T>>>();

@@ -109,6 +109,16 @@ namespace Branelor.Hdf5.FileIO
             this.timestampDataset.WriteToBuffer(this.TimestampPacketToBytes(dataSegment), 1);
         }
 
+        internal void Write<T>(DataSegment<T> dataSegment) where T : struct
+        {
+            this.WriteData(dataSegment);
+        }
+
+        internal List<DataSegment<T>> GetData<T>() where T : struct
+        {
+            return this.ReadSegments<T>();
+        }
+
         internal List<DataSegment<T>> ReadSegments<T>() where T : struct
         {
             List<DataSegment<T>> result = new List<DataSegment<T>>();
@@ -229,6 +239,11 @@ namespace Branelor.Hdf5.FileIO
         internal void SetTimestampDataset(Hdf5Dataset Dataset)
         {
             this.timestampDataset = Dataset;
+        }
+
+        internal void SetTimestamps(Hdf5Dataset Dataset)
+        {
+            this.SetTimestampDataset(Dataset);
         }
 
         internal override void Close()

@@ -55,7 +55,7 @@ namespace NorneMex.Core.Instruments.Accessories
 
         public bool Equals(InstrumentIdentifier other)
         {
-            return other.Guid == Guid && other.Instance == Instance;
+            return other != null && other.Guid == Guid && other.Instance == Instance;
         }
 
         public bool EqualsWithoutInstance(InstrumentIdentifier other)

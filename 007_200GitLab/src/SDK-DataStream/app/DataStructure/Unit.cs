@@ -433,6 +433,7 @@ namespace Branelor.DataStream
         l,                   // Liter
         Bps,                // Bauds / second
         g,                  // Gravity
-        DegreePerSecond     // Degree / Second
+        DegreePerSecond,    // Degree / Second
+        None = NoUnit, Volt = V, // names other parts use
     };
 }

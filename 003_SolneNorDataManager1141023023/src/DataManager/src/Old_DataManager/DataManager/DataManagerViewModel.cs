@@ -499,6 +499,7 @@ namespace DataManagerMain
             filterIndices.Add("SW", 8);
             filterIndices.Add("Gyro", 9);
             filterIndices.Add("Acc", 10);
+            filterIndices.Add("AV", 11);
 
             filterPredicates = new List<Predicate<object>>();
 
@@ -561,7 +562,7 @@ namespace DataManagerMain
 
         private void OpenHelpFileExecute(object o)
         {
-            Process.Start("http://www.vendor.example/manuals/DataManager_Manual.pdf");
+            Process.Start(new ProcessStartInfo("http://www.vendor.example/manuals/DataManager_Manual.pdf") { UseShellExecute = true });
         }
 
         private bool CanOpenCheckForUpdateBoxExecute(object o)
@@ -1233,7 +1234,7 @@ namespace DataManagerMain
                     }
                     else if (exportType == ExportType.ASCII)
                     {
-                        var rawDataFileOut = new ASCIIRawDataFile(BuildFileName(Path.Combine(pathToOutputFiles, info.BaseFileName), "csv"));
+                        var rawDataFileOut = new ASCIIRawDataFile(BuildFileName(Path.Combine(outputPath, info.BaseFileName), "csv"));
 
                         rawDataFileOut.ConvertData(rawFile, conversionInfo, exportSettingsInfos);
                     }
@@ -2458,7 +2459,7 @@ namespace DataManagerMain
         private Tuple<ResultTuple, List<ExperimentFileInfo>> GetCardio2DHdf5File(CancellationToken token)
         {
             var returnValue = GetDataFiles("c2d", token);
-            var returnValue1 = GetDataFiles("c2a", token);
+            var returnValue1 = GetDataFiles("c2s", token);
 
             // without c2d files, return the c2a result
             if (!returnValue.Item1.IsOK())
@@ -2477,7 +2478,7 @@ namespace DataManagerMain
 
         private Tuple<ResultTuple, List<ExperimentFileInfo>> GetMultiwellScreenFile(CancellationToken token)
         {
-            var returnValue = GetDataFiles("mwc", token);
+            var returnValue = GetDataFiles("wmc", token);
             var returnValue1 = GetDataFiles("mwd", token);
 
             // without mwc files, return the mwd result
@@ -3101,7 +3102,7 @@ namespace DataManagerMain
              return filterPredicates[0].Invoke(aFile) && filterPredicates[1].Invoke(aFile) && filterPredicates[2].Invoke(aFile) &&
                     filterPredicates[3].Invoke(aFile) && filterPredicates[4].Invoke(aFile) && filterPredicates[5].Invoke(aFile) &&
                     filterPredicates[6].Invoke(aFile) && filterPredicates[7].Invoke(aFile) && filterPredicates[8].Invoke(aFile) &&
-                    filterPredicates[9].Invoke(aFile) && filterPredicates[10].Invoke(aFile);
+                    filterPredicates[9].Invoke(aFile) && filterPredicates[10].Invoke(aFile) && filterPredicates[11].Invoke(aFile);
         }
 
         #endregion

@@ -41,5 +41,12 @@ namespace Branelor.Hdf5.FileIO
         internal void Close()
 		    { H5S.close (SpaceId);
             }
+        internal long FileSpaceId { get { return SpaceId; } }
+        internal void GetFromH5Dataset (long token)
+		    { Open (token);
+            }
+        internal void CloseLocal ()
+		    { Close ();
+            }
     }
 }

@@ -7,6 +7,10 @@ namespace Branelor.Hdf5.FileIO
     {
         long _type;
         internal long TypeId { get { return _type; } set { _type = value; } }
+        internal long InternalDataType { get { return TypeId; } set { TypeId = value; } }
+
+        long _nativeType;
+        internal long NativeType { get { return _nativeType; } set { _nativeType = value; } }
 
         enRawDataTypeClass _class;
         public enRawDataTypeClass Class { get { return _class; } set { _class = value; } }

@@ -32,11 +32,15 @@ namespace Branelor.Hdf5.FileIO
         string _fileName;
         public string FileName { get { return _fileName; } private set { _fileName = value; } }
 
+        public const string AttributeTypeVersion = NAMEOF.Version;
+        public const string AttributeEntityID = CommonHdf5Constants.InfoFrameID;
+        public const string AttributeEntityStreamID = Constants.DataChunkID;
+
         public bool HasBranelorIdentifier()
-        {   if (Attributes.Exists ("Id"))
-		      { if (Attributes.Exists ("Format"))
-		            { if (Attributes.Exists ("FormatVersion"))
-		                  { if (Attributes.Exists (an.tb (16332)))
+        {   if (Attributes.Exists (Constants.dsa_TypeString))
+		      { if (Attributes.Exists (Constants.dsa_TypeGuid))
+		            { if (Attributes.Exists (Constants.dsa_InstanceString))
+		                  { if (Attributes.Exists (Constants.dsa_InstanceGuid))
 		                        return true;
                           }
                     }
@@ -74,7 +78,7 @@ namespace Branelor.Hdf5.FileIO
 				Groups = new Hdf5Groups (this);
 				Datasets = new Hdf5Datasets (this);
 				Attributes = new Hdf5Attributes (this);
-				a.cc (Attributes);
+				Hdf5AttributeOperation.LoadAttributesInfo (Attributes);
                 if (HasBranelorIdentifier ())
                     BranelorID.Read (this);
 			}
@@ -84,8 +88,8 @@ namespace Branelor.Hdf5.FileIO
 		{   if (wu <= 0)
 			   { throw new Hdf5UnknownException();
                }
-			a.cc (Attributes);
-            e.cr (wt, this);
+			Hdf5AttributeOperation.LoadAttributesInfo (Attributes);
+            Hdf5GroupExt.LoadLinksInfo (wt, this);
         }
         public void Close()
         {   if (wt == 0)

@@ -14,7 +14,7 @@ namespace Branelor.Hdf5.FileIO
 			Groups = new Hdf5Groups (this);
 			Datasets = new Hdf5Datasets (this);
 			Attributes = new Hdf5Attributes (this);
-            a.cc (Attributes);
+            Hdf5AttributeOperation.LoadAttributesInfo (Attributes);
          }	
       public string Name { get { return _name; } set { _name = value; } }
 	  public Hdf5Groups Groups { get { return _groups; } set { _groups = value; } }
@@ -22,7 +22,10 @@ namespace Branelor.Hdf5.FileIO
       public Hdf5Attributes Attributes { get { return _attributes; } private set { _attributes = value; } }
 
       internal void LoadHdf5Objects()
-	     {	e.cr (wu, this);
+	     {	Hdf5GroupExt.LoadLinksInfo (wu, this);
+         }
+      internal void LoadLinksInfo()
+	     {	LoadHdf5Objects ();
          }
     }
 }

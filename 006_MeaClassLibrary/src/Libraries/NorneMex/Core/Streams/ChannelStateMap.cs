@@ -24,6 +24,8 @@ namespace NorneMex.Core.Streams
             Unknown = 0,
             Disabled = 1,
             Selected = 2,
+            Stored = Selected,
+            Active = Selected,
             Unselected = 3
         }
 

@@ -66,7 +66,7 @@ namespace NorneMex.Core.Streams
                 return false;
             }
 
-            return SourceInstrumentID.Equals(other.SourceInstrumentID)
+            return (SourceInstrumentID == null ? other.SourceInstrumentID == null : SourceInstrumentID.Equals(other.SourceInstrumentID))
                 && StreamType == other.StreamType
                 && SpecificType == other.SpecificType;
         }

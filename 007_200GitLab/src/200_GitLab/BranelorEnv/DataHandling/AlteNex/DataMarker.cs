@@ -3,48 +3,6 @@ using System;
 namespace Branelor.DataStream
 {
     /// <summary>
-    /// Source of training data marker.
-    /// </summary>
-    public enum EnMarkerSource
-    {
-        /// <summary>
-        /// Shared bit.
-        /// </summary>
-        SHARED_BIT,         
-        
-        /// <summary>
-        /// Special command.
-        /// </summary>
-        COMMAND,
-        
-        /// <summary>
-        /// Hardware trigger.
-        /// </summary>
-        TRIGGER             
-    };
-
-    /// <summary>
-    /// Type of training-data marker events.
-    /// </summary>
-    public enum EnMarkerType
-    {
-        /// <summary>
-        /// Marker at specified point.
-        /// </summary>
-        POINT,              
-        
-        /// <summary>
-        /// Start timepoint of marker interval.
-        /// </summary>
-        INTERVAL_START,     
-        
-        /// <summary>
-        /// End timepoint of marker interval.
-        /// </summary>
-        INTERVAL_END        
-    };
-
-    /// <summary>
     /// Single training data marker.
     /// </summary>
     public class DataMarker

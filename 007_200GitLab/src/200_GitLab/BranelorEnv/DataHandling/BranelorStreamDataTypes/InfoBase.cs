@@ -125,3 +125,4 @@ namespace Branelor.DataStream
         public abstract void Read(XmlReader reader);
     }
 }
+namespace Branelor.StreamDataTypes { } // named by the usings of the Info* files; holds no types

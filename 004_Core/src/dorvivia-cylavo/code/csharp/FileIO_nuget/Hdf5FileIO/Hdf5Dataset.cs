@@ -486,7 +486,7 @@ namespace Branelor.Hdf5.FileIO
                 if (filterPipeline.ContainsKey(Filter.TypeId.GZIP))
                 {
                     GzipFilter gzip = (GzipFilter)filterPipeline[Filter.TypeId.GZIP];
-                    HDF.PInvoke.H5P.set_deflate(plist, gzip.CompressionLevel);
+                    HDF.PInvoke.H5P.set_deflate(plist, (uint)gzip.CompressionLevel);
                 }
             }
             long pLink = 0; long pAccess = 0;

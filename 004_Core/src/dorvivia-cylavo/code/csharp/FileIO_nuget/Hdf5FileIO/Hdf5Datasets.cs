@@ -1,4 +1,3 @@
-using Branelor.Misc;
 // ReSharper disable once UnusedImport
 using HDF.PInvoke;
 

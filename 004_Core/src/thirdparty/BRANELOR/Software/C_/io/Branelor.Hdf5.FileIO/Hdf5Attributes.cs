@@ -17,9 +17,22 @@ namespace Branelor.Hdf5.FileIO
             private set { _h5object = value; }
         }
 
+        internal Hdf5Object Parent
+        {
+            get { return HDF5Object; }
+        }
+
         internal Hdf5Attributes(Hdf5Object obj)
         {
             HDF5Object = obj;
+        }
+
+        /// <summary>
+        /// Loads the attributes the HDF5 object already has.
+        /// </summary>
+        internal void InitializeObject()
+        {
+            Hdf5AttributeOperation.LoadAttributesInfo(this);
         }
 
         /// <summary>

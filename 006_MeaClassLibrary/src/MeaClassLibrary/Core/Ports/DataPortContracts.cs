@@ -1,0 +1,16 @@
+namespace NorneMex.Core.Ports
+{
+  /// <summary>
+  /// Marks a port that receives data streams
+  /// </summary>
+  public interface IDataInPort
+  {
+  }
+
+  /// <summary>
+  /// Marks a port that sends a data stream
+  /// </summary>
+  public interface IDataOutPort
+  {
+  }
+}
