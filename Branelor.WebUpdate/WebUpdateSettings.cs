@@ -23,7 +23,7 @@ namespace Branelor.WebUpdate
         public WebUpdateSettings(string product)
         {
             Product = product;
-            ServerAddress = Environment.GetEnvironmentVariable(ServerAddressVariable) ?? "http://localhost:8080/";
+            ServerAddress = Environment.GetEnvironmentVariable(ServerAddressVariable) ?? "http://127.0.0.1:8080/";
         }
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace Branelor.WebUpdate
         public string Product { get; private set; }
 
         /// <summary>
-        /// Base address of the update server (default: the environment variable BRANELOR_WEBUPDATE_SERVER, else localhost).
+        /// Base address of the update server (default: the environment variable BRANELOR_WEBUPDATE_SERVER, else 127.0.0.1:8080).
         /// </summary>
         public string ServerAddress { get; set; }
 

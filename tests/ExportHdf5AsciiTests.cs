@@ -17,6 +17,7 @@ using HDF.PInvoke;
 using NorneMex.Core.Streams;
 using Xunit;
 using Reader = Branelor.RawDataFileIO.Reader;
+using Writer = Branelor.RawDataFileIO.Writer;
 
 namespace DataManager.Tests
 {
@@ -70,7 +71,7 @@ namespace DataManager.Tests
             return data;
         }
 
-        /// <summary>The filters of a dataset: (H5Z filter id, first client value), e.g. (2, _) shuffle, (1, level) deflate.</summary>
+        /// <summary>The filters of a dataset: (H5Z filter id, first client value): (2, element size) shuffle, (1, level) deflate.</summary>
         private static (int, uint)[] Filters(string file, string dataset)
         {
             long fileId = H5F.open(file, H5F.ACC_RDONLY), datasetId = H5D.open(fileId, dataset), plist = H5D.get_create_plist(datasetId);
@@ -122,7 +123,7 @@ namespace DataManager.Tests
             }
             // the pipeline's shuffling and gzip level reach the datasets
             string channel = "/Recording_0/Stream_" + selected.FindIndex(s => s.Guid == r.Electrode) + "/Channel_1";
-            Assert.Equal(new[] { (2, 0u), (1, 7u) }, Filters(file, channel).Select(f => f.Item1 == 2 ? (2, 0u) : f));
+            Assert.Equal(new[] { (2, 4u), (1, 7u) }, Filters(file, channel));
         }
 
         [Fact]
@@ -164,6 +165,47 @@ namespace DataManager.Tests
                 Assert.Equal(new[] { 1000L, 0, 3000, 0 }, Read<long>(trigger, "Event_0"));
             }
             Assert.Empty(Filters(file, "/Recording_0/Stream_0/Channel_0"));
+            // a file that can't be created throws what ExportFile_Rack catches
+            Assert.Throws<HDF5DotNet.H5FcreateException>(() => ExportH5(fileHandler, Path.Combine(dir, "missing", "rack.h5"), Factory(5, false, false), new ExportSettingsInfos(), false));
+        }
+
+        [Fact]
+        public void Averages_GoToH5AndCsvWithMeanStdDevAndRange()
+        {
+            Guid averages = Guid.NewGuid();
+            string path = Path.Combine(dir, "plate.mwd");
+            var writer = new Writer { Magic = "MULTIWELL" };
+            writer.Open(path);
+            writer.WriteFileHdr(new FileHeader { ProgramName = "Multiwell-Screen", ProgramVersion = "1.5.0" });
+            var header = new RecordingHeader { Duration = 2000 };
+            header.AddSegmentStream(averages, Guid.Empty, enSegmentSubType.Average, "Averages");
+            header.AddSegmentStreamEntity(averages, new InfoSegment { ID = 3, Label = "A1" });
+            header.AddSegmentStreamEntity(averages, new InfoSegment { ID = 4, Label = "A2" }); // without averages
+            writer.WriteRecordingHdr(header);
+            writer.WriteBlock(averages, 3, 1000, 500, body =>
+            {
+                body.Write(12);
+                Writer.WriteSamples(body, new[] { 1, 2 });
+                Writer.WriteSamples(body, new[] { 3, 4 });
+            });
+            writer.FinishRecording(2000);
+            writer.Close();
+            var rawFile = new Reader();
+            rawFile.FileOpen(path);
+            var infos = ExportTestData.Infos(new[] { new StreamID(EnStreamType.Average, EnStreamSpecificType.AverageSegment, "Averages") { Guid = averages } });
+            string file = Path.Combine(dir, "plate.h5");
+
+            Assert.True(ExportH5(rawFile, file, Factory(5, true, true), infos, false).Item1.IsOK());
+            new ASCIIRawDataFile(Path.Combine(dir, "plate.csv")).ConvertData(rawFile, new AdditionalConversionInfo(), infos);
+
+            using (Hdf5File h5 = OpenH5(file))
+            {
+                Hdf5Group group = Streams(h5)[averages];
+                Assert.Equal(new[] { 1, 2, 3, 4 }, Read<int>(group, "Average_3").Concat(Read<int>(group, "Average_3_StdDev")));
+                Assert.Equal(new[] { 1000L, 1500 }, Read<long>(group, "Average_3_TimeStamps"));
+                Assert.Empty(Read<int>(group, "Average_4"));
+            }
+            Assert.Equal(new[] { "From [µs],To [µs],Segment,Mean", "1000,1500,A1,1,2" }, File.ReadAllLines(Path.Combine(dir, "plate_Averages.csv")));
         }
 
         [Fact]

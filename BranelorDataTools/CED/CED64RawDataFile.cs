@@ -76,7 +76,7 @@ namespace BranelorDataTools.CED
                             file.SetChanUnits(chan, channel.Unit.Symbol);
                             if (isAdc)
                             {
-                                file.SetChanScale(chan, channel.ConversionFactor * CedScaleDivisor);
+                                file.SetChanScale(chan, Factor(channel) * CedScaleDivisor);
                             }
                         }, (file, chan) =>
                         {
@@ -88,7 +88,7 @@ namespace BranelorDataTools.CED
                                 }
                                 else
                                 {
-                                    file.WriteWave(chan, stretch.Value.Select(value => (float)(value - channel.ADZero) * channel.ConversionFactor).ToArray(), stretch.Key);
+                                    file.WriteWave(chan, stretch.Value.Select(value => (float)(value - channel.ADZero) * Factor(channel)).ToArray(), stretch.Key);
                                 }
                             }
                         });
@@ -126,7 +126,7 @@ namespace BranelorDataTools.CED
                         {
                             file.SetExtMarkChan(chan, traces[0].Tick, marks.GetValueOrDefault(key).Points, traces.Count, (int)(pre / traces[0].Tick));
                             file.SetChanUnits(chan, traces[0].Unit.Symbol);
-                            file.SetChanScale(chan, traces[0].ConversionFactor * (double)(1 << Shift(marks.GetValueOrDefault(key).Max)) * CedScaleDivisor);
+                            file.SetChanScale(chan, Factor(traces[0]) * (double)(1 << Shift(marks.GetValueOrDefault(key).Max)) * CedScaleDivisor);
                         }, (file, chan) => file.WriteExtMarks(chan, spikes.Select(spike => spike.Time).ToArray(),
                             spikes.Select(spike => spike.Data.Select(value => (short)(value >> Shift(marks[key].Max))).ToArray()).ToArray()));
                     }
@@ -163,6 +163,14 @@ namespace BranelorDataTools.CED
             sonFile.Close();
 
             return notExported.Count == 0 ? ResultTuple.CreateOkTuple() : ResultTuple.CreateFailTuple(string.Join(", ", notExported.Distinct()));
+        }
+
+        /// <summary>
+        /// Units per AD unit; channels without a conversion factor (digital data) keep their AD values.
+        /// </summary>
+        private static long Factor(InfoChannel channel)
+        {
+            return channel.ConversionFactor == 0 ? 1 : channel.ConversionFactor;
         }
 
         /// <summary>

@@ -75,17 +75,17 @@ namespace BranelorDataTools.EdfBdf
             RecordingHeader first = reader.RecordingHdr[recordings[0]];
 
             var signals = new List<Signal>();
-            var eventStreams = new List<InfoStreamEvent>();
+            var eventStreams = new List<(InfoStreamEvent Stream, string Name)>();
             var notExported = new List<string>();
             foreach (StreamID streamID in streamIDs.Where(streamID => exportSettingsInfos.IsSelected(streamID.Guid)))
             {
                 if (first.AnalogStreams.TryGetValue(streamID.Guid, out InfoStreamAnalog stream))
                 {
-                    signals.AddRange(stream.Entities.Select(channel => NewSignal(streamID, stream, channel, conversionInfo.DefaultAdcBits, isEdf ? 16 : 24)));
+                    signals.AddRange(stream.Entities.Select(channel => NewSignal(streamID, channel, conversionInfo.DefaultAdcBits, isEdf ? 16 : 24)));
                 }
                 else if (first.EventStreams.TryGetValue(streamID.Guid, out InfoStreamEvent events))
                 {
-                    eventStreams.Add(events);
+                    eventStreams.Add((events, streamID.Name));
                 }
                 else
                 {
@@ -113,7 +113,7 @@ namespace BranelorDataTools.EdfBdf
                 int count = (int)Math.Max(1, (reader.RecordingHdr[recording].Duration + recordDuration - 1) / recordDuration);
                 firstRecords.Add(annotations.Count);
                 annotations.AddRange(Enumerable.Range(0, count).Select(k => new StringBuilder("+" + Seconds(start + k * recordDuration - origin) + "\x14\x14\0")));
-                foreach (InfoStreamEvent stream in eventStreams.Where(stream => reader.RecordingHdr[recording].EventStreams.ContainsKey(stream.Stream)))
+                foreach (var (stream, name) in eventStreams.Where(events => reader.RecordingHdr[recording].EventStreams.ContainsKey(events.Stream.Stream)))
                 {
                     foreach (InfoEvent entity in stream.Entities)
                     {
@@ -121,7 +121,7 @@ namespace BranelorDataTools.EdfBdf
                         {
                             int k = (int)Math.Clamp((evt.TimeStamp - start) / recordDuration, 0, count - 1);
                             annotations[firstRecords[^1] + k].Append("+" + Seconds(evt.TimeStamp - origin) + (evt.Duration > 0 ? "\x15" + Seconds(evt.Duration) : string.Empty)
-                                + "\x14" + (string.IsNullOrEmpty(entity.Label) ? stream.Label + " " + entity.ID : entity.Label) + "\x14\0");
+                                + "\x14" + (string.IsNullOrEmpty(entity.Label) ? name + " " + entity.ID : entity.Label) + "\x14\0");
                         }
                     }
                 }
@@ -209,10 +209,10 @@ namespace BranelorDataTools.EdfBdf
         /// A signal of an analog channel: digital range by its ADC bits (at most the format's), physical range in its unit,
         /// with the prefix that lets both limits fit their 8 characters.
         /// </summary>
-        private static Signal NewSignal(StreamID streamID, InfoStreamAnalog stream, InfoChannel channel, int defaultAdcBits, int formatBits)
+        private static Signal NewSignal(StreamID streamID, InfoChannel channel, int defaultAdcBits, int formatBits)
         {
             int adcBits = channel.ADCBits > 0 ? channel.ADCBits : defaultAdcBits > 0 ? defaultAdcBits : formatBits;
-            var signal = new Signal { Stream = stream.Stream, Channel = channel, Shift = Math.Max(0, adcBits - formatBits), DigitalMaximum = (1 << Math.Min(adcBits, formatBits) - 1) - 1 };
+            var signal = new Signal { Stream = streamID.Guid, Channel = channel, Shift = Math.Max(0, adcBits - formatBits), DigitalMaximum = (1 << Math.Min(adcBits, formatBits) - 1) - 1 };
             double step = (channel.ConversionFactor == 0 ? 1 : channel.ConversionFactor) * Math.Pow(2, signal.Shift);
             for (int exponent = channel.Unit.Exponent; signal.Fields == null; exponent += 3)
             {
@@ -223,7 +223,7 @@ namespace BranelorDataTools.EdfBdf
                     string dimension = channel.Unit.Type == enUnit.NoUnit ? string.Empty : new Unit(channel.Unit.Type, exponent).Symbol.Replace("µ", "u");
                     string filters = (channel.HighPassFilterCutOffFrequency >= 0 ? "HP:" + channel.HighPassFilterCutOffFrequency.ToString(CultureInfo.InvariantCulture) + "Hz " : "")
                         + (channel.LowPassFilterCutOffFrequency >= 0 ? "LP:" + channel.LowPassFilterCutOffFrequency.ToString(CultureInfo.InvariantCulture) + "Hz" : "");
-                    signal.Fields = new[] { string.IsNullOrEmpty(channel.Label) ? stream.Label + " " + channel.ID : channel.Label, streamID.Name, dimension,
+                    signal.Fields = new[] { string.IsNullOrEmpty(channel.Label) ? streamID.Name + " " + channel.ID : channel.Label, streamID.Name, dimension,
                         minimum, maximum, (-signal.DigitalMaximum - 1).ToString(), signal.DigitalMaximum.ToString(), filters.Trim() };
                 }
             }

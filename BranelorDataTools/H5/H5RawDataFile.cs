@@ -30,6 +30,7 @@ using Branelor.Hdf5.FileIO;
 using Branelor.RawDataFileIO;
 using Branelor.Tools;
 using BranelorDataTools.Utilities;
+using HDF5DotNet;
 
 namespace BranelorDataTools.H5
 {
@@ -57,10 +58,18 @@ namespace BranelorDataTools.H5
         private readonly Hdf5File file;
         private readonly Dictionary<Filter.TypeId, Filter> filters;
 
+        /// <exception cref="H5FcreateException">the file can't be created</exception>
         public H5RawDataFile(string fileName, Dictionary<Filter.TypeId, Filter> filters, MetaData metaData)
         {
             this.filters = filters;
-            file = Hdf5File.Create(fileName, new Identifier("export", Guid.Empty, metaData.ProgramName, Guid.NewGuid()));
+            try
+            {
+                file = Hdf5File.Create(fileName, new Identifier("export", Guid.Empty, metaData.ProgramName, Guid.NewGuid()));
+            }
+            catch (Exception e)
+            {
+                throw new H5FcreateException(e.Message);
+            }
             file.Attributes.Add("ProgramName", metaData.ProgramName);
             file.Attributes.Add("ProgramVersion", metaData.Version);
         }
@@ -213,7 +222,7 @@ namespace BranelorDataTools.H5
             dataset.Attributes.Add("Label", info.Label ?? string.Empty);
             dataset.Attributes.Add("Tick", info.Tick);
             dataset.Attributes.Add("ADZero", info.ADZero);
-            dataset.Attributes.Add("ADCBits", info.ADCBits != 0 ? info.ADCBits : conversionInfo.DefaultAdcBits);
+            dataset.Attributes.Add("ADCBits", info.ADCBits > 0 ? info.ADCBits : conversionInfo.DefaultAdcBits);
         }
 
         /// <summary>
@@ -263,12 +272,12 @@ namespace BranelorDataTools.H5
         /// </summary>
         private Hdf5Dataset Write<T>(Hdf5Group group, string name, enRawDataType type, T[] data, params int[] rowSizes)
         {
-            ulong[] rowDims = rowSizes.Select(d => (ulong)d).ToArray();
-            ulong rowSize = rowDims.Aggregate(1UL, (a, b) => a * Math.Max(b, 1));
+            ulong[] rowDims = rowSizes.Select(d => (ulong)Math.Max(d, 1)).ToArray(); // rows of an entity without data: 1 wide
+            ulong rowSize = rowDims.Aggregate(1UL, (a, b) => a * b);
             ulong rows = (ulong)data.Length / rowSize;
             Hdf5Dataset dataset = group.Datasets.Add(name);
             dataset.Initialize(filters, type, new[] { ulong.MaxValue }.Concat(rowDims).ToArray(),
-                new[] { Math.Clamp(rows, 1, Math.Max(1, (1UL << 20) / rowSize)) }.Concat(rowDims.Select(d => Math.Max(d, 1))).ToArray());
+                new[] { Math.Clamp(rows, 1, Math.Max(1, (1UL << 20) / rowSize)) }.Concat(rowDims).ToArray());
             if (rows > 0)
             {
                 dataset.Write(new DatasetPacket<T>(data, new[] { rows }.Concat(rowDims).ToArray()));

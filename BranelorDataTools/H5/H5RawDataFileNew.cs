@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Branelor.DataStream;
@@ -36,7 +37,7 @@ namespace BranelorDataTools.H5
             writer.Open(fileName, new FileMeta { ProgramName = header.ProgramName, ProgramVersion = header.ProgramVersion, DateTimeTicks = header.Date.Ticks },
                 new LabBook { MeaName = header.MeaName, RecordingDuration = duration }, filters.ContainsKey(Filter.TypeId.GZIP));
             Hdf5Group acquisition = writer.AddAcquisition("acquisition", new DataSourceMeta { DateTicks = header.Date.Ticks, From = 0, To = duration });
-            var added = new Dictionary<System.Guid, Hdf5Group>();
+            var added = new Dictionary<Guid, Hdf5Group>();
             foreach (int recording in reader.Recordings.OrderBy(r => r))
             {
                 foreach (InfoStreamFrame frames in reader.RecordingHdr[recording].FrameStreams.Values)

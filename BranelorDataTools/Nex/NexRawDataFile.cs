@@ -14,7 +14,7 @@ namespace BranelorDataTools.Nex
     /// becomes a continuous variable (one fragment per gap-free stretch), each event entity an event variable, each spike
     /// time stamp entity a neuron variable and each spike cutout entity a waveform variable. Values are stored as 16-bit
     /// numbers, scaled down where the data need more bits; the time stamp frequency is the finest common sampling rate of
-    /// the exported channels. Variables are named by stream and entity label; the data of all recordings go into the same variables.
+    /// the exported channels. Variables are named by stream name and entity label; the data of all recordings go into the same variables.
     /// </summary>
     public class NexRawDataFile : IDisposable
     {
@@ -117,7 +117,7 @@ namespace BranelorDataTools.Nex
                 {
                     writer.Write(type);
                     writer.Write(type == Waveform ? 102 : 100);
-                    WriteText(stream.Label + " " + (string.IsNullOrEmpty(entity.Label) ? entity.ID.ToString() : entity.Label), 64);
+                    WriteText(exportSettingsInfos.GetExportSettingsInfo(stream.Stream).Name + " " + (string.IsNullOrEmpty(entity.Label) ? entity.ID.ToString() : entity.Label), 64);
                     writer.Write(offset);
                     writer.Write(times.Count);
                     writer.Write(new byte[32]);

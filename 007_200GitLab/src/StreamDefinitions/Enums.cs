@@ -31,57 +31,67 @@ namespace Branelor.DataStream
     /// <summary>
     /// Generic raw data type
     /// </summary>
+    /// <remarks>
+    /// The other names are those other parts use for the same types, placed so that ToString gives the member's
+    /// own name: with more than 32 names .NET finds it by binary search, hence the names before Undefined, Short,
+    /// Int and UShort (and their explicit values).
+    /// </remarks>
     public enum enRawDataType
     {
+        Unknown = Undefined,
         Undefined = 0,
+        NOTHING = Undefined,
         SByte,
-        Short,              // Int16
-        Int,                // Int32
-        Long,               // Int64
-        Byte,
-        UShort,
-        UInt,
-        ULong,
-        Single,
-        Double,
-        String,
-        // names other parts use for the same types
-        Unknown = Undefined, NOTHING = Undefined,
         INT8 = SByte, Int8 = SByte,
         INT16 = Short, Int16 = Short,
-        INT = Int, INT32 = Int, Int32 = Int,
+        Short = 2,          // Int16
+        INT = Int,
+        Int = 3,            // Int32
+        INT32 = Int, Int32 = Int,
+        Long,               // Int64
         LONG = Long, INT64 = Long, Int64 = Long, _Int64 = Long,
+        Byte,
         CHAR8 = Byte, UInt8 = Byte,
-        UINT16 = UShort, UInt16 = UShort,
+        UINT16 = UShort,
+        UShort = 6,
+        UInt16 = UShort,
+        UInt,
         UINT32 = UInt, UInt32 = UInt,
+        ULong,
         UINT64 = ULong, UInt64 = ULong,
+        Single,
         SINGLE32 = Single,
+        Double,
         DOUBLE64 = Double,
+        String,
         STRING8 = String, POINTER = String, // POINTER: variable-length string
     };
 
     /// <summary>
     /// Generic stream types
     /// </summary>
+    /// <remarks>
+    /// The names after a member are the names other parts use for the same type. They follow it, so that the values
+    /// stay sorted and ToString gives the member's own name (the same in the enums below).
+    /// </remarks>
     public enum enStreamType
     {
         Undefined = 0,
         Analog,
-        Frame,
-        Segment,
-        Event,
-        TimeStamp,
-        Spike,
-        TimeValue,
-        Marker,
-        // names other parts use for the same types
         ANALOG = Analog, AnalogSignal = Analog,
+        Frame,
         FRAME = Frame,
+        Segment,
         SEGMENT = Segment, Segments = Segment,
+        Event,
         EVENT = Event, DigitalEvent = Event, DataBlocks = Event, // DataBlocks: given to event streams (MC_Rack triggers)
+        TimeStamp,
         TimeStamps = TimeStamp,
+        Spike,
         SPIKE = Spike,
+        TimeValue,
         TIMEVALUE = TimeValue,
+        Marker,
     };
 
     /// <summary>
@@ -90,14 +100,13 @@ namespace Branelor.DataStream
     public enum enAnalogSubType
     {
         Electrode = 0,
+        ElectrodeRaw = Electrode,
         Auxiliary,
+        AuxiliaryRaw = Auxiliary, AnalogInput = Auxiliary,
         Digital,
+        DigitalInput = Digital, AnalogInputDigital = Digital,
         StgWaveform,
         AcquisitionInfo,
-        // names other parts use for the same types
-        ElectrodeRaw = Electrode,
-        AuxiliaryRaw = Auxiliary, AnalogInput = Auxiliary,
-        DigitalInput = Digital, AnalogInputDigital = Digital,
     }
 
     /// <summary>
@@ -116,11 +125,10 @@ namespace Branelor.DataStream
     {
         Unknown = 0,
         Spike,
-        Sweep,
-        Average,
-        // names other parts use for the same types
         Spikes = Spike, ElectrodeCutout = Spike,
+        Sweep,
         SweepsTimeBased = Sweep,
+        Average,
         Averages = Average,
     }
 
@@ -131,8 +139,8 @@ namespace Branelor.DataStream
     {
         Undefined = 0,
         Cutout,
+        Spike = Cutout, // spike cutouts
         Average,
-        Spike = Cutout, // name other parts use for spike cutouts
     }
 
     /// <summary>
@@ -141,17 +149,16 @@ namespace Branelor.DataStream
     public enum enEventSubType
     {
         UserInput = 0,
+        ManualTrigger = UserInput,
         DigitalPort,
+        Digital = DigitalPort, DigitalIn = DigitalPort, DigitalInputEvents = DigitalPort,
         DataBased,
+        AutomaticThresholdCrossingEvents = DataBased, GenericTrigger = DataBased, // triggers detected on electrode/analog data
         Timer,
         StgSideband,
         ScuStgSideband,
         Feedback,
-        Acquisition,
-        // names other parts use for the same types
-        ManualTrigger = UserInput,
-        Digital = DigitalPort, DigitalIn = DigitalPort, DigitalInputEvents = DigitalPort,
-        AutomaticThresholdCrossingEvents = DataBased, GenericTrigger = DataBased, // triggers detected on electrode/analog data
+        Acquisition
     };
 
     /// <summary>
@@ -160,7 +167,7 @@ namespace Branelor.DataStream
     public enum enTimeStampSubType
     {
         NeuralSpike = 0,
-        Spikes = NeuralSpike, ElectrodeCutoutTimestampTimeTick = NeuralSpike, // names other parts use
+        Spikes = NeuralSpike, ElectrodeCutoutTimestampTimeTick = NeuralSpike,
     }
 
     /// <summary>

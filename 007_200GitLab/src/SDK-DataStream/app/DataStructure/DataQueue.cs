@@ -136,7 +136,7 @@ namespace Branelor.DataStream
                 {
                     Thread.Sleep(25);
 
-                    if (finish) // last chance after all data in queue are processed
+                    if (finish && dataQueue.Count == 0) // last chance after all data in queue are processed (also those added while sleeping)
                     {
                         halt = true;
                     }

@@ -417,6 +417,7 @@ namespace Branelor.DataStream
     public enum enUnit
     {
         NoUnit,
+        None = NoUnit,      // name other parts use (follows its member: ToString gives NoUnit)
         Symbol,
         s,                  // Seconds
         m,                  // Meter
@@ -426,6 +427,7 @@ namespace Branelor.DataStream
         mol,                // Mole
         cd,                 // Candela
         V,                  // Volts
+        Volt = V,           // name other parts use
         ohm,                // Ohm
         S,                  // Siemens
         Hz,                 // Hertz
@@ -433,7 +435,6 @@ namespace Branelor.DataStream
         l,                   // Liter
         Bps,                // Bauds / second
         g,                  // Gravity
-        DegreePerSecond,    // Degree / Second
-        None = NoUnit, Volt = V, // names other parts use
+        DegreePerSecond     // Degree / Second
     };
 }
