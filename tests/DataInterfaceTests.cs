@@ -168,39 +168,32 @@ namespace DataManager.Tests
         /// </summary>
         private string WriteMcd(string name)
         {
-            var lines = new List<string> { "MC_StreamNetLib .mcd" };
-            void Add(params object[] fields) => lines.Add(string.Join("\t", fields));
-            Add("FILE", 1, 1, 0, 1, (4 << 16) | 6, 2 << 16, Start.Ticks, Start.AddSeconds(8).Ticks, 63, 60);
-            Add("SOURCE", "MC_Card");
-            Add("COMMENT", "bench 2");
-            Add("MEA", "MEA 8x8 200/30");
-            for (int hwid = 0; hwid < 60; hwid++)
-                Add("HWID", hwid, "ElectrodeTrigger", 0);
-            Add("HWID", 60, "AnalogTrigger", 0);
-            Add("HWID", 61, "AnalogTrigger", 0);
-            Add("HWID", 62, "DigitalTrigger", 0);
-            Add("STREAM", "elec0001", "Electrode Raw Data 1", 1000, "1E-07", 32768, 16);
+            var mcd = new McdTestFile(Start, Start.AddSeconds(8), 63);
+            mcd.Add("COMMENT", "bench 2");
+            mcd.Add("HWID", 60, "AnalogTrigger", 0);
+            mcd.Add("HWID", 61, "AnalogTrigger", 0);
+            mcd.Add("HWID", 62, "DigitalTrigger", 0);
+            mcd.Add("STREAM", "elec0001", "Electrode Raw Data 1", 1000, "1E-07", 32768, 16);
             for (int c = 0; c < 3; c++)
-                Add("CHANNEL", c * 2, c, "E" + c);
-            Add("CHUNK", 0, 32768, 32770, 32760, 32769, 32771, 32761);
-            Add("CHUNK", 2000, 32700, 32800, 32768, 32701, 32801, 32768);
-            Add("STREAM", "digi0001", "Digital Data", 1000, 1, 0, 16);
-            Add("CHANNEL", 62, 0, "D1");
-            Add("CHUNK", 0, 0, 0, 1, 1);
-            Add("CHUNK", 4000, 1, 3, 3, 0);
-            Add("STREAM", "spks0001", "Spikes 1", 1000, "1E-07", 32768, 16);
-            Add("SPIKEINFO", 1000, 2000);
-            Add("CHANNEL", 0, 0, "E0");
-            Add("CHANNEL", 2, 1, "E1");
-            Add("SPIKE", 1500, 1, 32768, 32700, 32790);
-            Add("SPIKE", 2500, 0, 32768, 32600, 32768);
-            Add("SPIKE", 3500, 1, 32760, 32650, 32770);
-            Add("STREAM", "trig0001", "Trigger 1", 1000, 1, 0, 16);
-            Add("CHANNEL", 0, 0, "Manual Trigger");
-            Add("TRIGGER", 1000, 1, 2, 1);
-            Add("TRIGGER", 3000, 2, 5, 0);
-            File.WriteAllLines(Path.Combine(dir, name), lines);
-            return name;
+                mcd.Add("CHANNEL", c * 2, c, "E" + c);
+            mcd.Add("CHUNK", 0, 32768, 32770, 32760, 32769, 32771, 32761);
+            mcd.Add("CHUNK", 2000, 32700, 32800, 32768, 32701, 32801, 32768);
+            mcd.Add("STREAM", "digi0001", "Digital Data", 1000, 1, 0, 16);
+            mcd.Add("CHANNEL", 62, 0, "D1");
+            mcd.Add("CHUNK", 0, 0, 0, 1, 1);
+            mcd.Add("CHUNK", 4000, 1, 3, 3, 0);
+            mcd.Add("STREAM", "spks0001", "Spikes 1", 1000, "1E-07", 32768, 16);
+            mcd.Add("SPIKEINFO", 1000, 2000);
+            mcd.Add("CHANNEL", 0, 0, "E0");
+            mcd.Add("CHANNEL", 2, 1, "E1");
+            mcd.Add("SPIKE", 1500, 1, 32768, 32700, 32790);
+            mcd.Add("SPIKE", 2500, 0, 32768, 32600, 32768);
+            mcd.Add("SPIKE", 3500, 1, 32760, 32650, 32770);
+            mcd.Add("STREAM", "trig0001", "Trigger 1", 1000, 1, 0, 16);
+            mcd.Add("CHANNEL", 0, 0, "Manual Trigger");
+            mcd.Add("TRIGGER", 1000, 1, 2, 1);
+            mcd.Add("TRIGGER", 3000, 2, 5, 0);
+            return mcd.Write(dir, name);
         }
 
         [Fact]

@@ -91,37 +91,26 @@ namespace DataManager.Tests
         [Fact]
         public void CedExport_McRack_16BitChannelsAreScaledAdcChannels()
         {
-            var lines = new List<string> { "MC_StreamNetLib .mcd" };
-            void Add(params object[] fields) => lines.Add(string.Join("\t", fields));
-            Add("FILE", 1, 1, 0, 1, (4 << 16) | 6, 2 << 16, new DateTime(2024, 3, 5).Ticks, new DateTime(2024, 3, 5, 0, 0, 1).Ticks, 61, 60);
-            Add("SOURCE", "MC_Card");
-            Add("MEA", "MEA 8x8 200/30");
-            for (int hwid = 0; hwid < 60; hwid++)
-                Add("HWID", hwid, "ElectrodeTrigger", 0);
-            Add("HWID", 62, "DigitalTrigger", 0);
-            Add("STREAM", "elec0001", "Electrode Raw Data 1", 1000, "1E-07", 32768, 16);
-            Add("CHANNEL", 0, 0, "E0");
-            Add("CHANNEL", 2, 1, "E1");
-            Add("CHUNK", 0, 32768, 32770, 32700, 32871);
-            Add("STREAM", "digi0001", "Digital Data", 1000, 1, 0, 16);
-            Add("CHANNEL", 62, 0, "D1");
-            Add("CHUNK", 0, 0, 3);
-            Add("STREAM", "spks0001", "Spikes 1", 1000, "1E-07", 32768, 16);
-            Add("SPIKEINFO", 1000, 2000);
-            Add("CHANNEL", 2, 1, "E1");
-            Add("SPIKE", 1500, 1, 32768, 32700, 32790);
-            Add("STREAM", "trig0001", "Trigger 1", 1000, 1, 0, 16);
-            Add("CHANNEL", 0, 0, "Manual Trigger");
-            Add("TRIGGER", 1000, 1, 2, 1);
-            Add("TRIGGER", 3000, 2, 5, 0);
-            File.WriteAllLines(Path.Combine(dir, "rack.mcd"), lines);
+            var mcd = new McdTestFile(new DateTime(2024, 3, 5), new DateTime(2024, 3, 5, 0, 0, 1), 61);
+            mcd.Add("HWID", 62, "DigitalTrigger", 0);
+            mcd.Add("STREAM", "elec0001", "Electrode Raw Data 1", 1000, "1E-07", 32768, 16);
+            mcd.Add("CHANNEL", 0, 0, "E0");
+            mcd.Add("CHANNEL", 2, 1, "E1");
+            mcd.Add("CHUNK", 0, 32768, 32770, 32700, 32871);
+            mcd.Add("STREAM", "digi0001", "Digital Data", 1000, 1, 0, 16);
+            mcd.Add("CHANNEL", 62, 0, "D1");
+            mcd.Add("CHUNK", 0, 0, 3);
+            mcd.Add("STREAM", "spks0001", "Spikes 1", 1000, "1E-07", 32768, 16);
+            mcd.Add("SPIKEINFO", 1000, 2000);
+            mcd.Add("CHANNEL", 2, 1, "E1");
+            mcd.Add("SPIKE", 1500, 1, 32768, 32700, 32790);
+            mcd.Add("STREAM", "trig0001", "Trigger 1", 1000, 1, 0, 16);
+            mcd.Add("CHANNEL", 0, 0, "Manual Trigger");
+            mcd.Add("TRIGGER", 1000, 1, 2, 1);
+            mcd.Add("TRIGGER", 3000, 2, 5, 0);
 
             // as DataManagerViewModel.ExportFile_Rack
-            var fileHandler = new McdFileHandler(TestPaths.ConfigFiles);
-            Assert.True(fileHandler.OpenMcdFile(new ExperimentFileInfo { FileName = "rack.mcd", FileDirectory = dir }, false, out _).IsOK());
-            fileHandler.GetStreamSettings(out StreamSettingsPersistent streamSettings);
-            var info = new SettingsFileInfo("mcd", "mcd");
-            streamSettings.MakeSettingsFileInfo(info, false);
+            var (fileHandler, info) = mcd.Open(dir);
             var ced64File = new CED64RawDataFile(Path.Combine(dir, "rack.smr"));
             var cedResult = ced64File.ConvertData(fileHandler, new AdditionalConversionInfo { DefaultAdcBits = 16 }, ExportTestData.Infos(info.StreamIDs));
 
