@@ -10,8 +10,6 @@ namespace Branelor.RawDataFileIO
     /// </summary>
     public class RecordingHeader
     {
-        private readonly Dictionary<(Guid, int), long> sizes = new Dictionary<(Guid, int), long>();
-
         public int RecordingID { get; set; }
 
         public string RecordingType { get; set; }
@@ -43,7 +41,7 @@ namespace Branelor.RawDataFileIO
         /// <summary>
         /// All streams, in the order of Writer.StreamKinds.
         /// </summary>
-        internal IEnumerable<InfoStreamBase> Streams =>
+        public IEnumerable<InfoStreamBase> Streams =>
             AnalogStreams.Values.Cast<InfoStreamBase>().Concat(FrameStreams.Values).Concat(SegmentStreams.Values)
                 .Concat(EventStreams.Values).Concat(TimeStampStreams.Values);
 
@@ -100,11 +98,11 @@ namespace Branelor.RawDataFileIO
         }
 
         /// <summary>
-        /// Sets the data size (samples or entries) of an entity of a stream.
+        /// Sets the data size (samples or entries) of an entity of a stream. The file layout (Writer.cs) keeps no sizes:
+        /// the Reader counts them from the data blocks, so nothing is stored.
         /// </summary>
         public void SetSize(Guid stream, int id, long size)
         {
-            sizes[(stream, id)] = size;
         }
 
         /// <summary>

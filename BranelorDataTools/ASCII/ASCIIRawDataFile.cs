@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Branelor.DataStream;
 using Branelor.RawDataFileIO;
+using BranelorDataTools.H5;
 using BranelorDataTools.Utilities;
 
 namespace BranelorDataTools.ASCII
@@ -37,14 +38,14 @@ namespace BranelorDataTools.ASCII
         {
             var messages = new List<string>();
             List<int> recordings = reader.Recordings.OrderBy(r => r).ToList();
+            char[] invalidChars = Path.GetInvalidFileNameChars();
             foreach (int recording in recordings)
             {
                 RecordingHeader header = reader.RecordingHdr[recording];
-                var streams = header.AnalogStreams.Values.Cast<InfoStreamBase>().Concat(header.FrameStreams.Values).Concat(header.SegmentStreams.Values)
-                    .Concat(header.EventStreams.Values).Concat(header.TimeStampStreams.Values).Where(stream => exportSettingsInfos.IsSelected(stream.Stream));
+                var streams = header.Streams.Where(stream => exportSettingsInfos.IsSelected(stream.Stream));
                 foreach (InfoStreamBase stream in streams)
                 {
-                    string label = string.Concat((stream.Label ?? string.Empty).Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c));
+                    string label = string.Concat((stream.Label ?? string.Empty).Select(c => invalidChars.Contains(c) ? '_' : c));
                     string path = Path.Combine(Path.GetDirectoryName(fileName) ?? string.Empty, Path.GetFileNameWithoutExtension(fileName)
                         + (recordings.Count > 1 ? "_" + recording : string.Empty) + "_" + label + Path.GetExtension(fileName));
                     try
@@ -70,9 +71,10 @@ namespace BranelorDataTools.ASCII
                     var data = channels.Select(channel => reader.GetChannelData<int>(recording, analog.Stream, channel.ID)).ToList();
                     foreach (KeyValuePair<long, int[]> stretch in data.FirstOrDefault() ?? new Dictionary<long, int[]>())
                     {
+                        int[][] columns = data.Select(channelData => channelData[stretch.Key]).ToArray();
                         for (int i = 0; i < stretch.Value.Length; i++)
                         {
-                            yield return Row(stretch.Key + i * channels[0].Tick, channels.Select((channel, c) => Physical(data[c][stretch.Key][i], channel.ADZero, channel.ConversionFactor)));
+                            yield return Row(stretch.Key + i * channels[0].Tick, channels.Select((channel, c) => Physical(columns[c][i], channel.ADZero, channel.ConversionFactor)));
                         }
                     }
                     break;
@@ -93,14 +95,9 @@ namespace BranelorDataTools.ASCII
                     yield return "From [µs],To [µs],Segment,Mean";
                     foreach (InfoSegment segment in segments.Entities)
                     {
-                        reader.SetReaderPosition(recording, segments.Stream, segment.ID);
-                        for (DataAverage<int> average; (average = reader.ReadNextAverage<int>(segments.Stream, segment.ID, 4)) != null;)
+                        foreach (DataAverage<int> average in H5RawDataFile.ReadAll(reader, recording, segments.Stream, segment.ID, () => reader.ReadNextAverage<int>(segments.Stream, segment.ID, 4), a => a.Last))
                         {
                             yield return Row(average.From, new object[] { average.To, segment.Label }.Concat(average.Mean.Cast<object>()));
-                            if (average.Last)
-                            {
-                                break;
-                            }
                         }
                     }
                     break;
@@ -108,18 +105,13 @@ namespace BranelorDataTools.ASCII
                     yield return "Time [µs],Channel,Samples";
                     foreach (InfoSegment segment in segments.Entities)
                     {
-                        reader.SetReaderPosition(recording, segments.Stream, segment.ID);
-                        for (DataSegment<int> cutout; (cutout = reader.ReadNextSegment<int>(segments.Stream, segment.ID, 4)) != null;)
+                        foreach (DataSegment<int> cutout in H5RawDataFile.ReadAll(reader, recording, segments.Stream, segment.ID, () => reader.ReadNextSegment<int>(segments.Stream, segment.ID, 4), s => s.Last))
                         {
                             foreach (KeyValuePair<int, int[]> samples in cutout.Segments)
                             {
                                 InfoChannel source = segment.SourceChannels != null && segment.SourceChannels.TryGetValue(samples.Key, out InfoChannel channel) ? channel : null;
                                 yield return Row(cutout.TimeStamp, new object[] { source?.Label ?? samples.Key.ToString() }
                                     .Concat(samples.Value.Select(sample => (object)Physical(sample, source?.ADZero ?? 0, source?.ConversionFactor ?? 1))));
-                            }
-                            if (cutout.Last)
-                            {
-                                break;
                             }
                         }
                     }

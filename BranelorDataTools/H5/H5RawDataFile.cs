@@ -103,9 +103,7 @@ namespace BranelorDataTools.H5
                 Hdf5Group recordingGroup = file.Groups.Add("Recording_" + recording);
                 recordingGroup.Attributes.Add("Label", recordingHeader.Label ?? string.Empty);
                 recordingGroup.Attributes.Add("Duration", recordingHeader.Duration);
-                var streams = recordingHeader.AnalogStreams.Values.Cast<InfoStreamBase>().Concat(recordingHeader.FrameStreams.Values)
-                    .Concat(recordingHeader.SegmentStreams.Values).Concat(recordingHeader.EventStreams.Values).Concat(recordingHeader.TimeStampStreams.Values)
-                    .Where(stream => exportSettingsInfos.IsSelected(stream.Stream)).ToList();
+                var streams = recordingHeader.Streams.Where(stream => exportSettingsInfos.IsSelected(stream.Stream)).ToList();
                 for (int i = 0; i < streams.Count; i++)
                 {
                     InfoStreamBase stream = streams[i];
@@ -228,7 +226,7 @@ namespace BranelorDataTools.H5
         /// <summary>
         /// Reads the segments or averages of an entity from its first on.
         /// </summary>
-        private static List<T> ReadAll<T>(IRawDataReader reader, int recording, Guid stream, int id, Func<T> next, Func<T, bool> last) where T : class
+        internal static List<T> ReadAll<T>(IRawDataReader reader, int recording, Guid stream, int id, Func<T> next, Func<T, bool> last) where T : class
         {
             var all = new List<T>();
             reader.SetReaderPosition(recording, stream, id);

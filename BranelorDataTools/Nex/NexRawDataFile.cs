@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using Branelor.DataStream;
 using Branelor.RawDataFileIO;
+using BranelorDataTools.H5;
 using BranelorDataTools.Utilities;
 
 namespace BranelorDataTools.Nex
@@ -84,15 +85,10 @@ namespace BranelorDataTools.Nex
                             times.AddRange(reader.GetTimeStamps(recording, stream.Stream, entity.ID).Select(t => t.Timestamp));
                             break;
                         case Waveform:
-                            reader.SetReaderPosition(recording, stream.Stream, entity.ID);
-                            for (DataSegment<int> segment; (segment = reader.ReadNextSegment<int>(stream.Stream, entity.ID, sizeof(int))) != null;)
+                            foreach (DataSegment<int> segment in H5RawDataFile.ReadAll(reader, recording, stream.Stream, entity.ID, () => reader.ReadNextSegment<int>(stream.Stream, entity.ID, sizeof(int)), s => s.Last))
                             {
                                 times.Add(segment.TimeStamp);
                                 values.Add(segment.Segments.Values.First());
-                                if (segment.Last)
-                                {
-                                    break;
-                                }
                             }
                             break;
                     }

@@ -24,7 +24,5 @@ namespace BranelorDataTools.Utilities
         {
             return infos.TryGetValue(streamGuid, out var info) ? info : null;
         }
-
-        public IEnumerable<ExportSettingsInfo> Infos => infos.Values;
     }
 }
