@@ -60,7 +60,7 @@ namespace Branelor.Hdf5.FileIO
             name = OwnPath.Name;
 
             _attributes = new Hdf5Attributes(this);
-            _attributes.InitializeObject();
+            Hdf5AttributeOperation.LoadAttributesInfo(_attributes);
 
             fileSpace = new Hdf5Dataspace();
         }
@@ -73,7 +73,7 @@ namespace Branelor.Hdf5.FileIO
             name = OwnPath.Name;
 
             _attributes = new Hdf5Attributes(this);
-            _attributes.InitializeObject();
+            Hdf5AttributeOperation.LoadAttributesInfo(_attributes);
 
             fileSpace = new Hdf5Dataspace();
         }

@@ -28,14 +28,6 @@ namespace Branelor.Hdf5.FileIO
         }
 
         /// <summary>
-        /// Loads the attributes the HDF5 object already has.
-        /// </summary>
-        internal void InitializeObject()
-        {
-            Hdf5AttributeOperation.LoadAttributesInfo(this);
-        }
-
-        /// <summary>
         /// Checks if the attribute with the given name exists.
         /// </summary>
         /// <param name="name">Attribute name.</param>
