@@ -287,6 +287,10 @@ namespace Branelor.DataInterface
       if (mapEventIdToChannelId.ContainsKey(stream))
       {
         int index = currentReadingIndices[stream];
+        if (index >= allAbetEvents[stream].Count)
+        {
+          return null;
+        }
         Tuple<long, long> currentEvent = allAbetEvents[stream][index];
         currentReadingIndices[stream]++;
         bool isLast = index == allAbetEvents[stream].Count - 1;
