@@ -140,7 +140,7 @@ namespace DataManager.Tests
         [Fact]
         public void MultiLinearRecording_ListsItsSerialNumberFiles()
         {
-            foreach (string file in new[] { "rec.msrs", "rec_A1.msrd", "rec_B2.msrd", "other.msrd" })
+            foreach (string file in new[] { "rec.msrs", "rec_A1.msrd", "rec_B2.msrd", "other.msrd", "rec_0001.msrs", "rec_0001_A1.msrd", "rec_0001.xml" })
                 File.WriteAllText(Path.Combine(dir, file), "");
             var row = new SettingsFileInfo("msrs", "msrd") { PathToDataFiles = dir, BaseFileName = "rec", MultiLinearType = 2 };
 

@@ -369,6 +369,19 @@ namespace Branelor.DataInterface
       return null;
     }
 
+    private bool BelongsToOtherRecording(string fileName, FileInfo[] settingsFiles)
+    {
+      foreach (FileInfo sf in settingsFiles)
+      {
+        string otherBaseName = Path.GetFileNameWithoutExtension(sf.Name);
+        if (otherBaseName.Length > BaseFileName.Length && fileName.StartsWith(otherBaseName, StringComparison.OrdinalIgnoreCase))
+        {
+          return true;
+        }
+      }
+      return false;
+    }
+
     public List<string> GetAllFilesBelongingToBaseName()
     {
       List<string> fileNames = new List<string>();
@@ -380,6 +393,7 @@ namespace Branelor.DataInterface
       fileNames.Add(settingsFile);
 
       DirectoryInfo di = new DirectoryInfo(PathToDataFiles);
+      FileInfo[] otherSettingsFiles = di.GetFiles(BaseFileName + "*." + SettingsExtension.TrimStart('.'));
 
       if (!IsMultiFile && !IsMultiLinearLayout())
       {
@@ -394,6 +408,10 @@ namespace Branelor.DataInterface
 
         foreach (FileInfo file in files)
         {
+          if (BelongsToOtherRecording(file.Name, otherSettingsFiles))
+          {
+            continue;
+          }
           string fileName = file.Name;
           string postfix = Path.ChangeExtension(Path.Combine(PathToDataFiles, fileName), RawDataExtension);
           fileNames.Add(postfix);
@@ -406,7 +424,7 @@ namespace Branelor.DataInterface
       FileInfo[] metaDataFile = di.GetFiles(BaseFileName + "*.xml");
       foreach (FileInfo fi in metaDataFile)
       {
-        if(fi.Extension == ".xml")
+        if(fi.Extension == ".xml" && !BelongsToOtherRecording(fi.Name, otherSettingsFiles))
         {
           fileNames.Add(fi.FullName);
         }
