@@ -2253,7 +2253,7 @@ namespace Branelor.DataInterface
                                         retData.Add(val);
                                         if(time == -1)
                                         {
-                                            time = timeCurrent;
+                                            time = timeCurrent / 1000;
                                         }
 
                                         timeCurrent = timeCurrent + 1000000000 / this.streamNet[stream].GetSampleRate();
