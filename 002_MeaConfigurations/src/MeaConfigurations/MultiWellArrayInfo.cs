@@ -116,6 +116,9 @@ namespace Branelor.MeaConfigurations
             newMultiWellInfo.ArrayGridColumns = this.ArrayGridColumns;
             newMultiWellInfo.ArrayGridRows = this.ArrayGridRows;
             newMultiWellInfo.ChannelRoutingName = this.ChannelRoutingName;
+            newMultiWellInfo.ChannelCount = this.ChannelCount;
+            newMultiWellInfo.ChannelOffset = this.ChannelOffset;
+            newMultiWellInfo.NamePrefix = this.NamePrefix;
             
             for (int i = 0; i < this.ElectrodeArrayInfos.Count; i++)
             {
