@@ -42,6 +42,14 @@ namespace Branelor.MeaConfigurations
             return false;
         }
 
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                return (this.ArrayID * 397) ^ this.ElectrodeID;
+            }
+        }
+
         public int CompareTo(MultiWellID other)
         {
             if (this.ArrayID < other.ArrayID)
