@@ -765,12 +765,21 @@ namespace DataManagerMain
             var mergeCompletedEventArgs =
                 new MergeCompletedEventArgs()
                 {
-                    MergeSuccessful = false, 
+                    MergeSuccessful = !evtArgs.Cancelled && evtArgs.Error == null && errorMessage == string.Empty, 
                     MergeWasCanceled = evtArgs.Cancelled,
                     MergeException = evtArgs.Error != null
                 };
 
-            if (errorMessage == string.Empty)
+            if (evtArgs.Error != null)
+            {
+                errorMessage += evtArgs.Error.Message;
+            }
+
+            if (evtArgs.Cancelled && errorMessage == string.Empty)
+            {
+                mergeCompletedEventArgs.MergeCompletedMessage = "Merge was cancelled";
+            }
+            else if (errorMessage == string.Empty)
             {
                 mergeCompletedEventArgs.MergeCompletedMessage = "Merge completed successfully";
             }
