@@ -143,12 +143,20 @@ namespace DataManagerMain
         {
             ExportCompletedEventArgs args = new ExportCompletedEventArgs()
             {
-                ExportSuccessful = false,
+                ExportSuccessful = !e.Cancelled && e.Error == null && errorMessage == string.Empty,
                 ExportWasCanceled = e.Cancelled,
                 ExportException = e.Error != null
             };
 
-            if (errorMessage == string.Empty)
+            if (e.Cancelled)
+            {
+                args.ExportCompletedMessage = "Export was cancelled\n" + errorMessage;
+            }
+            else if (e.Error != null)
+            {
+                args.ExportCompletedMessage = "The following errors occured during export:\n" + errorMessage + e.Error.Message;
+            }
+            else if (errorMessage == string.Empty)
             {
                 string exportTypeString;
                 var attr = exportType.GetType().GetField(exportType.ToString()).GetCustomAttributes(typeof(DescriptionAttribute), false) as DescriptionAttribute[];
