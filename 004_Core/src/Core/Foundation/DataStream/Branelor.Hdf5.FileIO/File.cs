@@ -82,6 +82,10 @@ namespace Branelor.Hdf5.FileIO
                 if (HasBranelorIdentifier ())
                     BranelorID.Read (this);
 			}
+			else
+			{   wt = 0;
+				throw new Hdf5UnknownException ();
+			}
 			return BranelorID;
 		}
         public void LoadHdf5Objects()
@@ -105,7 +109,7 @@ namespace Branelor.Hdf5.FileIO
 				{ IntPtr typeCount = H5F.get_obj_count (wt, H5F.OBJ_DATATYPE);
 				  if (((int)typeCount) > 0)
 				     { long[] objectsTypeIds = new long[(int)typeCount];
-					   H5F.get_obj_ids (wt, H5F.OBJ_DATATYPE, typeCount, System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement (objectsTypeIds, 0));
+					   GetObjIds (wt, H5F.OBJ_DATATYPE, typeCount, objectsTypeIds);
 					   foreach (long t in objectsTypeIds)
 						       { H5T.close (t);
                                }
@@ -113,7 +117,7 @@ namespace Branelor.Hdf5.FileIO
 				  IntPtr attrCount = H5F.get_obj_count (wt, H5F.OBJ_ATTR);
 				  if (((int)attrCount) > 0)
 					  {   long[] objAttrIds = new long[(int)attrCount];
-						  H5F.get_obj_ids (wt, H5F.OBJ_ATTR, attrCount, System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement (objAttrIds, 0));
+						  GetObjIds (wt, H5F.OBJ_ATTR, attrCount, objAttrIds);
 						  foreach (long t in objAttrIds)
 							      { H5A.close (t);
                                   }
@@ -121,7 +125,7 @@ namespace Branelor.Hdf5.FileIO
 				  IntPtr dataSetCount = H5F.get_obj_count (wt, H5F.OBJ_DATASET);
 				  if (((int)dataSetCount) > 0)
 					  {	 long[] objectIds = new long[(int)dataSetCount];
-					     H5F.get_obj_ids (wt, H5F.OBJ_DATASET, dataSetCount, System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement (objectIds, 0));
+					     GetObjIds (wt, H5F.OBJ_DATASET, dataSetCount, objectIds);
 					     foreach (long t in objectIds)
 						         { H5D.close (t);
                                  }
@@ -129,7 +133,7 @@ namespace Branelor.Hdf5.FileIO
 				  IntPtr groupCount = H5F.get_obj_count (wt, H5F.OBJ_GROUP);
 				  if (((int)groupCount) > 0)
 					  { long[] objectIds = new long[(int)groupCount];
-					    H5F.get_obj_ids (wt, H5F.OBJ_GROUP, groupCount, System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement (objectIds,0 ));
+					    GetObjIds (wt, H5F.OBJ_GROUP, groupCount, objectIds);
 					    foreach (long t in objectIds)
 						        { H5G.close (t);
                                 }
@@ -141,13 +145,22 @@ namespace Branelor.Hdf5.FileIO
             IntPtr fileCount = H5F.get_obj_count (wt, H5F.OBJ_FILE);
 			if (((int)fileCount) > 0)
 				{ long[] objectIds = new long[(int)fileCount];
-					H5F.get_obj_ids (wt, H5F.OBJ_FILE, fileCount, System.Runtime.InteropServices.Marshal.UnsafeAddrOfPinnedArrayElement (objectIds, 0));
+					GetObjIds (wt, H5F.OBJ_FILE, fileCount, objectIds);
 					foreach (long t in objectIds)
 						 { H5F.close (t);
                          }
 				}
             wt = 0;
         }
+		private static void GetObjIds (long fileId, uint types, IntPtr count, long[] ids)
+		{   System.Runtime.InteropServices.GCHandle handle = System.Runtime.InteropServices.GCHandle.Alloc (ids, System.Runtime.InteropServices.GCHandleType.Pinned);
+			try
+			{   H5F.get_obj_ids (fileId, types, count, handle.AddrOfPinnedObject ());
+			}
+			finally
+			{   handle.Free ();
+			}
+		}
 		public void Dispose ()
 		{  if (wt != 0)
 						   Close ();
