@@ -15,8 +15,11 @@ namespace Branelor.Hdf5.FileIO
                           throw new Hdf5LinkCreationFailedException();
                     H5L.delete(parent.wt, linkName);
                    }
-                int ret = H5P.set_char_encoding(H5P.create(H5P.LINK_CREATE), H5T.cset_t.UTF8);
-			    if (H5L.create_external (theFile, linkObject, parent.wt, linkName, H5P.DEFAULT, H5P.DEFAULT) < 0)
+                var lcpl = H5P.create(H5P.LINK_CREATE);
+                int ret = H5P.set_char_encoding(lcpl, H5T.cset_t.UTF8);
+			    ret = H5L.create_external (theFile, linkObject, parent.wt, linkName, lcpl, H5P.DEFAULT);
+			    H5P.close(lcpl);
+			    if (ret < 0)
 				     throw new Hdf5LinkCreationFailedException();
             }
         public static bool DeletableLink(Hdf5Object parent, string linkName) 
