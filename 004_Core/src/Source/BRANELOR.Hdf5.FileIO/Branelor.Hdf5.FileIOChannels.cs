@@ -158,7 +158,7 @@ namespace Branelor.Hdf5.FileIO
 			for (long dataCounter = 0, i = 0; i < channelIDs.Count; i++, dataCounter += (long) pos)
 			{
 				T[] d0 = new T[(long)pos];
-				Array.Copy(dataset0.Data, dataCounter, d0, 0L, (long)pos);
+				Buffer.BlockCopy(dataset0.Data, (int)i * Buffer.ByteLength(d0), d0, 0, Buffer.ByteLength(d0));
 				data.Add(channelIDs[(int)i], d0);
 			}
 
