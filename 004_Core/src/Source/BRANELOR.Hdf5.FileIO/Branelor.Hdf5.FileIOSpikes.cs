@@ -117,7 +117,7 @@ namespace Branelor.Hdf5.FileIO
 
 			if (data != null)
 			{
-				byte[] dataB = new byte[data.Length * 8];
+				byte[] dataB = new byte[Buffer.ByteLength(data)];
 				Buffer.BlockCopy(data, 0, dataB, 0, dataB.Length);
 				dataBuffer.AddRange(dataB);
 			}
