@@ -125,7 +125,7 @@ namespace Branelor.Hdf5.FileIO
             dimBufferChunk = dimBuffer;
             bool state = Initialize(filterPipeline, dataTypes, dimFileMax, dimFileChunk);
             ulong items = ByteArrayFillDim(dimBuffer);
-            if (byteArrayAdd.Length != (long)items * DataType.Size)
+            if (state && byteArrayAdd.Length != (long)items * DataType.Size)
                 byteArrayAdd = new byte[(long)items * DataType.Size];
 
             return state;
@@ -138,7 +138,7 @@ namespace Branelor.Hdf5.FileIO
             dimBufferChunk = dimBuffer;
             bool state = Initialize(filterPipeline, dataType, dimFileMax, dimFileChunk);
             ulong items = ByteArrayFillDim(dimBuffer);
-            if (byteArrayAdd.Length != (long)items * DataType.Size)
+            if (state && byteArrayAdd.Length != (long)items * DataType.Size)
                 byteArrayAdd = new byte[(long)items * DataType.Size];
 
             return state;
@@ -337,6 +337,8 @@ namespace Branelor.Hdf5.FileIO
             // chunking only if data set supports chunking
             if (Layout == HDF.PInvoke.H5D.layout_t.CHUNKED)
                 HDF.PInvoke.H5P.get_chunk(plist, FileSpace.Rank, chunk);
+            else
+                Array.Copy(FileSpace.Dims, chunk, FileSpace.Rank);
             HDF.PInvoke.H5P.close(plist);
 
             for (int i = 0; i < FileSpace.Rank; i++)
