@@ -827,7 +827,7 @@ namespace Branelor.Hdf5.FileIO
                         ulong[] start = new ulong[] { (ulong)((from - From) / ((InfoBaseAnalog)Meta).Tick), (ulong)(roi.Left - Meta.Frame.Left), (ulong)(roi.Top - Meta.Frame.Top) };
                         ulong[] count = new ulong[] { (ulong)((to - from) / ((InfoBaseAnalog)Meta).Tick), (ulong)roi.Width, (ulong)roi.Height };
 
-                        DatasetPacket<short> dsPacket = dataset.ReadRegion<short>(start, count);
+                        DatasetPacket<T> dsPacket = dataset.ReadRegion<T>(start, count);
                         {
                             if (dsPacket != null) {
                                 int[] dims = new int[dsPacket.Dims.Length];
@@ -898,7 +898,7 @@ namespace Branelor.Hdf5.FileIO
                         ulong[] start = new ulong[] { (ulong)((from - From) / ((InfoBaseAnalog)Meta).Tick), (ulong)(roi.Left - Meta.Frame.Left), (ulong)(roi.Top - Meta.Frame.Top) };
                         ulong[] count = new ulong[] { (ulong)((to - from) / ((InfoBaseAnalog)Meta).Tick), (ulong)roi.Width, (ulong)roi.Height };
 
-                        DatasetPacket<short> dsPacket = dataset.ReadRegion<short>(start, count);
+                        DatasetPacket<T> dsPacket = dataset.ReadRegion<T>(start, count);
                         {
                             if (dsPacket != null) {
                                 int[] dims = new int[dsPacket.Dims.Length];
