@@ -284,6 +284,13 @@ namespace Branelor.DeviceTools
                         Version = int.Parse(temp);
                     }
 
+                    // Headstage related settings
+                    if (reader.Name == "MultiHeadstageMode")
+                    {
+                        string temp = reader.ReadElementString();
+                        MultiHeadstageMode = bool.Parse(temp);
+                    }
+
                     // ME2100 SCU instance related settings
                     if (reader.Name == "IsMe2100MultiInstanceMode")
                     {
