@@ -250,21 +250,21 @@ namespace Branelor.DeviceTools
 
             ConversionFactors.Write(writer);
 
-            writer.WriteElementString("SampleRate", SampleRate.ToString());
+            writer.WriteElementString("SampleRate", XmlConvert.ToString(SampleRate));
 
-            writer.WriteElementString("UserDefinedGain", UserDefinedGain.ToString());
+            writer.WriteElementString("UserDefinedGain", XmlConvert.ToString(UserDefinedGain));
 
-            writer.WriteElementString("AdcZero", AdcZero.ToString());
+            writer.WriteElementString("AdcZero", XmlConvert.ToString(AdcZero));
 
-            writer.WriteElementString("NumberOfAdcBits", NumberOfAdcBits.ToString());
+            writer.WriteElementString("NumberOfAdcBits", XmlConvert.ToString(NumberOfAdcBits));
 
-            writer.WriteElementString("VoltageRangeMinimumInMicroVolt", VoltageRangeMinimumInMicroVolt.ToString());
+            writer.WriteElementString("VoltageRangeMinimumInMicroVolt", XmlConvert.ToString(VoltageRangeMinimumInMicroVolt));
 
-            writer.WriteElementString("VoltageRangeMaximumInMicroVolt", VoltageRangeMaximumInMicroVolt.ToString());
+            writer.WriteElementString("VoltageRangeMaximumInMicroVolt", XmlConvert.ToString(VoltageRangeMaximumInMicroVolt));
             
-            writer.WriteElementString("RangeMaximum", RangeMaximum.ToString());
+            writer.WriteElementString("RangeMaximum", XmlConvert.ToString(RangeMaximum));
 
-            writer.WriteElementString("RangeMinimum", RangeMinimum.ToString());
+            writer.WriteElementString("RangeMinimum", XmlConvert.ToString(RangeMinimum));
 
 
             writer.WriteEndElement();
