@@ -223,6 +223,8 @@ namespace Branelor.DeviceTools
                 NumVirtualDevicesConfiguration = NumVirtualDevicesConfiguration,
                 InstanceIndex = InstanceIndex,
                 VirtualDevice = VirtualDevice,
+                ConsecutiveHeadstageIndex = ConsecutiveHeadstageIndex,
+                HeadstageConnectorIndex = HeadstageConnectorIndex,
                 HeadstageId = HeadstageId
             };
         }
