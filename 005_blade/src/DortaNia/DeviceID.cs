@@ -264,7 +264,7 @@ namespace Branelor.DeviceTools
       this.Manufacturer = d.Manufacturer;
       this.ProductID = d.ProductID;
       this.ProductName = d.ProductName;
-      this.PropDeviceConfig = d.PropDeviceConfig.Copy();
+      this.PropDeviceConfig = d.PropDeviceConfig != null ? d.PropDeviceConfig.Copy() : null;
       this.DeviceUsbInfo = d.DeviceUsbInfo != null ? d.DeviceUsbInfo.Copy() : null;
       this.Me2100Settings = d.Me2100Settings != null ? d.Me2100Settings.Copy() : null;
       this.W2100MultiHeadstageMode = d.W2100MultiHeadstageMode;
