@@ -215,6 +215,8 @@ namespace Branelor.DeviceTools
 			{
 				cg.HardwareChannelStates.Add(channelState.Key, channelState.Value);
 			}
+
+			cg.NumberOfChannels = cg.HardwareChannelStates.Count;
 		}
 
 		internal static List<int> GetAvailableHardwareIds(AdcChannelGroup cg)
