@@ -223,6 +223,14 @@ namespace Branelor.DeviceTools
 					{
 						Label = reader.ReadElementString();
 					}
+					if (reader.Name == "Connected")
+					{
+						Connected = bool.Parse(reader.ReadElementString());
+					}
+					if (reader.Name == "Selected")
+					{
+						Selected = bool.Parse(reader.ReadElementString());
+					}
 					if (reader.Name == "SerialNumber")
 					{
 						var sn = reader.ReadElementString();
