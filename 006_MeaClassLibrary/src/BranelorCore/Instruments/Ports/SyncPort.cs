@@ -119,7 +119,7 @@ namespace NorneMex.Core.Ports
 
             --numberOfConnections;
             var syncOutPort = outPortID.ParentInstrument.SyncPorts.GetSyncOutPort();
-            syncOutPort.EvtInPortMessage -= OnEvtInPortMessageHandler;
+            EvtInPortMessage -= (outPort ?? syncOutPort).OnEvtInPortMessageHandler;
         }
 
 
