@@ -106,6 +106,8 @@ namespace NorneMex.Core.Ports
             outPort.EvtTriggerTimestamps -= OnEvtTriggerEventTimestampsHandler;
             outPort.EvtExplorerDataPacket -= OnEvtExplorerDataHandler;
             outPort.EvtStopPacket -= OnEvtStopPacketHandler;
+            outPort.EvtExplorerStarted -= OnEvtExplorerStartedHandler;
+            outPort.EvtExplorerFinished -= OnEvtExplorerFinishedHandler;
             outPort.EvtProgress -= OnEvtProgressHandler;
             outPort.EvtStreamSettingsChanged -= OnEvtStreamSettingsChangedHandler;
             outPort.EvtExplorerEventBundlesFromFile -= OnEvtExplorerEventBundlesFromFileHandler;
