@@ -198,12 +198,12 @@ namespace NorneMex.Core.Instruments.Contracts
                     {
                         if (triggerSetups.First().StartTriggerConfiguration.GetTriggerMode() == EnTriggerMode.Timer)
                         {
-                            recorderStartTime = timeStampInNanoSeconds;
+                            recorderStartTime = timeStampInNanoSeconds / 1000;
                             recorderStopTime  = recorderStartTime + triggerSetups.First().StopTriggerConfiguration.StopTime / 1000;
                         } 
                         else
                         {
-                            recorderStartTime = timeStampInNanoSeconds + triggerSetups.First().StartTriggerConfiguration.StartTime / 1000;
+                            recorderStartTime = timeStampInNanoSeconds / 1000 + triggerSetups.First().StartTriggerConfiguration.StartTime / 1000;
                             recorderStopTime = recorderStartTime + triggerSetups.First().StopTriggerConfiguration.StopTime / 1000;
                         }
                     }
