@@ -53,6 +53,7 @@ namespace NorneMex.Core.Instruments.Accessories
                 if (reader.Name == "UserDefinedName")
                 {
                     UserDefinedName = reader.ReadString();
+                    break;
                 }
             }
         }
