@@ -59,7 +59,7 @@ namespace Branelor.DataStream
             PreInterval = info.PreInterval;
             PostInterval = info.PostInterval;
             SegmentType = info.SegmentType;
-            SegmentCount = info.SegmentCount;
+            segmentCount = info.segmentCount;
             SourceChannels.Clear();
             foreach (var channelID in info.SourceChannels.Keys)
             {
@@ -67,8 +67,12 @@ namespace Branelor.DataStream
                 tmpInfo.Copy(info.SourceChannels[channelID]);
                 SourceChannels.Add(channelID, tmpInfo);
             }
-            if (SourceFrame != null && info != null)
+            if (info.SourceFrame != null)
             {
+                if (SourceFrame == null)
+                {
+                    SourceFrame = new InfoFrame();
+                }
                 SourceFrame.Copy(info.SourceFrame);
             }
         }
@@ -178,7 +182,7 @@ namespace Branelor.DataStream
                 }
                 else if ("SegmentCount" == reader.Name)
                 {
-                    SegmentCount = int.Parse(reader.ReadString());
+                    segmentCount = int.Parse(reader.ReadString());
                 }
                 else if ("SourceChannels" == reader.Name)
                 {
@@ -193,10 +197,11 @@ namespace Branelor.DataStream
                 }
                 else if ("SourceFrames" == reader.Name)
                 {
-                    if (SourceFrame != null)
+                    if (SourceFrame == null)
                     {
-                        SourceFrame.Read(reader);
+                        SourceFrame = new InfoFrame();
                     }
+                    SourceFrame.Read(reader);
                 }
             }
         }
