@@ -172,6 +172,8 @@ namespace Branelor.DataStream
             writer.WriteElementString("RefRight", ReferenceFrame.Right.ToString());
             writer.WriteElementString("RefBottom", ReferenceFrame.Bottom.ToString());
 
+            writer.WriteElementString("SensorSpacing", SensorSpacing.ToString());
+
             string strBuffer = "";
             for (int col = Frame.Left; col <= Frame.Right; col++)
             {
@@ -324,6 +326,10 @@ namespace Branelor.DataStream
                 else if ("SensorGains" == reader.Name)
                 {
                     sensorGains = reader.ReadString();
+                }
+                else if ("SensorSpacing" == reader.Name)
+                {
+                    SensorSpacing = int.Parse(reader.ReadString());
                 }
             }
 
