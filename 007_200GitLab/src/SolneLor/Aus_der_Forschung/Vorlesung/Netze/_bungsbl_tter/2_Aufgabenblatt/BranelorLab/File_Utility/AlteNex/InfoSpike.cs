@@ -38,6 +38,7 @@ namespace Branelor.DataStream
 
         public void Copy(InfoSpike info)
         {
+            base.Copy(info);
             Tick = info.Tick;
             PreInterval = info.PreInterval;
             PostInterval = info.PostInterval;
