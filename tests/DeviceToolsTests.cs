@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -15,7 +16,7 @@ namespace DataManager.Tests
             DeviceID id = DeviceID.CreateTestID("ME2100", "Me2100Device", "1234", 0x1E1E, 0xC546, 1);
             id.PropDeviceConfig.AdapterType = DeviceID.EnAdapterType.USB_Link4;
             id.PropDeviceConfig.ChannelCountHS1 = 0x20;
-            id.Me2100Settings = new Me2100ScuSettings("Me2100Device") { SuspendModeAcqDuration = 42, SelectedMultiInstanceSerialNumber = "S7" };
+            id.Me2100Settings = new Me2100ScuSettings("Me2100Device") { SuspendModeAcqDuration = 42, SelectedMultiInstanceSerialNumber = "S7", MultiHeadstageMode = false };
             id.Me2100Settings.CreateHeadstageSettingsFromScan(new[]
             {
                 new Me2100HeadstageSetting("HS", 3, "4C02-0004", 4, DeviceID.EnScuHeadstageId.Me2100) { HeadstageConnectorIndex = 2 }
@@ -30,10 +31,10 @@ namespace DataManager.Tests
             Assert.Equal("USB_Link4", read.PropDeviceConfig.GetAdapterTypeString());
             Assert.Equal(0x100, read.PropDeviceConfig.ChannelCountHS1); // ME2100 HS1 counts other than 64 are read as 256
             Assert.Equal(42, read.Me2100Settings.SuspendModeAcqDuration);
-            Assert.Equal("S7", read.Me2100Settings.SelectedMultiInstanceSerialNumber);
+            Assert.Equal(("S7", false), (read.Me2100Settings.SelectedMultiInstanceSerialNumber, read.Me2100Settings.MultiHeadstageMode));
             Me2100HeadstageSetting hs = read.Me2100Settings.HeadstageSettings["4C02-0004"];
             Assert.Equal(new[] { true, false, true }, hs.ChannelSelection);
-            Assert.Equal(2, hs.HeadstageConnectorIndex);
+            Assert.Equal((2, true, true), (hs.HeadstageConnectorIndex, hs.Connected, hs.Selected));
             Assert.Equal(DeviceID.EnScuHeadstageId.Me2100, hs.ScuHeadstageId);
         }
 
@@ -80,10 +81,13 @@ namespace DataManager.Tests
             handler.SetUserDefinedGainAndUpdateConversionFactor(4, 59605);
 
             var builder = new StringBuilder();
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // saved where the decimal separator is a comma
             using (XmlWriter writer = XmlWriter.Create(builder))
             {
                 handler.Write(writer);
             }
+            CultureInfo.CurrentCulture = culture;
             var read = new PhysicalUnitInfoHandler();
             using (XmlReader reader = XmlReader.Create(new StringReader(builder.ToString())))
             {
