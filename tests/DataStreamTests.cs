@@ -77,6 +77,8 @@ namespace DataManager.Tests
             var segment = new InfoSegment { ID = 0, GroupID = 1, Label = "E3", SegmentType = enSegmentType.Spike, PreInterval = 1000, PostInterval = 2000 };
             segment.SourceChannels[3] = Channel(3);
             segments.Entities.Add(segment);
+            var frameSegment = new InfoSegment { ID = 1, GroupID = 1, Label = "F", SourceFrame = new InfoFrame { ID = 9, Label = "Sensors", Frame = new Frame(1, 1, 2, 2), SensorSpacing = 2 }, SegmentCount = 3 };
+            segments.Entities.Add(frameSegment);
             var stamps = new InfoStreamTimeStamp { Stream = Guid.NewGuid(), StreamType = enStreamType.TimeStamps, DataSubType = enTimeStampSubType.Spikes };
             var stamp = new InfoTimeStamp { ID = 4, GroupID = 1, Label = "E3" };
             stamp.SourceChannels[3] = Channel(3);
@@ -94,6 +96,8 @@ namespace DataManager.Tests
             InfoSegment segmentRead = segmentsRead.Entities[0];
             Assert.Equal((enSegmentType.Cutout, 1000L, 2000L, 1, "E3"), (segmentRead.SegmentType, segmentRead.PreInterval, segmentRead.PostInterval, segmentRead.SegmentCount, segmentRead.Label));
             Assert.Equal(59608L, segmentRead.SourceChannels[3].ConversionFactor);
+            InfoSegment frameSegmentRead = segmentsRead.Entities[1];
+            Assert.Equal((1, 1, "F", 3, "Sensors", 2), (frameSegmentRead.ID, frameSegmentRead.GroupID, frameSegmentRead.Label, frameSegmentRead.SegmentCount, frameSegmentRead.SourceFrame.Label, frameSegmentRead.SourceFrame.SensorSpacing));
 
             Assert.Equal(enTimeStampSubType.NeuralSpike, stampsRead.DataSubType);
             InfoTimeStamp stampRead = stampsRead.Entities[4];
