@@ -21,6 +21,6 @@ namespace DataManager.Tests
         }
 
         /// <summary>The app's ConfigFiles folder (MEA layouts).</summary>
-        public static string ConfigFiles => Path.Combine(RepoRoot, "003_SolneNorDataManager1141023023", "ConfigFiles");
+        public static string ConfigFiles => Path.Combine(RepoRoot, "DataManagerMain", "ConfigFiles");
     }
 }
