@@ -10,22 +10,22 @@ namespace Branelor.Hdf5.FileIO
     {
         public static void CreateLink(Hdf5Object parent, string linkName, string theFile, string linkObject)
             { 
-               if (H5L.exists(parent.wt, linkName) > 0)
+               if (H5L.exists(parent.ID, linkName) > 0)
                   { if (!DeletableLink(parent, linkName))
                           throw new Hdf5LinkCreationFailedException();
-                    H5L.delete(parent.wt, linkName);
+                    H5L.delete(parent.ID, linkName);
                    }
                 var lcpl = H5P.create(H5P.LINK_CREATE);
                 int ret = H5P.set_char_encoding(lcpl, H5T.cset_t.UTF8);
-			    ret = H5L.create_external (theFile, linkObject, parent.wt, linkName, lcpl, H5P.DEFAULT);
+			    ret = H5L.create_external (theFile, linkObject, parent.ID, linkName, lcpl, H5P.DEFAULT);
 			    H5P.close(lcpl);
 			    if (ret < 0)
 				     throw new Hdf5LinkCreationFailedException();
             }
         public static bool DeletableLink(Hdf5Object parent, string linkName) 
-            { if (H5L.exists(parent.wt, linkName) > 0)
+            { if (H5L.exists(parent.ID, linkName) > 0)
                  { H5L.info_t li = new H5L.info_t();
-                   H5L.get_info(parent.wt, linkName, ref li);
+                   H5L.get_info(parent.ID, linkName, ref li);
                    return li.type == H5L.type_t.EXTERNAL;
 				 }
 			    return false;
@@ -33,10 +33,10 @@ namespace Branelor.Hdf5.FileIO
 		public static string GetExternalLinkName(Hdf5Object parent, string linkName)
         {	bool e = DeletableLink(parent, linkName);
             if (!e)
-                throw new Hdf5LinkAccessException(parent.wv.FullPath + linkName + " is not an external link");
+                throw new Hdf5LinkAccessException(parent.Path.FullPath + linkName + " is not an external link");
 
 			H5L.info_t linkInfo = new H5L.info_t();
-            int ret = H5L.get_info(parent.wt, linkName, ref linkInfo);
+            int ret = H5L.get_info(parent.ID, linkName, ref linkInfo);
             int lenExternalLink = (int)linkInfo.u.val_size;
 
 			Encoding enc = Encoding.UTF8;
@@ -44,7 +44,7 @@ namespace Branelor.Hdf5.FileIO
 				enc = Encoding.ASCII;
 			byte[] external_link = new byte[lenExternalLink];
 			GCHandle pinned = GCHandle.Alloc(external_link, GCHandleType.Pinned);
-			ret = H5L.get_val(parent.wt, linkName, pinned.AddrOfPinnedObject(), linkInfo.u.val_size);
+			ret = H5L.get_val(parent.ID, linkName, pinned.AddrOfPinnedObject(), linkInfo.u.val_size);
 			string fileName = enc.GetString(external_link);
 			pinned.Free();
 			string[] s = fileName.Split(new char[1]);

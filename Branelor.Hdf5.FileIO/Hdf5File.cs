@@ -69,12 +69,12 @@ namespace Branelor.Hdf5.FileIO
             long fileSettingsToUse = H5P.create (H5P.FILE_ACCESS);                        
             int ret = H5P.set_elink_file_cache_size (fileSettingsToUse, (uint)2);
 			long fileId = H5F.open (filename, (uint)access, fileSettingsToUse);
-			wt = fileId;
+			ID = fileId;
 			H5P.close (fileSettingsToUse);
-			if (wt > 0)
+			if (ID > 0)
 			{   FileName = filename;
-				wu = wt;
-				wv = new Hdf5Path ("/");
+				FileID = ID;
+				Path = new Hdf5Path ("/");
 				Groups = new Hdf5Groups (this);
 				Datasets = new Hdf5Datasets (this);
 				Attributes = new Hdf5Attributes (this);
@@ -83,74 +83,74 @@ namespace Branelor.Hdf5.FileIO
                     BranelorID.Read (this);
 			}
 			else
-			{   wt = 0;
+			{   ID = 0;
 				throw new Hdf5UnknownException ();
 			}
 			return BranelorID;
 		}
         public void LoadHdf5Objects()
-		{   if (wu <= 0)
+		{   if (FileID <= 0)
 			   { throw new Hdf5UnknownException();
                }
 			Hdf5AttributeOperation.LoadAttributesInfo (Attributes);
-            Hdf5GroupExt.LoadLinksInfo (wt, this);
+            Hdf5GroupExt.LoadLinksInfo (ID, this);
         }
         public void Close()
-        {   if (wt == 0)
+        {   if (ID == 0)
 				   { return; 
 				   }
-           	IntPtr oCount = H5F.get_obj_count (wt, H5F.OBJ_ALL);
+           	IntPtr oCount = H5F.get_obj_count (ID, H5F.OBJ_ALL);
 			
 			// remove all HDF5 dependencies from the file before closing it
             // otherwise the C++ HDF5 library takes advantage of the object already being closed.
 			// this might be a problem when multiple files are opened but at least for HDF5 this 
 			// also means that multiple opens of the same file will return the same file handle
 			if (((int)oCount) > 1)
-				{ IntPtr typeCount = H5F.get_obj_count (wt, H5F.OBJ_DATATYPE);
+				{ IntPtr typeCount = H5F.get_obj_count (ID, H5F.OBJ_DATATYPE);
 				  if (((int)typeCount) > 0)
 				     { long[] objectsTypeIds = new long[(int)typeCount];
-					   GetObjIds (wt, H5F.OBJ_DATATYPE, typeCount, objectsTypeIds);
+					   GetObjIds (ID, H5F.OBJ_DATATYPE, typeCount, objectsTypeIds);
 					   foreach (long t in objectsTypeIds)
 						       { H5T.close (t);
                                }
 				     }
-				  IntPtr attrCount = H5F.get_obj_count (wt, H5F.OBJ_ATTR);
+				  IntPtr attrCount = H5F.get_obj_count (ID, H5F.OBJ_ATTR);
 				  if (((int)attrCount) > 0)
 					  {   long[] objAttrIds = new long[(int)attrCount];
-						  GetObjIds (wt, H5F.OBJ_ATTR, attrCount, objAttrIds);
+						  GetObjIds (ID, H5F.OBJ_ATTR, attrCount, objAttrIds);
 						  foreach (long t in objAttrIds)
 							      { H5A.close (t);
                                   }
 					  }
-				  IntPtr dataSetCount = H5F.get_obj_count (wt, H5F.OBJ_DATASET);
+				  IntPtr dataSetCount = H5F.get_obj_count (ID, H5F.OBJ_DATASET);
 				  if (((int)dataSetCount) > 0)
 					  {	 long[] objectIds = new long[(int)dataSetCount];
-					     GetObjIds (wt, H5F.OBJ_DATASET, dataSetCount, objectIds);
+					     GetObjIds (ID, H5F.OBJ_DATASET, dataSetCount, objectIds);
 					     foreach (long t in objectIds)
 						         { H5D.close (t);
                                  }
 				      }
-				  IntPtr groupCount = H5F.get_obj_count (wt, H5F.OBJ_GROUP);
+				  IntPtr groupCount = H5F.get_obj_count (ID, H5F.OBJ_GROUP);
 				  if (((int)groupCount) > 0)
 					  { long[] objectIds = new long[(int)groupCount];
-					    GetObjIds (wt, H5F.OBJ_GROUP, groupCount, objectIds);
+					    GetObjIds (ID, H5F.OBJ_GROUP, groupCount, objectIds);
 					    foreach (long t in objectIds)
 						        { H5G.close (t);
                                 }
 				     }
 				}
 			// close file and check to see if any items are left open
-			H5F.clear_elink_file_cache(wt);
+			H5F.clear_elink_file_cache(ID);
             
-            IntPtr fileCount = H5F.get_obj_count (wt, H5F.OBJ_FILE);
+            IntPtr fileCount = H5F.get_obj_count (ID, H5F.OBJ_FILE);
 			if (((int)fileCount) > 0)
 				{ long[] objectIds = new long[(int)fileCount];
-					GetObjIds (wt, H5F.OBJ_FILE, fileCount, objectIds);
+					GetObjIds (ID, H5F.OBJ_FILE, fileCount, objectIds);
 					foreach (long t in objectIds)
 						 { H5F.close (t);
                          }
 				}
-            wt = 0;
+            ID = 0;
         }
 		private static void GetObjIds (long fileId, uint types, IntPtr count, long[] ids)
 		{   System.Runtime.InteropServices.GCHandle handle = System.Runtime.InteropServices.GCHandle.Alloc (ids, System.Runtime.InteropServices.GCHandleType.Pinned);
@@ -162,7 +162,7 @@ namespace Branelor.Hdf5.FileIO
 			}
 		}
 		public void Dispose ()
-		{  if (wt != 0)
+		{  if (ID != 0)
 						   Close ();
 		}
     }

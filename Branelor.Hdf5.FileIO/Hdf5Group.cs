@@ -6,11 +6,11 @@ namespace Branelor.Hdf5.FileIO
 	  Hdf5Datasets _datasets;
 	  Hdf5Attributes _attributes;
 
-	  internal Hdf5Group (long id, long parentId, string _parentPath)
-	     {  wu = id; 
-            wt = parentId;
-			wv = new Hdf5Path (_parentPath);
-            Name = wv.Name;
+	  internal Hdf5Group (long parentId, long id, string fullPath)
+	     {  FileID = parentId; 
+            ID = id;
+			Path = new Hdf5Path (fullPath);
+            Name = Path.Name;
 			Groups = new Hdf5Groups (this);
 			Datasets = new Hdf5Datasets (this);
 			Attributes = new Hdf5Attributes (this);
@@ -22,7 +22,7 @@ namespace Branelor.Hdf5.FileIO
       public Hdf5Attributes Attributes { get { return _attributes; } private set { _attributes = value; } }
 
       internal void LoadHdf5Objects()
-	     {	Hdf5GroupExt.LoadLinksInfo (wu, this);
+	     {	Hdf5GroupExt.LoadLinksInfo (FileID, this);
          }
       internal void LoadLinksInfo()
 	     {	LoadHdf5Objects ();

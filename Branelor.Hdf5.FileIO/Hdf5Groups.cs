@@ -11,7 +11,7 @@ namespace Branelor.Hdf5.FileIO
              { this.Parent = parent; 
              }
         public Hdf5Group Add (string _name)        
-             { return Hdf5GroupExt.AppendNewGroup (this, Parent.wu, Parent.wv, _name);	           
+             { return Hdf5GroupExt.AppendNewGroup (this, Parent.FileID, Parent.Path, _name);	           
              }
     }
 }

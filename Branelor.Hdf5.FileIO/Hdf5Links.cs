@@ -18,7 +18,7 @@ namespace Branelor.Hdf5.FileIO
 	static class BranelorHdf5Path
     {
         public static bool AttributeExists(Hdf5Object parent, string linkName)
-            { return H5L.exists (parent.wt, linkName) > 0;
+            { return H5L.exists (parent.ID, linkName) > 0;
             }
         /// <summary>
         /// The file an external link points to; throws <see cref="Hdf5LinkAccessException"/> for other links.

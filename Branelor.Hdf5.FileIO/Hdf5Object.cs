@@ -39,12 +39,9 @@ namespace Branelor.Hdf5.FileIO
         // The same three members under the names other parts of the library use:
         // own id, file or location id, path.
         internal long Id { get { return ID; } set { ID = value; } }
-        internal long wt { get { return ID; } set { ID = value; } }
         internal long DatasetId { get { return ID; } set { ID = value; } }
-        internal long wu { get { return FileID; } set { FileID = value; } }
         internal long GroupId { get { return FileID; } set { FileID = value; } }
         internal long ParentId { get { return FileID; } set { FileID = value; } }
-        internal Hdf5Path wv { get { return Path; } set { Path = value; } }
         internal Hdf5Path OwnPath { get { return Path; } set { Path = value; } }
     }
 }
