@@ -197,9 +197,9 @@ namespace Branelor.DataStream
 
             if (Waveform != null)
             {
-                byte[] wanotes = new byte[Waveform.Length * sizeof(double)];
-                Buffer.BlockCopy(Waveform, 0, wanotes, 0, wanotes.Length);
-                list.AddRange(wanotes);
+                byte[] waveformBytes = new byte[Waveform.Length * sizeof(double)];
+                Buffer.BlockCopy(Waveform, 0, waveformBytes, 0, waveformBytes.Length);
+                list.AddRange(waveformBytes);
             }
 
             return list.ToArray();
@@ -219,9 +219,9 @@ namespace Branelor.DataStream
 
             if (Waveform != null)
             {
-                byte[] wanotes = new byte[Waveform.Length * sizeof(double)];
-                Buffer.BlockCopy(Waveform, 0, wanotes, 0, wanotes.Length);
-                list.AddRange(wanotes);
+                byte[] waveformBytes = new byte[Waveform.Length * sizeof(double)];
+                Buffer.BlockCopy(Waveform, 0, waveformBytes, 0, waveformBytes.Length);
+                list.AddRange(waveformBytes);
             }
 
             return list.ToArray();

@@ -176,10 +176,10 @@ namespace Branelor.Hdf5.FileIO
                     if (currentDims[ndimIdx] < dimFileCounter[ndimIdx] + bufferFillRec)
                         ExtendSpace(currentDims[ndimIdx] + bufferFillRec);
 
-                    StartHu[ndimIdx] = bufferFillRec;
+                    dimBufferCount[ndimIdx] = bufferFillRec;
                     dimFileMax[ndimIdx] = bufferFillRec;
 
-                    HDF.PInvoke.H5S.select_hyperslab(memspace_id, HDF.PInvoke.H5S.seloper_t.SET, dimFileStart, null, StartHu, null);
+                    HDF.PInvoke.H5S.select_hyperslab(memspace_id, HDF.PInvoke.H5S.seloper_t.SET, dimFileStart, null, dimBufferCount, null);
                     HDF.PInvoke.H5S.select_hyperslab(FileSpace.FileSpaceId, HDF.PInvoke.H5S.seloper_t.SET, dimFileCounter, null, dimFileMax, null);
 
                     GCHandle pinnedArray = GCHandle.Alloc(byteArrayAdd, GCHandleType.Pinned);
@@ -265,10 +265,10 @@ namespace Branelor.Hdf5.FileIO
             if (currentDims[ndimIdx] < dimFileCounter[ndimIdx] + nn)
                 ExtendSpace(currentDims[ndimIdx] + nn);
 
-            StartHu[ndimIdx] = nn;
+            dimBufferCount[ndimIdx] = nn;
             dimFileMax[ndimIdx] = nn;
 
-            HDF.PInvoke.H5S.select_hyperslab(memspace_id, HDF.PInvoke.H5S.seloper_t.SET, dimFileStart, null, StartHu, null);
+            HDF.PInvoke.H5S.select_hyperslab(memspace_id, HDF.PInvoke.H5S.seloper_t.SET, dimFileStart, null, dimBufferCount, null);
             HDF.PInvoke.H5S.select_hyperslab(FileSpace.FileSpaceId, HDF.PInvoke.H5S.seloper_t.SET, dimFileCounter, null, dimFileMax, null);
 
             GCHandle pinnedArray = GCHandle.Alloc(packet.Data, GCHandleType.Pinned);
@@ -352,7 +352,7 @@ namespace Branelor.Hdf5.FileIO
             memspace_id = HDF.PInvoke.H5S.create_simple(FileSpace.Rank, dimBufferChunk, null);
 
             dimFileCounter[0] = 0;
-            StartHu[0] = chunk[0]; dimFileMax[0] = chunk[0];
+            dimBufferCount[0] = chunk[0]; dimFileMax[0] = chunk[0];
         }
 
         long memspace_id = 0;
@@ -360,7 +360,7 @@ namespace Branelor.Hdf5.FileIO
         ulong[] dimBufferChunk;
         ulong[] dimFileStart;
         ulong[] dimFileCounter;
-        ulong[] StartHu;
+        ulong[] dimBufferCount;
         public DatasetPacket<byte> ReadNextChunk()
         {
             if (dimFileCounter[0] == FileSpace.Dims[0])
@@ -368,14 +368,14 @@ namespace Branelor.Hdf5.FileIO
 
             if (FileSpace.Dims[0] - dimFileCounter[0] < dimBufferChunk[0])
             {
-                StartHu[0] = FileSpace.Dims[0] - dimFileCounter[0];
+                dimBufferCount[0] = FileSpace.Dims[0] - dimFileCounter[0];
                 dimFileMax[0] = FileSpace.Dims[0] - dimFileCounter[0];
             }
 
-            if (byteArrayAdd.Length != (long)ByteArrayFillDim(StartHu) * DataType.Size)
-                byteArrayAdd = new byte[(long)ByteArrayFillDim(StartHu) * DataType.Size];
+            if (byteArrayAdd.Length != (long)ByteArrayFillDim(dimBufferCount) * DataType.Size)
+                byteArrayAdd = new byte[(long)ByteArrayFillDim(dimBufferCount) * DataType.Size];
 
-            HDF.PInvoke.H5S.select_hyperslab(memspace_id, HDF.PInvoke.H5S.seloper_t.SET, dimFileStart, null, StartHu, null);
+            HDF.PInvoke.H5S.select_hyperslab(memspace_id, HDF.PInvoke.H5S.seloper_t.SET, dimFileStart, null, dimBufferCount, null);
             HDF.PInvoke.H5S.select_hyperslab(FileSpace.FileSpaceId, HDF.PInvoke.H5S.seloper_t.SET, dimFileCounter, null, dimFileMax, null);
 
             GCHandle pinnedArray = GCHandle.Alloc(byteArrayAdd, GCHandleType.Pinned);
@@ -386,7 +386,7 @@ namespace Branelor.Hdf5.FileIO
 
             dimFileCounter[0] += dimFileMax[0];
 
-            return new DatasetPacket<byte>(byteArrayAdd, StartHu);
+            return new DatasetPacket<byte>(byteArrayAdd, dimBufferCount);
         }
 
         public DatasetPacket<byte> ReadByteArray()
@@ -408,18 +408,18 @@ namespace Branelor.Hdf5.FileIO
             if (count.Length != FileSpace.Rank)
                 throw new ArgumentException("Dimension mismatch.");
 
-            ulong[] StartHu = new ulong[FileSpace.Rank];
-            ulong[] StartKu = new ulong[FileSpace.Rank];
-            ulong[] Start0u = new ulong[FileSpace.Rank];
-            ulong[] Finl0u = new ulong[FileSpace.Rank];
+            ulong[] fileStart = new ulong[FileSpace.Rank];
+            ulong[] fileCount = new ulong[FileSpace.Rank];
+            ulong[] memStart = new ulong[FileSpace.Rank];
+            ulong[] memCount = new ulong[FileSpace.Rank];
             ulong items = 1;
 
             for (int i = 0; i < FileSpace.Rank; i++)
             {
-                StartHu[i] = offset[i];
-                StartKu[i] = count[i];
-                Start0u[i] = 0;
-                Finl0u[i] = count[i];
+                fileStart[i] = offset[i];
+                fileCount[i] = count[i];
+                memStart[i] = 0;
+                memCount[i] = count[i];
                 items *= count[i];
             }
 
@@ -427,8 +427,8 @@ namespace Branelor.Hdf5.FileIO
                 byteArrayAdd = new byte[(long)items * DataType.Size];
 
             long mspace_id = HDF.PInvoke.H5S.create_simple(FileSpace.Rank, count, null);
-            HDF.PInvoke.H5S.select_hyperslab(mspace_id, HDF.PInvoke.H5S.seloper_t.SET, Start0u, null, Finl0u, null);
-            HDF.PInvoke.H5S.select_hyperslab(FileSpace.FileSpaceId, HDF.PInvoke.H5S.seloper_t.SET, StartHu, null, StartKu, null);
+            HDF.PInvoke.H5S.select_hyperslab(mspace_id, HDF.PInvoke.H5S.seloper_t.SET, memStart, null, memCount, null);
+            HDF.PInvoke.H5S.select_hyperslab(FileSpace.FileSpaceId, HDF.PInvoke.H5S.seloper_t.SET, fileStart, null, fileCount, null);
 
             GCHandle pinnedArray = GCHandle.Alloc(byteArrayAdd, GCHandleType.Pinned);
             int res = HDF.PInvoke.H5D.read(DatasetId, DataType.TypeId, mspace_id, FileSpace.FileSpaceId, 0, pinnedArray.AddrOfPinnedObject());
@@ -438,7 +438,7 @@ namespace Branelor.Hdf5.FileIO
 
             T[] toUse = new T[byteArrayAdd.Length / DataType.Size];
             Buffer.BlockCopy(byteArrayAdd, 0, toUse, 0, byteArrayAdd.Length);
-            return new DatasetPacket<T>(toUse, Finl0u);
+            return new DatasetPacket<T>(toUse, memCount);
         }
 
         public void Close()
@@ -517,7 +517,7 @@ namespace Branelor.Hdf5.FileIO
             dimFileCounter = new ulong[FileSpace.Rank];
             dimFileMax = new ulong[FileSpace.Rank];
             dimFileStart = new ulong[FileSpace.Rank];
-            StartHu = new ulong[FileSpace.Rank];
+            dimBufferCount = new ulong[FileSpace.Rank];
 
             for (int i = 0; i < FileSpace.Rank; i++)
             {
@@ -527,8 +527,8 @@ namespace Branelor.Hdf5.FileIO
             Array.Copy(FileSpace.Dims, dimFileMax, FileSpace.Rank);
             dimFileMax[ndimIdx] = 0;
 
-            Array.Copy(FileSpace.Dims, StartHu, FileSpace.Rank);
-            StartHu[ndimIdx] = 0;
+            Array.Copy(FileSpace.Dims, dimBufferCount, FileSpace.Rank);
+            dimBufferCount[ndimIdx] = 0;
         }
 
         void ExtendSpace(ulong size)
