@@ -12,7 +12,7 @@ namespace Branelor.Hdf5.FileIO
 {
     public class DataSourceMeta
     {
-        private int _Version;   // Version of the DataSourceData m(copiation_
+        private int _Version;   // Version of the DataSourceMeta layout
 
         public int Version
         {
@@ -21,7 +21,7 @@ namespace Branelor.Hdf5.FileIO
         }
 
 
-        // added by Branelor Hdf4 Lib
+        // added by Branelor Hdf5 Lib
 
         private long _DateTicks;  // Date & Time of the DataSource start recording or creating
         public long DateTicks
@@ -36,7 +36,7 @@ namespace Branelor.Hdf5.FileIO
         }
 
         //
-        //added by branelor hdg4 lib, we add these optionally to support the regions on a data set
+        //added by branelor hdf5 lib, we add these optionally to support the regions on a data set
         //
 
         private long _From;

@@ -79,10 +79,9 @@ namespace Branelor.Hdf5.FileIO
 		/// <remarks>E.g. adding SHUFFLING without any compression filter</remarks>
 		public bool CanEnableFilter(Filter.TypeId typeId)
 		{
-			Filter.TypeId tryypeId = typeId;
-			if (tryypeId != Filter.TypeId.GZIP)
+			if (typeId != Filter.TypeId.GZIP)
 			{
-				if (tryypeId != Filter.TypeId.SHUFFLING)
+				if (typeId != Filter.TypeId.SHUFFLING)
 				{
 					return true;
 				}
@@ -102,8 +101,7 @@ namespace Branelor.Hdf5.FileIO
 		{
 			if (this.filterEnabled.ContainsKey(typeId))
 			{
-				bool flag = this.CanEnableFilter(typeId);
-				if (flag)
+				if (this.CanEnableFilter(typeId))
 				{
 					this.filterEnabled[typeId] = true;
 					if (this.GetH5Filter(typeId).Profile == Filter.ProfileType.Compression)
@@ -124,8 +122,7 @@ namespace Branelor.Hdf5.FileIO
 		{
 			if (this.filterEnabled.ContainsKey(typeId) && this.filterEnabled[typeId])
 			{
-				Filter.TypeId tryypeId = typeId;
-				if (tryypeId == Filter.TypeId.GZIP)
+				if (typeId == Filter.TypeId.GZIP)
 				{
 					this.filterEnabled[typeId] = false;
 					this.DisableShufflingIfNoCompressionFilter();

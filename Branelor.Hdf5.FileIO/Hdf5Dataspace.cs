@@ -5,8 +5,8 @@ namespace Branelor.Hdf5.FileIO
 {
 	public class Hdf5Dataspace
     {
-		long _wspace;
-		internal long SpaceId { get { return _wspace; } private set { _wspace = value; } }
+		long _spaceId;
+		internal long SpaceId { get { return _spaceId; } private set { _spaceId = value; } }
 
 		int _rank;
 		public int Rank { get { return _rank; } private set { _rank = value; } }
@@ -31,8 +31,8 @@ namespace Branelor.Hdf5.FileIO
 		    { SpaceId = -1;
 		      Rank = -1;
 		    }
-		internal void Open (long token)
-		    { SpaceId = H5D.get_space (token);
+		internal void Open (long datasetId)
+		    { SpaceId = H5D.get_space (datasetId);
 		      Rank = H5S.get_simple_extent_ndims (SpaceId);
 		      Dims = new ulong[Rank];
 		      MaxDims = new ulong[Rank];
@@ -42,8 +42,8 @@ namespace Branelor.Hdf5.FileIO
 		    { H5S.close (SpaceId);
             }
         internal long FileSpaceId { get { return SpaceId; } }
-        internal void GetFromH5Dataset (long token)
-		    { Open (token);
+        internal void GetFromH5Dataset (long datasetId)
+		    { Open (datasetId);
             }
         internal void CloseLocal ()
 		    { Close ();

@@ -205,31 +205,31 @@ namespace Branelor.Hdf5.FileIO
             int idOffset = 0;
 
             for (int attributeID = 0; attributeID < dataTypes.Count; attributeID++) {
-                var drModel = new Tuple<string, long>(dataTypes[attributeID].Item1, GetNativeDataTypeFromDataStreamDataType(dataTypes[attributeID].Item2));
+                var member = new Tuple<string, long>(dataTypes[attributeID].Item1, GetNativeDataTypeFromDataStreamDataType(dataTypes[attributeID].Item2));
 
-                if (drModel.Item2 == H5T.C_S1) {
-                    offsetSizeMap[drModel.Item1] = new Tuple<int, int, long>(idOffset, idTypeSize, drModel.Item2);
+                if (member.Item2 == H5T.C_S1) {
+                    offsetSizeMap[member.Item1] = new Tuple<int, int, long>(idOffset, idTypeSize, member.Item2);
                     idOffset += idTypeSize;
                 } else {
-                    int memberSize = H5T.get_size(drModel.Item2).ToInt32();
-                    offsetSizeMap[drModel.Item1] = new Tuple<int, int, long>(idOffset, memberSize, drModel.Item2);
+                    int memberSize = H5T.get_size(member.Item2).ToInt32();
+                    offsetSizeMap[member.Item1] = new Tuple<int, int, long>(idOffset, memberSize, member.Item2);
                     idOffset += memberSize;
                 }
             }
 
-            long offToRows = H5T.create(H5T.class_t.COMPOUND, new IntPtr(idOffset));
+            long compoundType = H5T.create(H5T.class_t.COMPOUND, new IntPtr(idOffset));
 
             for (int attributeID = 0; attributeID < dataTypes.Count; attributeID++) {
-                var drModel = new Tuple<string, long>(dataTypes[attributeID].Item1, GetNativeDataTypeFromDataStreamDataType(dataTypes[attributeID].Item2));
+                var member = new Tuple<string, long>(dataTypes[attributeID].Item1, GetNativeDataTypeFromDataStreamDataType(dataTypes[attributeID].Item2));
 
-                if (drModel.Item2 == H5T.C_S1) {
-                    H5T.insert(offToRows, drModel.Item1, new IntPtr(offsetSizeMap[drModel.Item1].Item1), idTypeHdf);
+                if (member.Item2 == H5T.C_S1) {
+                    H5T.insert(compoundType, member.Item1, new IntPtr(offsetSizeMap[member.Item1].Item1), idTypeHdf);
                 } else {
-                    H5T.insert(offToRows, drModel.Item1, new IntPtr(offsetSizeMap[drModel.Item1].Item1), drModel.Item2);
+                    H5T.insert(compoundType, member.Item1, new IntPtr(offsetSizeMap[member.Item1].Item1), member.Item2);
                 }
             }
             H5T.close(idTypeHdf);
-            return offToRows;
+            return compoundType;
         }
     }
 

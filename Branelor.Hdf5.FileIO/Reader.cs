@@ -44,12 +44,11 @@ namespace Branelor.Hdf5.FileIO
         [HandleProcessCorruptedStateExceptions]
         public bool Open(string fileName)
         {
-            bool useParallelAcces = AllowParallelAccess;
-            if (!useParallelAcces)
+            if (!AllowParallelAccess)
             {
                 AccessLock.Lock();       
             }
-            Alternative(false);
+            CloseFile(false);
             try
             {
                 h5File = new Hdf5File(); // base class 
@@ -103,16 +102,16 @@ namespace Branelor.Hdf5.FileIO
         /// </summary>
         public void Close()
         {
-            Alternative(true);
+            CloseFile(true);
         }
 
         /// <summary>
-        /// Close file, synchronized when closeFile is set and parallel access is not allowed
+        /// Close file, synchronized when synchronize is set and parallel access is not allowed
         /// </summary>
-        private void Alternative(bool closeFile)
+        private void CloseFile(bool synchronize)
         {
-            bool useParallelAcces = !AllowParallelAccess && closeFile;
-            if (useParallelAcces)
+            bool takeLock = !AllowParallelAccess && synchronize;
+            if (takeLock)
             {
                 AccessLock.Lock();       
             }
@@ -126,7 +125,7 @@ namespace Branelor.Hdf5.FileIO
             }
             finally
             {
-                if (!AllowParallelAccess && closeFile) AccessLock.Release() ;
+                if (takeLock) AccessLock.Release() ;
             }
         }
 

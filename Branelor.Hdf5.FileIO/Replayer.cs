@@ -50,7 +50,7 @@ namespace Branelor.Hdf5.FileIO
 
         private Reader m_reader = new Reader();
 
-        private int m_iOut = 1;
+        private int m_setID = 1;
 
 
         public Replayer() { }
@@ -141,7 +141,7 @@ namespace Branelor.Hdf5.FileIO
                 {
                     foreach(int idx in File.Acquisition.SensorData[id].DataIO.Keys)
                     {
-                        File.Acquisition.SensorData[id].DataIO[idx][m_iOut].MoveNext();
+                        File.Acquisition.SensorData[id].DataIO[idx][m_setID].MoveNext();
                     }
                 }
 
@@ -170,7 +170,7 @@ namespace Branelor.Hdf5.FileIO
 
                     foreach(int idx in File.Acquisition.SensorData[guid].DataIO.Keys)
                     {
-                        var raw = File.Acquisition.SensorData[guid].DataIO[idx][m_iOut].Read<short>();
+                        var raw = File.Acquisition.SensorData[guid].DataIO[idx][m_setID].Read<short>();
                         if(raw == null) return -1;  // is end of file
 
                         timeStamp = raw.Meta.From;

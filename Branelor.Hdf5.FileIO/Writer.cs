@@ -514,11 +514,11 @@ namespace Branelor.Hdf5.FileIO
             return dataset;
         }
 
-        // Creates a link at the 'linkNameLocation' in one file to an object in another file.
-        // 'linkLocation': base object - e.g. a file or a group - from which the link should be addTyped.
-        // 'plinkName': name of the link - e.g. '/Acquisition_1/'.
-        // 'fileName': name of the file to which the link is addTyped - e.g. 'TestFile1.h5'.
-        // 'linTargetPath': path to the target object in the external file - e.g. '/Acquisition_1/'.
+        // Creates a link at 'linkName' in one file to an object in another file.
+        // 'linkLocation': base object - e.g. a file or a group - from which the link should be created.
+        // 'linkName': name of the link - e.g. '/Acquisition_1/'.
+        // 'fileName': name of the file to which the link is created - e.g. 'TestFile1.h5'.
+        // 'linkTargetPath': path to the target object in the external file - e.g. '/Acquisition_1/'.
         public static void AddExternalLink(Hdf5Object linkLocation, string linkName,
             string fileName, string linkTargetPath)
         {
@@ -530,9 +530,9 @@ namespace Branelor.Hdf5.FileIO
             AddExternalLink(h5File, TypeAcquisition, fileName, TypeAcquisition);
         }
 
-        // Creates a link at the 'linkNameLocation' in one file to an object in another file.
+        // Creates a link at 'linkName' in one file to an object in another file.
         // Automatically opens and closes the file.
-        // 'sourceFile': base object - e.g. a file or a group - from which the link should be addTyped.
+        // 'sourceFile': base object - e.g. a file or a group - from which the link should be created.
         // 'targetFile': path to the target object in the external file - e.g. '/Acquisition_1/'.
         public static void AddLinkToExternalAcquisition(string sourceFile, string targetFile)
         {
