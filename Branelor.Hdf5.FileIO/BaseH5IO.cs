@@ -700,7 +700,7 @@ namespace Branelor.Hdf5.FileIO
 
         internal override void Create(Hdf5Group group, string instance, Dictionary<Filter.TypeId, Filter> filters)
         {
-            _chunkSizeTime = (ulong)(100000 / ((InfoBaseAnalog)Meta).Tick);
+            _chunkSizeTime = (ulong)(100000 / Meta.Tick);
 
             ulong[] chunkSizeDefaults = new ulong[] { ulong.MaxValue, (ulong)Meta.Frame.Width, (ulong)Meta.Frame.Height };
             ulong[] chunkSize = new ulong[] { _chunkSizeTime, _chunkSizeWidth, _chunkSizeHeight };
@@ -713,10 +713,10 @@ namespace Branelor.Hdf5.FileIO
 
             identifier = new Identifier() { Instance = instance, InstanceID = Guid.NewGuid(), Type = BaseH5IO.TypeSensorEntityData, TypeID = BaseH5IO.TypeIDSensorEntityData };
             dataset = group.Datasets.Add(identifier.Instance);
-            dataset.Initialize(filters, ((InfoBaseAnalog)Meta).RawDataType, chunkSizeDefaults, chunkSize);
+            dataset.Initialize(filters, Meta.RawDataType, chunkSizeDefaults, chunkSize);
             identifier.Write(dataset);
 
-            dataset.Attributes.Add(CommonHdf5Constants.InfoFrameID, ((InfoBase)Meta).ID);
+            dataset.Attributes.Add(CommonHdf5Constants.InfoFrameID, Meta.ID);
             dataset.Attributes.Add(Constants.DataChunkID, _dataChunkID);
             dataset.Attributes.Add(Constants.Version, Version);
         }
@@ -779,14 +779,14 @@ namespace Branelor.Hdf5.FileIO
                     }
 
                     from = to;
-                    to = @from + dims[0] * ((InfoBaseAnalog)Meta).Tick; // Time
+                    to = @from + dims[0] * Meta.Tick; // Time
 
                     // Build DataBlock
                     DataBlockMeta fs = new DataBlockMeta();
 
                     fs.From = from;
                     fs.To = to;
-                    fs.Tick = ((InfoBaseAnalog)Meta).Tick;
+                    fs.Tick = Meta.Tick;
                     fs.Region = new Frame(Meta.Frame);
 
                     fs.ConversionFactor = Meta.SensorConversionFactors;
@@ -824,8 +824,8 @@ namespace Branelor.Hdf5.FileIO
 
                     if (Meta.Frame.Containes(roi)) {
 
-                        ulong[] start = new ulong[] { (ulong)((from - From) / ((InfoBaseAnalog)Meta).Tick), (ulong)(roi.Left - Meta.Frame.Left), (ulong)(roi.Top - Meta.Frame.Top) };
-                        ulong[] count = new ulong[] { (ulong)((to - from) / ((InfoBaseAnalog)Meta).Tick), (ulong)roi.Width, (ulong)roi.Height };
+                        ulong[] start = new ulong[] { (ulong)((from - From) / Meta.Tick), (ulong)(roi.Left - Meta.Frame.Left), (ulong)(roi.Top - Meta.Frame.Top) };
+                        ulong[] count = new ulong[] { (ulong)((to - from) / Meta.Tick), (ulong)roi.Width, (ulong)roi.Height };
 
                         DatasetPacket<T> dsPacket = dataset.ReadRegion<T>(start, count);
                         {
@@ -835,7 +835,7 @@ namespace Branelor.Hdf5.FileIO
                                     dims[i] = (Int32)dsPacket.Dims[i];
                                 }
 
-                                to = @from + dims[0] * ((InfoBaseAnalog)Meta).Tick; // Time
+                                to = @from + dims[0] * Meta.Tick; // Time
 
                                 // Build DataBlock
                                 DataBlockMeta fs = new DataBlockMeta();
@@ -843,7 +843,7 @@ namespace Branelor.Hdf5.FileIO
                                 fs.From = from;
                                 fs.To = to;
 
-                                fs.Tick = ((InfoBaseAnalog)Meta).Tick;
+                                fs.Tick = Meta.Tick;
                                 fs.Region = new Frame(roi);
 
                                 fs.ConversionFactor = new long[fs.Region.Width, fs.Region.Height];
@@ -895,8 +895,8 @@ namespace Branelor.Hdf5.FileIO
 
                     if (Meta.Frame.Containes(roi)) {
 
-                        ulong[] start = new ulong[] { (ulong)((from - From) / ((InfoBaseAnalog)Meta).Tick), (ulong)(roi.Left - Meta.Frame.Left), (ulong)(roi.Top - Meta.Frame.Top) };
-                        ulong[] count = new ulong[] { (ulong)((to - from) / ((InfoBaseAnalog)Meta).Tick), (ulong)roi.Width, (ulong)roi.Height };
+                        ulong[] start = new ulong[] { (ulong)((from - From) / Meta.Tick), (ulong)(roi.Left - Meta.Frame.Left), (ulong)(roi.Top - Meta.Frame.Top) };
+                        ulong[] count = new ulong[] { (ulong)((to - from) / Meta.Tick), (ulong)roi.Width, (ulong)roi.Height };
 
                         DatasetPacket<T> dsPacket = dataset.ReadRegion<T>(start, count);
                         {
@@ -906,14 +906,14 @@ namespace Branelor.Hdf5.FileIO
                                     dims[i] = (Int32)dsPacket.Dims[i];
                                 }
 
-                                to = @from + dims[0] * ((InfoBaseAnalog)Meta).Tick; // Time
+                                to = @from + dims[0] * Meta.Tick; // Time
 
                                 // Build DataBlock
                                 DataBlockMeta fs = new DataBlockMeta();
 
                                 fs.From = from;
                                 fs.To = to;
-                                fs.Tick = ((InfoBaseAnalog)Meta).Tick;
+                                fs.Tick = Meta.Tick;
                                 fs.Region = new Frame(roi);
 
                                 fs.ConversionFactor = new long[fs.Region.Width, fs.Region.Height];

@@ -85,7 +85,7 @@ namespace Branelor.Hdf5.FileIO
 				Type       = BaseH5IO.TypeChannelEntityData,
 				TypeID     = BaseH5IO.TypeIDChannelEntityData
 			};
-			dataset = (Hdf5Dataset) group.Datasets.Add(identifier.Instance);
+			dataset = group.Datasets.Add(identifier.Instance);
 			dataset.Initialize(filter, dataType, defDims, defDimsCompressed);
 			identifier.Write(dataset);
 

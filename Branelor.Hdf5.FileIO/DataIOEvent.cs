@@ -13,7 +13,7 @@ namespace Branelor.Hdf5.FileIO
 
         public Dictionary<int, InfoEvent> Meta { get; private set; }
 
-        private ulong chunkSizeInBytes = (ulong)100;
+        private ulong chunkSizeInBytes = 100;
 
         public DataIOEvent(Dictionary<int, InfoEvent> meta)
         {
@@ -107,7 +107,7 @@ namespace Branelor.Hdf5.FileIO
             byte[] data = new byte[packetSize];
             int pos = 0;
             List<DataEvent<T>> datas = new List<DataEvent<T>>();
-            for (ulong i = (ulong)0; i < packet.Dims[0]; i++)
+            for (ulong i = 0; i < packet.Dims[0]; i++)
             {
                 Buffer.BlockCopy(packet.Data, pos, data, 0, packetSize);
                 DataEvent<T> evt = data.ToEvent<T>(this.eventSize);

@@ -99,7 +99,7 @@ namespace Branelor.Hdf5.FileIO
 
         internal void WriteData<T>(DataSegment<T> dataSegment) where T : struct
         {
-            int dataArrayCounts = (int)(from s in dataSegment.Segments
+            int dataArrayCounts = (from s in dataSegment.Segments
                                         select s.Value.Length).Distinct().Count();
             if (dataArrayCounts != 1)
             {
@@ -165,7 +165,7 @@ namespace Branelor.Hdf5.FileIO
             byte[] bytes = new byte[capacity];
             int pos = 0;
             List<DataSegment<T>> datas = new List<DataSegment<T>>();
-            for (ulong i = (ulong)0; i < packet.Dims[0]; i++) // rows count in chunk
+            for (ulong i = 0; i < packet.Dims[0]; i++) // rows count in chunk
             {
                 Buffer.BlockCopy(packet.Data, pos, bytes, 0, capacity);
                 DataSegment<T> data = this.BytesToData<T>(bytes, segmentLength, timestamps[(int)i]);

@@ -46,7 +46,7 @@ namespace Branelor.Hdf5.FileIO
 				TypeID     = BaseH5IO.TypeIDTimeValueEntityData
 			};
 
-			dataset = (Hdf5Dataset)group.Datasets.Add(identifier.Instance);
+			dataset = group.Datasets.Add(identifier.Instance);
 
 			List<int> channelIDs = new System.Collections.Generic.List<int>(Meta.Keys);
 			dataset.Initialize(filter, Meta[channelIDs[0]].GetTimeValueDataType(), defDims, maxDims, defDimsCompressed);

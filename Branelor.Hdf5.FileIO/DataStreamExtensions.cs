@@ -709,7 +709,7 @@ namespace Branelor.Hdf5.FileIO
 
             if (dsId.TypeID == BaseH5IO.TypeIDSpikeEntityMeta)
             {
-                int size = (int)dataSet.DataType.Size;
+                int size = dataSet.DataType.Size;
                 int version = (int)dataSet.Attributes[NAMEOF.Version].Value;
 
                 var data = dataSet.ReadByteArray();

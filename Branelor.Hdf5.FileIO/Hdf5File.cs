@@ -67,7 +67,7 @@ namespace Branelor.Hdf5.FileIO
             	{ throw new Hdf5FileNotFoundException ();
                 }
             long fileSettingsToUse = H5P.create (H5P.FILE_ACCESS);                        
-            int ret = H5P.set_elink_file_cache_size (fileSettingsToUse, (uint)2);
+            int ret = H5P.set_elink_file_cache_size (fileSettingsToUse, 2);
 			long fileId = H5F.open (filename, (uint)access, fileSettingsToUse);
 			ID = fileId;
 			H5P.close (fileSettingsToUse);

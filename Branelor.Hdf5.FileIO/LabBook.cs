@@ -153,7 +153,7 @@ namespace Branelor.Hdf5.FileIO
         {
             SourceFileID = Guid.Empty;          // Id of the SourceFile for checking
             RecordingDuration = -1;             // Recording Durations
-            TickUnit = new Unit(enUnit.s, (int)-6);
+            TickUnit = new Unit(enUnit.s, -6);
             MeaName = "";               // Name of MEA device
             MeaType = "";               // Type of MEA device
             MeaSN = "";                 // Serial number of MEA device

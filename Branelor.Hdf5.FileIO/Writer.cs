@@ -105,7 +105,7 @@ namespace Branelor.Hdf5.FileIO
         {
             if (h5File.Attributes.Contains("AcquisitionDuration"))
             {
-                h5File.Attributes["AcquisitionDuration"].Value = (long)duration;
+                h5File.Attributes["AcquisitionDuration"].Value = duration;
                 h5File.Attributes.Update(h5File.Attributes["AcquisitionDuration"]);
             }
 
@@ -117,11 +117,11 @@ namespace Branelor.Hdf5.FileIO
                 {
                     if (group.Attributes.Contains("Duration"))
                     {
-                        group.Attributes["Duration"].Value = (long)duration;
+                        group.Attributes["Duration"].Value = duration;
                         group.Attributes.Update(group.Attributes["Duration"]);
                     }
                     else
-                        group.Attributes.Add("Duration", (long)duration);
+                        group.Attributes.Add("Duration", duration);
                 }
             }
         }
