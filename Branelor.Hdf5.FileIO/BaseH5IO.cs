@@ -575,10 +575,7 @@ namespace Branelor.Hdf5.FileIO
 
         public void Close()
         {
-            var file = File;
-            if (file != null) {
-                file.Close();
-            }
+            File?.Close();
 
             if (h5File != null) {
                 h5File.Close();

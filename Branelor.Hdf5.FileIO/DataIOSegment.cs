@@ -123,8 +123,7 @@ namespace Branelor.Hdf5.FileIO
         {
             List<DataSegment<T>> result = new List<DataSegment<T>>();
             List<long> timestamps = new List<long>();
-            Hdf5Dataset hdf5TimestampDataset = this.timestampDataset;
-            hdf5TimestampDataset.InitReadNextChunk();
+            this.timestampDataset.InitReadNextChunk();
             do
             {
                 long[] v = this.ReadTimestampNextPackets();
@@ -190,8 +189,7 @@ namespace Branelor.Hdf5.FileIO
         private byte[] DataPacketToBytes<T>(DataSegment<T> data) where T : struct
         {
             List<byte> list = new List<byte>();
-            List<int> keys = this.channelIDs;
-            if (keys == null)
+            if (this.channelIDs == null)
             {
                 this.channelIDs = (from s in data.Segments select s.Key).OrderBy(i => i).ToList();
                 string channelIDString = string.Join(an.tb(14975), this.channelIDs.Select(c => c.ToString()));

@@ -346,8 +346,7 @@ namespace Branelor.Hdf5.FileIO
                 Type = BaseH5IO.TypeChannelEntityMeta,
                 TypeID = BaseH5IO.TypeIDChannelEntityMeta
             };
-            var dsetName = dsId.Instance;
-            var ds = group.Datasets.Add(dsetName);
+            var ds = group.Datasets.Add(dsId.Instance);
             ds.Initialize(InfoChannelDataType(), (ulong)entities.Count);
             dsId.Write(ds);
 
@@ -482,8 +481,7 @@ namespace Branelor.Hdf5.FileIO
                 Type = BaseH5IO.TypeSensorEntityMeta,
                 TypeID = BaseH5IO.TypeIDSensorEntityMeta
             };
-            var dsetName = dsId.Instance;
-            var ds = group.Datasets.Add(dsetName);
+            var ds = group.Datasets.Add(dsId.Instance);
             ds.Initialize(InfoFrameDataType(), (ulong)entities.Count);
             dsId.Write(ds);
 
@@ -554,8 +552,7 @@ namespace Branelor.Hdf5.FileIO
                 Type = BaseH5IO.TypeEventEntityMeta,
                 TypeID = BaseH5IO.TypeIDEventEntityMeta
             };
-            var dsetName = dsId.Instance;
-            var ds = group.Datasets.Add(dsetName);
+            var ds = group.Datasets.Add(dsId.Instance);
             ds.Initialize(InfoEventDataType(), (ulong)entities.Count);
             dsId.Write(ds);
 
@@ -613,8 +610,7 @@ namespace Branelor.Hdf5.FileIO
 
             Buffer.BlockCopy(array, start, data, 0, size * infoDataTypeSize);
 
-            var result = new DataStream.DataEvent<T>(id, tick, duration, false, data);
-            return result;
+            return new DataStream.DataEvent<T>(id, tick, duration, false, data);
         }
 
         public static List<Tuple<String, DataStream.enRawDataType>> GetSpikeDataType(this DataStream.InfoSpike info)
@@ -684,8 +680,7 @@ namespace Branelor.Hdf5.FileIO
                 Type = BaseH5IO.TypeSpikeEntityMeta,
                 TypeID = BaseH5IO.TypeIDSpikeEntityMeta
             };
-            var dsetName = dsId.Instance;
-            var ds = group.Datasets.Add(dsetName);
+            var ds = group.Datasets.Add(dsId.Instance);
             ds.Initialize(InfoSpikeDataType(), (ulong)entities.Count);
             dsId.Write(ds);
 
@@ -793,8 +788,7 @@ namespace Branelor.Hdf5.FileIO
                 Type = BaseH5IO.TypeTimeValueEntityMeta,
                 TypeID = BaseH5IO.TypeIDTimeValueEntityMeta
             };
-            var dsetName = dsId.Instance;
-            var ds = group.Datasets.Add(dsetName);
+            var ds = group.Datasets.Add(dsId.Instance);
             ds.Initialize(InfoTimeValueDataType(), (ulong)entities.Count);
             dsId.Write(ds);
 
@@ -837,8 +831,7 @@ namespace Branelor.Hdf5.FileIO
             start += sizeof(long);
             double value = BitConverter.ToDouble(array, start);
 
-            var result = new DataStream.DataTimeValue(id, tick, value);
-            return result;
+            return new DataStream.DataTimeValue(id, tick, value);
         }
 
         public static List<Tuple<String, DataStream.enRawDataType>> InfoSegmentDataType()
@@ -915,8 +908,7 @@ namespace Branelor.Hdf5.FileIO
                 Type = BaseH5IO.TypeSegmentEntityMeta,
                 TypeID = BaseH5IO.TypeIDSegmentEntityMeta
             };
-            var dsetName = dsId.Instance;
-            var ds = group.Datasets.Add(dsetName);
+            var ds = group.Datasets.Add(dsId.Instance);
             ds.Initialize(InfoSegmentDataType(), (ulong)entities.Count);
             dsId.Write(ds);
 

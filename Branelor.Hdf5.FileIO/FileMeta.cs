@@ -85,8 +85,7 @@ namespace Branelor.Hdf5.FileIO
             try
             {
                 int fileId = (int)file.Attributes["FileID"].Value;
-                int fileVersion = (int)file.Attributes["FileMetaVersion"].Value;
-                FileVersion = fileVersion;
+                FileVersion = (int)file.Attributes["FileMetaVersion"].Value;
                 ProgramName = (string)file.Attributes["ProgramName"].Value;
                 ProgramVersion = (string)file.Attributes["ProgramVersion"].Value;
                 DateTimeTicks = (long)file.Attributes["DateTicks"].Value;

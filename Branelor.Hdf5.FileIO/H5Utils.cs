@@ -31,8 +31,7 @@ namespace Branelor.Hdf5.FileIO
 			    return false;
 		}
 		public static string GetExternalLinkName(Hdf5Object parent, string linkName)
-        {	bool e = DeletableLink(parent, linkName);
-            if (!e)
+        {	if (!DeletableLink(parent, linkName))
                 throw new Hdf5LinkAccessException(parent.Path.FullPath + linkName + " is not an external link");
 
 			H5L.info_t linkInfo = new H5L.info_t();

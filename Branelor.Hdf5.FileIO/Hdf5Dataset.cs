@@ -170,7 +170,6 @@ namespace Branelor.Hdf5.FileIO
                     long memspace_id = HDF.PInvoke.H5S.create_simple(FileSpace.Rank, dimBufferChunk, null);
                     ulong[] currentDims = new ulong[FileSpace.Rank];
                     ulong[] mdims = new ulong[FileSpace.Rank];
-                    ulong[] maxdims = new ulong[FileSpace.Rank];
 
                     HDF.PInvoke.H5S.get_simple_extent_dims(FileSpace.FileSpaceId, currentDims, mdims);
                     if (currentDims[ndimIdx] < dimFileCounter[ndimIdx] + bufferFillRec)
@@ -190,7 +189,7 @@ namespace Branelor.Hdf5.FileIO
                     bufferFillRec = 0;
                     byteArrayAddPosition = 0;
                 }
-                catch (Exception ex) { string ms = ex.Message; }
+                catch (Exception) { }
             }
         }
 
@@ -259,7 +258,6 @@ namespace Branelor.Hdf5.FileIO
             ulong nn = packet.Dims[ndimIdx];
             ulong[] currentDims = new ulong[FileSpace.Rank];
             ulong[] mdims = new ulong[FileSpace.Rank];
-            ulong[] maxdims = new ulong[FileSpace.Rank];
 
             HDF.PInvoke.H5S.get_simple_extent_dims(FileSpace.FileSpaceId, currentDims, mdims);
             if (currentDims[ndimIdx] < dimFileCounter[ndimIdx] + nn)
@@ -307,9 +305,8 @@ namespace Branelor.Hdf5.FileIO
                         return true;
                     }
                 }
-                catch (Exception ee)
+                catch (Exception)
                 {
-                    string st = ee.Message;
                 }
             }
             return false;

@@ -419,12 +419,11 @@ namespace Branelor.Hdf5.FileIO
                         else if ("Tags" == reader.Name)
                         {
                             // the tags are stored within a csv-style list
-                            string temp = reader.ReadString();
-                            string[] temp2 = temp.Split(',');
+                            string[] tags = reader.ReadString().Split(',');
                             int c = 0;
-                            while (c < temp2.Length)
+                            while (c < tags.Length)
                             {
-                                string t = temp2[c].Trim();
+                                string t = tags[c].Trim();
                                 if (t.Length>0)
                                 {
                                     Tags.Add(t);
