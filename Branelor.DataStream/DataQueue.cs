@@ -148,7 +148,7 @@ namespace Branelor.DataStream
                 dataQueue.Clear();
             }
 
-            watchdogTimer.Change(-1, -1);
+            watchdogTimer.Change(Timeout.Infinite, Timeout.Infinite);
             watchdogTimer.Dispose();
             watchdogTimer = null;
 

@@ -182,7 +182,7 @@ namespace Branelor.Hdf5.FileIO
                     HDF.PInvoke.H5S.select_hyperslab(FileSpace.FileSpaceId, HDF.PInvoke.H5S.seloper_t.SET, dimFileCounter, null, dimFileMax, null);
 
                     GCHandle pinnedArray = GCHandle.Alloc(byteArrayAdd, GCHandleType.Pinned);
-                    HDF.PInvoke.H5D.write(DatasetId, DataType.TypeId, memspace_id, FileSpace.FileSpaceId, 0, pinnedArray.AddrOfPinnedObject());
+                    HDF.PInvoke.H5D.write(DatasetId, DataType.TypeId, memspace_id, FileSpace.FileSpaceId, HDF.PInvoke.H5P.DEFAULT, pinnedArray.AddrOfPinnedObject());
                     pinnedArray.Free();
 
                     dimFileCounter[ndimIdx] += bufferFillRec; // after write start counter has to be increased
@@ -270,7 +270,7 @@ namespace Branelor.Hdf5.FileIO
             HDF.PInvoke.H5S.select_hyperslab(FileSpace.FileSpaceId, HDF.PInvoke.H5S.seloper_t.SET, dimFileCounter, null, dimFileMax, null);
 
             GCHandle pinnedArray = GCHandle.Alloc(packet.Data, GCHandleType.Pinned);
-            HDF.PInvoke.H5D.write(DatasetId, DataType.TypeId, memspace_id, FileSpace.FileSpaceId, 0, pinnedArray.AddrOfPinnedObject());
+            HDF.PInvoke.H5D.write(DatasetId, DataType.TypeId, memspace_id, FileSpace.FileSpaceId, HDF.PInvoke.H5P.DEFAULT, pinnedArray.AddrOfPinnedObject());
             pinnedArray.Free();
             dimFileCounter[ndimIdx] += nn; // after write start counter has to be increased
         }
@@ -289,7 +289,7 @@ namespace Branelor.Hdf5.FileIO
                 try
                 {
                     state = State.OPEN;
-                    long dataset = HDF.PInvoke.H5D.open(GroupId, OwnPath.FullPath, 0);
+                    long dataset = HDF.PInvoke.H5D.open(GroupId, OwnPath.FullPath, HDF.PInvoke.H5P.DEFAULT);
                     if (dataset > 0)
                     {
                         DatasetId = dataset;
@@ -376,7 +376,7 @@ namespace Branelor.Hdf5.FileIO
             HDF.PInvoke.H5S.select_hyperslab(FileSpace.FileSpaceId, HDF.PInvoke.H5S.seloper_t.SET, dimFileCounter, null, dimFileMax, null);
 
             GCHandle pinnedArray = GCHandle.Alloc(byteArrayAdd, GCHandleType.Pinned);
-            int res = HDF.PInvoke.H5D.read(DatasetId, DataType.TypeId, memspace_id, FileSpace.FileSpaceId, 0, pinnedArray.AddrOfPinnedObject());
+            int res = HDF.PInvoke.H5D.read(DatasetId, DataType.TypeId, memspace_id, FileSpace.FileSpaceId, HDF.PInvoke.H5P.DEFAULT, pinnedArray.AddrOfPinnedObject());
             pinnedArray.Free();
             if (res < 0)
                 return null;
@@ -392,7 +392,7 @@ namespace Branelor.Hdf5.FileIO
                 byteArrayAdd = new byte[(long)FileSpace.Items * DataType.Size];
 
             GCHandle pinnedArray = GCHandle.Alloc(byteArrayAdd, GCHandleType.Pinned);
-            HDF.PInvoke.H5D.read(DatasetId, DataType.TypeId, 0, 0, 0, pinnedArray.AddrOfPinnedObject());   // read whole dataset
+            HDF.PInvoke.H5D.read(DatasetId, DataType.TypeId, 0, 0, HDF.PInvoke.H5P.DEFAULT, pinnedArray.AddrOfPinnedObject());   // read whole dataset
             pinnedArray.Free();
             return new DatasetPacket<byte>(byteArrayAdd, FileSpace.Dims);
         }
@@ -428,7 +428,7 @@ namespace Branelor.Hdf5.FileIO
             HDF.PInvoke.H5S.select_hyperslab(FileSpace.FileSpaceId, HDF.PInvoke.H5S.seloper_t.SET, fileStart, null, fileCount, null);
 
             GCHandle pinnedArray = GCHandle.Alloc(byteArrayAdd, GCHandleType.Pinned);
-            int res = HDF.PInvoke.H5D.read(DatasetId, DataType.TypeId, mspace_id, FileSpace.FileSpaceId, 0, pinnedArray.AddrOfPinnedObject());
+            int res = HDF.PInvoke.H5D.read(DatasetId, DataType.TypeId, mspace_id, FileSpace.FileSpaceId, HDF.PInvoke.H5P.DEFAULT, pinnedArray.AddrOfPinnedObject());
             pinnedArray.Free();
             if (res < 0)
                 return null;
@@ -488,7 +488,7 @@ namespace Branelor.Hdf5.FileIO
                     HDF.PInvoke.H5P.set_deflate(plist, (uint)gzip.CompressionLevel);
                 }
             }
-            long pLink = 0; long pAccess = 0;
+            long pLink = HDF.PInvoke.H5P.DEFAULT; long pAccess = HDF.PInvoke.H5P.DEFAULT;
             long datasetId = HDF.PInvoke.H5D.create(GroupId, OwnPath.FullPath, type, space, pLink, plist, pAccess);
             HDF.PInvoke.H5P.close(pLink);
             HDF.PInvoke.H5P.close(plist);

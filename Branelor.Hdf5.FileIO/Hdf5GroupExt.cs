@@ -112,7 +112,7 @@ namespace Branelor.Hdf5.FileIO {
 		/// <returns></returns>
 		public static Hdf5Group OpenGroup(long _groupId, Hdf5Path _path, string _name) {
 			Hdf5Path path = _path.Append(_name);
-			long newGroupId = H5G.create(_groupId, path.FullPath, 0);
+			long newGroupId = H5G.create(_groupId, path.FullPath, H5P.DEFAULT);
 			if (newGroupId > 0) {
 				Hdf5Group result = new Hdf5Group(_groupId, newGroupId, path.FullPath);
 				H5G.close(newGroupId);
