@@ -9,12 +9,12 @@ namespace Branelor.DataInterface
     public int valBefore { get; set; }
     public int valAfter { get; set; }
 
-    public DigiToEventInfo(int k, int l, int m, int n)
+    public DigiToEventInfo(int index, int id, int valBefore, int valAfter)
     {
-      this.index = k;
-      this.id = l;
-      this.valBefore = m;
-      this.valAfter = n;
+      this.index = index;
+      this.id = id;
+      this.valBefore = valBefore;
+      this.valAfter = valAfter;
     }
 
   }

@@ -1380,9 +1380,9 @@ namespace Branelor.DataInterface
         
         private void SetupStreamsAndDatablockSegmentsAndTimeStamp(StreamSettings streamSettings, List<int> hardwareIdsFromFile, RecordingHeader recordingHeader)
         {
-            var sst = GetStreamTypeFromStreamID(streamSettings.StreamID.StreamType, streamSettings.StreamID.SpecificType);
+            var analogSubType = GetStreamTypeFromStreamID(streamSettings.StreamID.StreamType, streamSettings.StreamID.SpecificType);
             recordingHeader.AddAnalogStream(streamSettings.StreamID.Guid, streamSettings.InfoStream.SourceStream,
-                sst, streamSettings.InfoStream.Label);
+                analogSubType, streamSettings.InfoStream.Label);
             foreach(var hardwareId in hardwareIdsFromFile)
             {
                 if(streamSettings.ChannelStateMap.ChannelIDs[hardwareId] == ChannelStateMap.EnChannelState.Stored)
@@ -1395,29 +1395,29 @@ namespace Branelor.DataInterface
 
         private enAnalogSubType GetStreamTypeFromStreamID(EnStreamType streamType, EnStreamSpecificType specificType)
         {
-            var dss = enAnalogSubType.ElectrodeRaw;
+            var analogSubType = enAnalogSubType.ElectrodeRaw;
             switch(specificType)
             {
                 case EnStreamSpecificType.ContinuousRawElectrodeDataStream:
-                    dss = enAnalogSubType.ElectrodeRaw;
+                    analogSubType = enAnalogSubType.ElectrodeRaw;
                     break;
                 case EnStreamSpecificType.ContinuousRawAuxiliaryAnalogDataStream:
-                    dss = enAnalogSubType.AuxiliaryRaw;
+                    analogSubType = enAnalogSubType.AuxiliaryRaw;
                     break;
                 case EnStreamSpecificType.ContinuousRawDigitalDataStream:
-                    dss = enAnalogSubType.DigitalInput;
+                    analogSubType = enAnalogSubType.DigitalInput;
                     break;
                 case EnStreamSpecificType.ContinuousFilterDataStream:
                     if(streamType == EnStreamType.ContinuousRawDataStream)
                     {
-                        dss = enAnalogSubType.ElectrodeRaw;
+                        analogSubType = enAnalogSubType.ElectrodeRaw;
                     } else if(streamType == EnStreamType.AuxiliaryRawDataStream)
                     {
-                        dss = enAnalogSubType.AuxiliaryRaw;
+                        analogSubType = enAnalogSubType.AuxiliaryRaw;
                     }
                     break;
             }
-            return dss;
+            return analogSubType;
         }
         #region IRawDataReader Members
 

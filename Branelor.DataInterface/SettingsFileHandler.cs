@@ -385,10 +385,10 @@ namespace Branelor.DataInterface
             recorderSettings.RecorderDataFileSettings.StartTriggerType = et;
           }
         }
-        XElement en = startTrigger.Element("EventStreamIDStart")?.Element("Guid");
-        if (en != null)
+        XElement guidElement = startTrigger.Element("EventStreamIDStart")?.Element("Guid");
+        if (guidElement != null)
         {
-          Guid guid = Guid.Parse(en.Value);
+          Guid guid = Guid.Parse(guidElement.Value);
           recorderSettings.RecorderDataFileSettings.StartTriggerStreamGuid = guid;
         }
       }
@@ -408,10 +408,10 @@ namespace Branelor.DataInterface
             recorderSettings.RecorderDataFileSettings.StopTriggerType = et;
           }
         }
-        XElement en = stopTrigger.Element("EventStreamIDStop")?.Element("Guid");
-        if (en != null)
+        XElement guidElement = stopTrigger.Element("EventStreamIDStop")?.Element("Guid");
+        if (guidElement != null)
         {
-          Guid guid = Guid.Parse(en.Value);
+          Guid guid = Guid.Parse(guidElement.Value);
           recorderSettings.RecorderDataFileSettings.StopTriggerStreamGuid = guid;
         }
       }

@@ -64,8 +64,8 @@ namespace NorneMex.Core.Ports
       if (multiplicity == EnPortMultiplicity.Dual)
       {
         // The instrument needs: timestamps and segments at the same time
-        MultiDataInPort newPortDll = new MultiDataInPort(new PortID(parentInstrument, Streams.EnStreamType.CombinedTimestampsAndSegments, Streams.EnStreamSpecificType.DontCare, Port.EnPortType.Input), multiplicity);
-        ports.Add(newPortDll);
+        MultiDataInPort newPort = new MultiDataInPort(new PortID(parentInstrument, Streams.EnStreamType.CombinedTimestampsAndSegments, Streams.EnStreamSpecificType.DontCare, Port.EnPortType.Input), multiplicity);
+        ports.Add(newPort);
       }
       else // EnPortMultiplicity.Single
       {

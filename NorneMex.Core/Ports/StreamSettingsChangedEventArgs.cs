@@ -24,11 +24,11 @@ namespace NorneMex.Core.Ports
     /// </summary>
     /// <param name="settings">The stream settings that have been changed</param>
     /// <param name="sourcePort">The port from which the settings have been sent</param>
-    /// <param name="a">The action that has been performed to change the settings</param>
-    public StreamSettingsChangedEventArgs(StreamSettings settings, DataOutPort sourcePort, EnStreamSettingsChangedAction a)
+    /// <param name="changedAction">The action that has been performed to change the settings</param>
+    public StreamSettingsChangedEventArgs(StreamSettings settings, DataOutPort sourcePort, EnStreamSettingsChangedAction changedAction)
     {
       StreamSettings = settings;
-      ChangedAction = a;
+      ChangedAction = changedAction;
       SourcePort = sourcePort;
     }
 

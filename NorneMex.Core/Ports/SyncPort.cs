@@ -101,7 +101,7 @@ namespace NorneMex.Core.Ports
             return result;
         }
 
-        public void HandleConnectToOutPort(IMultichannelSuiteInstrument inInstrument, SyncPort outPort, bool b)
+        public void HandleConnectToOutPort(IMultichannelSuiteInstrument inInstrument, SyncPort outPort, bool isFromDeserialize)
         {
             ++numberOfConnections;
             outPort.EvtOutPortMessage += OnEvtOutPortMessageHandler;

@@ -71,9 +71,9 @@ namespace NorneMex.Core.Instruments.Accessories
             }
         }
 
-        private void RemoveStartEventsBefore(long da)
+        private void RemoveStartEventsBefore(long timestamp)
         {
-            while (this.startTriggerEventQueue.TryPeek(out var ts) && ts.Item1 < da)
+            while (this.startTriggerEventQueue.TryPeek(out var ts) && ts.Item1 < timestamp)
             {
                 this.startTriggerEventQueue.TryDequeue(out ts);
             }

@@ -112,12 +112,12 @@ namespace NorneMex.Core.Instruments.Accessories
             return intervals;
         }
 
-        private void RemoveStartEventsBefore(long da)
+        private void RemoveStartEventsBefore(long timestamp)
         {
             long last;
             do
             {
-                last = GetStartTimestamp(da);
+                last = GetStartTimestamp(timestamp);
             } while (last != -1);
         }
 
