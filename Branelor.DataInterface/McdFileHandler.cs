@@ -1906,8 +1906,7 @@ namespace Branelor.DataInterface
                     t.Dispose();
                     var segmentLast = !MoveToNextEmittingBufferId(stream, bufferID);
                     var chunkData = new Dictionary<int, int[]>(){{bufferID, dataInt}};
-                    var y = new DataSegment<int>(segmentID, timestamp / 10, segmentLast, chunkData, 0) as DataSegment<T>;
-                    return y;
+                    return new DataSegment<int>(segmentID, timestamp / 10, segmentLast, chunkData, 0) as DataSegment<T>;
                 }
 
                 throw new NotSupportedException();
@@ -1980,8 +1979,7 @@ namespace Branelor.DataInterface
         }
         private bool MoveToNextTriggerEvent(Guid streamGuid, int bufferID)
         {
-            var reply = evtTriggerNet[streamGuid].Next();
-            return reply;
+            return evtTriggerNet[streamGuid].Next();
         }
         #region  Converting digital raw data into bit events
 
@@ -2123,8 +2121,7 @@ namespace Branelor.DataInterface
                         valueToReturn[1] = trial;
                         valueToReturn[2] = stimulus;
                     }
-                    var y = new DataEvent<int>(eventID, timestamp / 10, 0, segmentLast, valueToReturn) as DataEvent<T>;
-                    return y;
+                    return new DataEvent<int>(eventID, timestamp / 10, 0, segmentLast, valueToReturn) as DataEvent<T>;
                 }
 
                 throw new NotSupportedException();

@@ -51,8 +51,7 @@ namespace NorneMex.Core.Streams
         /// </summary>
         public SampledDataSettings Copy()
         {
-            var copy = (SampledDataSettings)MemberwiseClone();
-            return copy;
+            return (SampledDataSettings)MemberwiseClone();
         }
 
         private Int64 Power(Int32 b, UInt32 e)

@@ -38,8 +38,7 @@ namespace NorneMex.Core.Streams
 
         public StreamID Copy()
         {
-            var clone = new StreamID() { Guid = this.Guid, SourceInstrumentID = this.SourceInstrumentID?.Copy(), StreamType = this.StreamType, SpecificType = this.SpecificType, Name = this.Name };
-            return clone;
+            return new StreamID() { Guid = this.Guid, SourceInstrumentID = this.SourceInstrumentID?.Copy(), StreamType = this.StreamType, SpecificType = this.SpecificType, Name = this.Name };
         }
         
         public static ResultTuple FromXmlString(string xmlString, out StreamID streamID)
