@@ -302,7 +302,7 @@ namespace Branelor.DataInterface
 
     private DataEvent<T> CreateDataEvent<T>(int id, Tuple<long, long> currentEvent, bool last) where T : struct
     {
-      return new DataEvent<int>(id, currentEvent.Item1, currentEvent.Item2, last, (int[]) null) as DataEvent<T>;
+      return new DataEvent<int>(id, currentEvent.Item1, currentEvent.Item2, last, null) as DataEvent<T>;
     }
 
     public DataSegment<T> ReadNextSegment<T>(Guid stream, int segmentID, int typeSize) where T : struct

@@ -312,7 +312,7 @@ namespace Branelor.DataInterface
         {
             foreach (var item in AllSettings)
             {
-                if (item is SampledDataStreamSettings && (((SampledDataStreamSettings)item).StreamID.StreamType == EnStreamType.Segment))
+                if (item is SampledDataStreamSettings && (item.StreamID.StreamType == EnStreamType.Segment))
                     return true;
             }
             return false;

@@ -222,7 +222,7 @@ namespace NorneMex.Core.Ports
 
     private List<Port> FindAll(Streams.EnStreamType portStreamType)
     {
-      return ports.FindAll(p => p is DataOutPort && ((DataOutPort)p).ID.StreamType == portStreamType);
+      return ports.FindAll(p => p is DataOutPort && p.ID.StreamType == portStreamType);
     }
 
     /// <summary>
