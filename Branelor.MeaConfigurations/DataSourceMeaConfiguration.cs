@@ -11,7 +11,7 @@ namespace Branelor.MeaConfigurations
 {
     public class DataSourceMeaConfiguration
     {
-        private LayoutRegistry supportedData;
+        private LayoutRegistry layoutRegistry;
 
         public enum EnLayoutUsage
         {
@@ -39,7 +39,7 @@ namespace Branelor.MeaConfigurations
 
         public DeviceResult Load(DeviceID deviceID, string configFilePath)
         {
-            supportedData = new LayoutRegistry();
+            layoutRegistry = new LayoutRegistry();
             string filePath = Path.Combine(configFilePath, "MeaConfigurations.xml");
 
             DeviceResult result;
@@ -197,7 +197,7 @@ namespace Branelor.MeaConfigurations
                     {
                         if (attr.Name == "Usage")
                         {
-                            usage = StringForEnLayoutUsage(attr.Value);
+                            usage = ParseLayoutUsage(attr.Value);
                         }
                     }
                     
@@ -248,7 +248,7 @@ namespace Branelor.MeaConfigurations
             return true;
         }
         
-        private EnLayoutUsage StringForEnLayoutUsage(string val)
+        private EnLayoutUsage ParseLayoutUsage(string val)
         {
             switch (val)
             {
@@ -283,7 +283,7 @@ namespace Branelor.MeaConfigurations
                 return result;
             }
             
-            supportedData.AddLayout(layout, adapterType, connectorName, numberOfChannels, usage);
+            layoutRegistry.AddLayout(layout, adapterType, connectorName, numberOfChannels, usage);
             return result;
         }
 
@@ -297,7 +297,7 @@ namespace Branelor.MeaConfigurations
             {
                 foreach (var element in result.Item2)
                 {
-                    supportedData.InsertLayout(element);
+                    layoutRegistry.InsertLayout(element);
                 }
             }
         }
@@ -381,7 +381,7 @@ namespace Branelor.MeaConfigurations
             {
                 if (id != string.Empty)
                 {
-                    var layout = supportedData.FindLayoutById(id);
+                    var layout = layoutRegistry.FindLayoutById(id);
                     if (null != layout)
                     {
                         subList.Add(layout);
@@ -398,27 +398,27 @@ namespace Branelor.MeaConfigurations
 
         public MeaLayout GetDefaultMeaLayout()
         {
-            return supportedData.GetFirstLayout();
+            return layoutRegistry.GetFirstLayout();
         }
 
         public MeaLayout GetDefaultMeaLayout(DeviceID.EnAdapterType adapterType, int numberOfChannels)
         {
-            return supportedData.FindLayoutByAdapter(adapterType, numberOfChannels);
+            return layoutRegistry.FindLayoutByAdapter(adapterType, numberOfChannels);
         }
 
         public MeaLayout GetDefaultLinearLayout()
         {
-            return supportedData.FindFirstLayoutOfArrayTypeOne();
+            return layoutRegistry.FindFirstMultiElectrodeLayout();
         }
 
-        public MeaLayout GetDefaultLayoutLayout()
+        public MeaLayout GetDefaultMultiWellLayout()
         {
-            return supportedData.FindFirstLayoutOfArrayTypeTwo();
+            return layoutRegistry.FindFirstMultiWellLayout();
         }
 
         public MeaLayout GetDefaultLayoutForChannels(int numChannels, bool isW14Plus2 = false)
         {
-            return supportedData.FindLayoutByHardwareId(numChannels, isW14Plus2);
+            return layoutRegistry.FindLayoutByChannelCount(numChannels, isW14Plus2);
         }
 
         public static MeaLayout GetDynamicWirelessLayout(bool valid, string name, string usageLabel, MultiLinearLayoutInfo multiLinear, bool withMultiWell)
@@ -429,32 +429,32 @@ namespace Branelor.MeaConfigurations
 
         public MeaLayout GetPredefinedMeaLayoutFromID(string meaID)
         {
-            return supportedData.FindLayoutById(meaID);
+            return layoutRegistry.FindLayoutById(meaID);
         }
 
         public List<(string Id, string Label, string EleType, int Channels)> GetAvailableMeaIDs(EnLayoutUsage layoutUsage)
         {
-            List<(string Id, string Label, string EleType, int Channels)> result = supportedData.GetLayoutInfosForUsage(layoutUsage);
+            List<(string Id, string Label, string EleType, int Channels)> result = layoutRegistry.GetLayoutInfosForUsage(layoutUsage);
             return result;
         }
         
         public List<(string Id, string Label, string EleType, int Channels)> GetAvailableMeaIDsForChannels(int numChannels, EnLayoutUsage layoutUsage)
         {
-            List<(string Id, string Label, string EleType, int Channels)> result = supportedData.GetLayoutInfosByHardwareId(numChannels, layoutUsage);
+            List<(string Id, string Label, string EleType, int Channels)> result = layoutRegistry.GetLayoutInfosByChannelCount(numChannels, layoutUsage);
             return result;
         }
 
         public List<(string Id, string Label, string EleType, int Channels)> GetAvailableLinearMeaIDs(EnLayoutUsage layoutUsage)
         {
             List<(string Id, string Label, string EleType, int Channels)> result =
-                supportedData.GetLayoutInfosWithPrefix(layoutUsage);
+                layoutRegistry.GetLayoutInfosWithPrefix(layoutUsage);
 
             return result;
         }
         public List<(string Id, string Label, string EleType, int Channels)> GetAvailableLayoutMeaIDs(EnLayoutUsage layoutUsage)
         {
             List<(string Id, string Label, string EleType, int Channels)> result =
-                supportedData.GetLayoutInfosOfArrayType(layoutUsage);
+                layoutRegistry.GetLayoutInfosOfArrayType(layoutUsage);
 
             return result;
         }

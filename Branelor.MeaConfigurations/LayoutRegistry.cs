@@ -8,19 +8,19 @@ namespace Branelor.MeaConfigurations;
 
 internal class LayoutRegistry
 {
-    private readonly List<(MeaLayout config, (DeviceID.EnAdapterType adapterType, string layoutFile, int adcResolution, DataSourceMeaConfiguration.EnLayoutUsage layoutUsageFilterSet))> configurations;
+    private readonly List<(MeaLayout config, (DeviceID.EnAdapterType adapterType, string electrodeType, int numberOfChannels, DataSourceMeaConfiguration.EnLayoutUsage usage))> configurations;
 
     public LayoutRegistry()
     {
-        configurations = new List<(MeaLayout config, (DeviceID.EnAdapterType adapterType, string layoutFile, int adcResolution, DataSourceMeaConfiguration.EnLayoutUsage layoutUsageFilterSet))>();
+        configurations = new List<(MeaLayout config, (DeviceID.EnAdapterType adapterType, string electrodeType, int numberOfChannels, DataSourceMeaConfiguration.EnLayoutUsage usage))>();
     }
 
-    public void AddLayout(MeaLayout config, DeviceID.EnAdapterType adapterType, string layoutFile, int adcResolution, DataSourceMeaConfiguration.EnLayoutUsage layoutUsageFilterSet)
+    public void AddLayout(MeaLayout config, DeviceID.EnAdapterType adapterType, string electrodeType, int numberOfChannels, DataSourceMeaConfiguration.EnLayoutUsage usage)
     {
-        configurations.Add((config, (adapterType, layoutFile, adcResolution, layoutUsageFilterSet)));
+        configurations.Add((config, (adapterType, electrodeType, numberOfChannels, usage)));
     }
 
-    public void InsertLayout((MeaLayout config, (DeviceID.EnAdapterType adapterType, string layoutFile, int adcResolution, DataSourceMeaConfiguration.EnLayoutUsage layoutUsageFilterSet)) newConfig)
+    public void InsertLayout((MeaLayout config, (DeviceID.EnAdapterType adapterType, string electrodeType, int numberOfChannels, DataSourceMeaConfiguration.EnLayoutUsage usage)) newConfig)
     {
         configurations.Insert(0, newConfig);
     }
@@ -36,19 +36,19 @@ internal class LayoutRegistry
         return configurations[0].config;
     }
 
-    public MeaLayout FindLayoutByAdapter(DeviceID.EnAdapterType adapterType, int index)
+    public MeaLayout FindLayoutByAdapter(DeviceID.EnAdapterType adapterType, int numberOfChannels)
     {
         foreach (var conf in configurations)
         {
             if (conf.Item2.adapterType != adapterType) continue;
-            if (conf.Item2.adcResolution != index) continue;
+            if (conf.Item2.numberOfChannels != numberOfChannels) continue;
 
             return conf.config;
         }
         return configurations[0].config;
     }
 
-    public MeaLayout FindFirstLayoutOfArrayTypeOne()
+    public MeaLayout FindFirstMultiElectrodeLayout()
     {
         foreach (var conf in configurations)
         {
@@ -60,7 +60,7 @@ internal class LayoutRegistry
         return null;
     }
 
-    public MeaLayout FindFirstLayoutOfArrayTypeTwo()
+    public MeaLayout FindFirstMultiWellLayout()
     {
         foreach (var conf in configurations)
         {
@@ -83,7 +83,7 @@ internal class LayoutRegistry
         var ret = new List<(string name, string arrayName, string icon, int nArrays)>();
         foreach (var config in configurations)
         {
-            if (!MaskLayoutUsage(layoutUsage, config.Item2.layoutUsageFilterSet))
+            if (!MaskLayoutUsage(layoutUsage, config.Item2.usage))
                 continue;
 
             int nArrays;
@@ -109,7 +109,7 @@ internal class LayoutRegistry
         {
             if (!config.config.MeaID.StartsWith("Multi-ELectrode"))
                 continue;
-            if (!MaskLayoutUsage(layoutUsage, config.Item2.layoutUsageFilterSet))
+            if (!MaskLayoutUsage(layoutUsage, config.Item2.usage))
                 continue;
             int nArrays;
             if (config.config.MultiWellInfo != null)
@@ -134,7 +134,7 @@ internal class LayoutRegistry
         {
             if (config.config.ArrayTypeName != "Multi-Well")
                 continue;
-            if (!MaskLayoutUsage(layoutUsage, config.Item2.layoutUsageFilterSet))
+            if (!MaskLayoutUsage(layoutUsage, config.Item2.usage))
                 continue;
             int nArrays;
             if (config.config.MultiWellInfo != null)
@@ -204,11 +204,11 @@ internal class LayoutRegistry
 
 
 
-    public MeaLayout FindLayoutByHardwareId(int index, bool multiWell)
+    public MeaLayout FindLayoutByChannelCount(int numberOfChannels, bool multiWell)
     {
         foreach (var config in configurations)
         {
-            if (config.Item2.adcResolution != index)
+            if (config.Item2.numberOfChannels != numberOfChannels)
                 continue;
 
             if (multiWell)
@@ -229,15 +229,15 @@ internal class LayoutRegistry
         return null;
     }
 
-    public List<(string name, string arrayName, string icon, int nArrays)> GetLayoutInfosByHardwareId(int index, DataSourceMeaConfiguration.EnLayoutUsage layoutUsage)
+    public List<(string name, string arrayName, string icon, int nArrays)> GetLayoutInfosByChannelCount(int numberOfChannels, DataSourceMeaConfiguration.EnLayoutUsage layoutUsage)
     {
         var ret = new List<(string name, string arrayName, string icon, int nArrays)>();
         foreach (var config in configurations)
         {
-            if (config.Item2.adcResolution != index)
+            if (config.Item2.numberOfChannels != numberOfChannels)
                 continue;
 
-            if (!MaskLayoutUsage(layoutUsage, config.Item2.layoutUsageFilterSet))
+            if (!MaskLayoutUsage(layoutUsage, config.Item2.usage))
                 continue;
 
             int nArrays;
