@@ -144,8 +144,8 @@ namespace Branelor.MeaConfigurations
                 {
                     var hwid = electrode.Key;
                     int jj = 0;
-                    var arrayIndex = ii;
-                    ChannelRouting.Add(hwid, new MultiWellID(jj, arrayIndex));
+                    var electrodeIndex = ii;
+                    ChannelRouting.Add(hwid, new MultiWellID(jj, electrodeIndex));
                 }
                 ii++;
             }

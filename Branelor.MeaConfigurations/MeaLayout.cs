@@ -1226,13 +1226,13 @@ namespace Branelor.MeaConfigurations
         /// <returns></returns>
         public DisplayElectrodeArrayLayout GetDisplayElectrodeArrayLayout(int arrayIndex)
         {
-            DisplayElectrodeArrayLayout displAyout = new DisplayElectrodeArrayLayout();
+            DisplayElectrodeArrayLayout displayLayout = new DisplayElectrodeArrayLayout();
             
 
             foreach (MeaElectrode meaElectrode in GetElectrodesForArray(arrayIndex))
             {
                 meaElectrode.SetHardwareID(meaElectrode.HardwareID);
-                displAyout.AddElectrode(meaElectrode.HardwareID, meaElectrode);
+                displayLayout.AddElectrode(meaElectrode.HardwareID, meaElectrode);
             }
 
             if (MultiWellInfo != null 
@@ -1240,11 +1240,11 @@ namespace Branelor.MeaConfigurations
                 && MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos != null 
                 && arrayIndex < MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos.Count)
             {
-                displAyout.DisplayLayoutRows = MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[arrayIndex].DisplayGridRows;
-                displAyout.DisplayLayoutColumns = MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[arrayIndex].DisplayGridColumns;
+                displayLayout.DisplayLayoutRows = MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[arrayIndex].DisplayGridRows;
+                displayLayout.DisplayLayoutColumns = MultiWellInfo.MultiwellArrayInfo.ElectrodeArrayInfos[arrayIndex].DisplayGridColumns;
             }
 
-            return displAyout;
+            return displayLayout;
         }
 
         /// <summary>

@@ -60,13 +60,13 @@ namespace Branelor.MeaConfigurations
             var newMultiWellInfo = new MultiWellInfo() {ChannelRoutingName = this.ChannelRoutingName};
             newMultiWellInfo.ChannelRouting = this.ChannelRouting.CopyAndSwap(swapArrayIndex, hwidsSwapArray);
 
-            var firstElectrodeIndex = this.MultiwellArrayInfo.ElectrodeArrayInfos[swapArrayIndex].ArrayGridColumn;
-            var lastElectrodeIndex = this.MultiwellArrayInfo.ElectrodeArrayInfos[swapArrayIndex].ArrayGridRow;
+            var arrayGridColumn = this.MultiwellArrayInfo.ElectrodeArrayInfos[swapArrayIndex].ArrayGridColumn;
+            var arrayGridRow = this.MultiwellArrayInfo.ElectrodeArrayInfos[swapArrayIndex].ArrayGridRow;
             var name = this.MultiwellArrayInfo.ElectrodeArrayInfos[swapArrayIndex].ArrayName;
             var labelPrefix = this.MultiwellArrayInfo.ElectrodeArrayInfos[swapArrayIndex].ArrayLabelPrefix;
             var type = this.MultiwellArrayInfo.ElectrodeArrayInfos[swapArrayIndex].ArrayCreationType;
-            var oldElectrodeInfo = new ElectrodeArrayInfo(swapArrayIndex, name, labelPrefix, type, firstElectrodeIndex, lastElectrodeIndex, swapArrayCols, swapArrayRows);
-            newMultiWellInfo.MultiwellArrayInfo = this.MultiwellArrayInfo.CopyAndSwap(swapArrayIndex, oldElectrodeInfo);
+            var swappedArrayInfo = new ElectrodeArrayInfo(swapArrayIndex, name, labelPrefix, type, arrayGridColumn, arrayGridRow, swapArrayCols, swapArrayRows);
+            newMultiWellInfo.MultiwellArrayInfo = this.MultiwellArrayInfo.CopyAndSwap(swapArrayIndex, swappedArrayInfo);
             return newMultiWellInfo;
         }
 

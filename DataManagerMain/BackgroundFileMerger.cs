@@ -557,19 +557,19 @@ namespace DataManagerMain
                         }
                     }
                     
-                    var baseChannels = streamSetting.ChannelStateMap.ChannelIDs.Keys.ToList();
+                    var channels = streamSetting.ChannelStateMap.ChannelIDs.Keys.ToList();
+                    channels.Sort();
+                    var baseChannels = baseStreamSetting.ChannelStateMap.ChannelIDs.Keys.ToList();
                     baseChannels.Sort();
-                    var Channels = baseStreamSetting.ChannelStateMap.ChannelIDs.Keys.ToList();
-                    Channels.Sort();
 
                     // this should actually not occur, since we check for the same StreamSettings
-                    if (!baseChannels.SequenceEqual(Channels))
+                    if (!baseChannels.SequenceEqual(channels))
                     {
                         errorMessage =  "Number of channels in file " + fileInfo.FileName + " are different from preceding file(s)";
                         return false;
                     }
 
-                    foreach (var channelId in baseChannels)
+                    foreach (var channelId in channels)
                     {
                         if (streamSetting.ChannelStateMap.ChannelIDs[channelId] !=
                             baseStreamSetting.ChannelStateMap.ChannelIDs[channelId])
@@ -620,26 +620,26 @@ namespace DataManagerMain
                             return false;
                         }
 
-                        foreach (KeyValuePair<string, List<MultiLinearLayoutInfo.MultiLinearChannel>> baseMultiLinear in streamSetting.MeaLayout.MultiWellInfo.MultiLinearLayoutInfo.MultiLinear)
+                        foreach (KeyValuePair<string, List<MultiLinearLayoutInfo.MultiLinearChannel>> multiLinearEntry in streamSetting.MeaLayout.MultiWellInfo.MultiLinearLayoutInfo.MultiLinear)
                         {
-                            if (!baseStreamSetting.MeaLayout.MultiWellInfo.MultiLinearLayoutInfo.MultiLinear.ContainsKey(baseMultiLinear.Key))
+                            if (!baseStreamSetting.MeaLayout.MultiWellInfo.MultiLinearLayoutInfo.MultiLinear.ContainsKey(multiLinearEntry.Key))
                             {
                                 errorMessage = "Headstages serial numbers in file " + fileInfo.FileName + " are different from preceding file(s)";
                                 return false;
                             }
 
-                            if (baseMultiLinear.Value.Count != baseStreamSetting.MeaLayout.MultiWellInfo.MultiLinearLayoutInfo.MultiLinear[baseMultiLinear.Key].Count)
+                            if (multiLinearEntry.Value.Count != baseStreamSetting.MeaLayout.MultiWellInfo.MultiLinearLayoutInfo.MultiLinear[multiLinearEntry.Key].Count)
                             {
                                 errorMessage = "Number of channels for headstage(s) in file " + fileInfo.FileName + " is(are) different from preceding file(s)";
                                 return false;
                             }
 
-                            for (int index = 0; index < baseMultiLinear.Value.Count; ++index)
+                            for (int index = 0; index < multiLinearEntry.Value.Count; ++index)
                             {
-                                if (baseMultiLinear.Value[index].ChannelName != baseStreamSetting.MeaLayout.MultiWellInfo.MultiLinearLayoutInfo.MultiLinear[baseMultiLinear.Key][index].ChannelName ||
-                                    baseMultiLinear.Value[index].EnElectrodeType != baseStreamSetting.MeaLayout.MultiWellInfo.MultiLinearLayoutInfo.MultiLinear[baseMultiLinear.Key][index].EnElectrodeType ||
-                                    baseMultiLinear.Value[index].HwID != baseStreamSetting.MeaLayout.MultiWellInfo.MultiLinearLayoutInfo.MultiLinear[baseMultiLinear.Key][index].HwID ||
-                                    baseMultiLinear.Value[index].Offset != baseStreamSetting.MeaLayout.MultiWellInfo.MultiLinearLayoutInfo.MultiLinear[baseMultiLinear.Key][index].Offset)
+                                if (multiLinearEntry.Value[index].ChannelName != baseStreamSetting.MeaLayout.MultiWellInfo.MultiLinearLayoutInfo.MultiLinear[multiLinearEntry.Key][index].ChannelName ||
+                                    multiLinearEntry.Value[index].EnElectrodeType != baseStreamSetting.MeaLayout.MultiWellInfo.MultiLinearLayoutInfo.MultiLinear[multiLinearEntry.Key][index].EnElectrodeType ||
+                                    multiLinearEntry.Value[index].HwID != baseStreamSetting.MeaLayout.MultiWellInfo.MultiLinearLayoutInfo.MultiLinear[multiLinearEntry.Key][index].HwID ||
+                                    multiLinearEntry.Value[index].Offset != baseStreamSetting.MeaLayout.MultiWellInfo.MultiLinearLayoutInfo.MultiLinear[multiLinearEntry.Key][index].Offset)
                                 {
                                     errorMessage =
                                         "Channels for headstage(s) in file " + fileInfo.FileName + " is(are) different from preceding file(s)";

@@ -20,8 +20,8 @@ namespace DataManagerMain
                 string strDuration;
                 if (CmosMeaDuration != -1)
                 {
-                    Decimal durationInUs = (Decimal)CmosMeaDuration / 1000000;
-                    strDuration = string.Format("{0} s", durationInUs);
+                    Decimal durationInSeconds = (Decimal)CmosMeaDuration / 1000000;
+                    strDuration = string.Format("{0} s", durationInSeconds);
                 }
                 else
                 {

@@ -756,8 +756,8 @@ namespace DataManagerMain
             {
                 var selectedItems = enumerable.ToList();
 
-                bool conditionHasS2500 = ConditionHasCopyParams(selectedItems, FileSource.Type.Cardio2D);
-                bool conditionHasCmosMea = ConditionHasCopyParams(selectedItems, FileSource.Type.CmosMeaControl);
+                bool conditionHasS2500 = AnySelectedIsFrom(selectedItems, FileSource.Type.Cardio2D);
+                bool conditionHasCmosMea = AnySelectedIsFrom(selectedItems, FileSource.Type.CmosMeaControl);
                 
                 if (conditionHasS2500 || conditionHasCmosMea)
                 { 
@@ -770,7 +770,7 @@ namespace DataManagerMain
             return false;
         }
 
-        private static bool ConditionHasCopyParams(List<object> selectedItems, FileSource.Type sourceType)
+        private static bool AnySelectedIsFrom(List<object> selectedItems, FileSource.Type sourceType)
         {
             return selectedItems.Any() && selectedItems.Cast<DataManagerSettingsFileInfoViewModel>().Any(vm => vm.FileSourceProgram == sourceType);
         }
@@ -799,8 +799,8 @@ namespace DataManagerMain
             {
                 var selectedItems = enumerable.ToList();
 
-                bool conditionHasS2500 = ConditionHasCopyParams(selectedItems, FileSource.Type.Cardio2D);
-                bool conditionHasCmosMea = ConditionHasCopyParams(selectedItems, FileSource.Type.CmosMeaControl);
+                bool conditionHasS2500 = AnySelectedIsFrom(selectedItems, FileSource.Type.Cardio2D);
+                bool conditionHasCmosMea = AnySelectedIsFrom(selectedItems, FileSource.Type.CmosMeaControl);
 
                 if (conditionHasS2500 || conditionHasCmosMea)
                 {
@@ -837,8 +837,8 @@ namespace DataManagerMain
             {
                 var selectedItems = enumerable.ToList();
 
-                bool conditionHasS2500 = ConditionHasCopyParams(selectedItems, FileSource.Type.Cardio2D);
-                bool conditionHasCmosMea = ConditionHasCopyParams(selectedItems, FileSource.Type.CmosMeaControl);
+                bool conditionHasS2500 = AnySelectedIsFrom(selectedItems, FileSource.Type.Cardio2D);
+                bool conditionHasCmosMea = AnySelectedIsFrom(selectedItems, FileSource.Type.CmosMeaControl);
 
                 if (conditionHasS2500 || conditionHasCmosMea)
                 {
@@ -911,9 +911,9 @@ namespace DataManagerMain
                 return ResultTuple.CreateOkTuple();
             }
 
-            var crawler = EvaluateExportSettingsInfos(info);
+            var exportSelection = EvaluateExportSettingsInfos(info);
 
-            if (crawler.Item1.Count == 0)
+            if (exportSelection.Item1.Count == 0)
             {
                 errorMessage = info.BaseFileName + ":\nNo streams to export found";
                 return ResultTuple.CreateFailTuple(errorMessage);
@@ -984,7 +984,7 @@ namespace DataManagerMain
                     #region Export the files with Mcd Content
                     foreach (var filePathTuple in tupleList)
                     {
-                        var result = ExportExperimenterRawData(info, filePathTuple.Item2, filePathTuple.Item1, crawler.Item2, exportType);
+                        var result = ExportExperimenterRawData(info, filePathTuple.Item2, filePathTuple.Item1, exportSelection.Item2, exportType);
                         errorMessage = BuildErrorMessages(result, ref errorMessage);
                     }
                     #endregion
@@ -999,18 +999,18 @@ namespace DataManagerMain
             else if (info.FileSourceProgram == FileSource.Type.CmosMeaControl)
             {
                 pathToDataFile = Path.Combine(info.PathToDataFiles, info.BaseFileName);
-                errorMessage = ExportCmosMeaFile(info, pathToDataFile, crawler.Item2, exportType);
+                errorMessage = ExportCmosMeaFile(info, pathToDataFile, exportSelection.Item2, exportType);
             }
             else if (info.FileSourceProgram == FileSource.Type.MultiwellScreen)
             {
                 pathToDataFile = Path.Combine(info.PathToDataFiles, info.BaseFileName);
-                var tupleResult = ExportMultiwellScreenFile(info, pathToDataFile, crawler.Item2, exportType);
+                var tupleResult = ExportMultiwellScreenFile(info, pathToDataFile, exportSelection.Item2, exportType);
                 errorMessage = BuildErrorMessages(tupleResult, ref errorMessage);
             }
             else if (info.FileSourceProgram == FileSource.Type.Cardio2D)
             {
                 pathToDataFile = Path.Combine(info.PathToDataFiles, info.BaseFileName);
-                errorMessage = ExportCardio2DFile(info, pathToDataFile, crawler.Item2, exportType);
+                errorMessage = ExportCardio2DFile(info, pathToDataFile, exportSelection.Item2, exportType);
             }
 
             if (errorMessage != string.Empty)
@@ -1581,9 +1581,9 @@ namespace DataManagerMain
 
                 filteredStreamIDs.AddRange(tmpListOfFilteredStreamIDs);
 
-                foreach (var ttlTmpListOfFilteredExportInfose in tmpListOfFilteredExportInfos)
+                foreach (var exportInfo in tmpListOfFilteredExportInfos)
                 {
-                    exportSettingsInfos.AddExportSettingsInfo(ttlTmpListOfFilteredExportInfose);
+                    exportSettingsInfos.AddExportSettingsInfo(exportInfo);
                 }
             }
 
@@ -1767,9 +1767,9 @@ namespace DataManagerMain
             {
                 var selectedItems = enumerable.ToList();
 
-                bool conditionHasS2500 = ConditionHasCopyParams(selectedItems, FileSource.Type.Cardio2D);
-                bool conditionHasCmosMea = ConditionHasCopyParams(selectedItems, FileSource.Type.CmosMeaControl);
-                bool conditionHasMultiwell = ConditionHasCopyParams(selectedItems, FileSource.Type.MultiwellScreen);
+                bool conditionHasS2500 = AnySelectedIsFrom(selectedItems, FileSource.Type.Cardio2D);
+                bool conditionHasCmosMea = AnySelectedIsFrom(selectedItems, FileSource.Type.CmosMeaControl);
+                bool conditionHasMultiwell = AnySelectedIsFrom(selectedItems, FileSource.Type.MultiwellScreen);
 
                 if (conditionHasS2500 || conditionHasCmosMea || conditionHasMultiwell)
                 {
@@ -1842,9 +1842,9 @@ namespace DataManagerMain
             {
                 var selectedItems = enumerable.ToList();
 
-                bool conditionHasS2500 = ConditionHasCopyParams(selectedItems, FileSource.Type.Cardio2D);
-                bool conditionHasCmosMea = ConditionHasCopyParams(selectedItems, FileSource.Type.CmosMeaControl);
-                bool conditionHasMultiwell = ConditionHasCopyParams(selectedItems, FileSource.Type.MultiwellScreen);
+                bool conditionHasS2500 = AnySelectedIsFrom(selectedItems, FileSource.Type.Cardio2D);
+                bool conditionHasCmosMea = AnySelectedIsFrom(selectedItems, FileSource.Type.CmosMeaControl);
+                bool conditionHasMultiwell = AnySelectedIsFrom(selectedItems, FileSource.Type.MultiwellScreen);
 
                 if (conditionHasS2500 || conditionHasCmosMea || conditionHasMultiwell)
                 {
@@ -2131,7 +2131,7 @@ namespace DataManagerMain
                 }
 
                 string bareFileName = Path.Combine(fileInfo.FileDirectory, fileInfo.FileName); 
-                var lResult = LoadNcdFile_McRack(fileInfo, out var info);
+                var lResult = LoadNcdFile_CmosMea(fileInfo, out var info);
 
                 if (info != null)
                 {
@@ -2187,7 +2187,7 @@ namespace DataManagerMain
             }
 
             // Look for Cmos mea data files and show in the data grid view
-            foreach (ExperimentFileInfo fileInfo in GetCmosMeaDataFile(token).Item2)
+            foreach (ExperimentFileInfo fileInfo in GetMcRackDataFiles(token).Item2)
             {
                 if (token.IsCancellationRequested)
                 {
@@ -2198,7 +2198,7 @@ namespace DataManagerMain
 
                 try
                 {
-                    var lResult = LoadMctCmosMeaFile(fileInfo, true, out var info);
+                    var lResult = LoadMcdFile_McRack(fileInfo, true, out var info);
                     if (info != null)
                     {
                         Application.Current.Dispatcher.Invoke(() => this.SettingsFileInfos.Add(info));
@@ -2451,7 +2451,7 @@ namespace DataManagerMain
             return GetDataFiles("ncd", token);
         }
 
-        private Tuple<ResultTuple, List<ExperimentFileInfo>> GetCmosMeaDataFile(CancellationToken token)
+        private Tuple<ResultTuple, List<ExperimentFileInfo>> GetMcRackDataFiles(CancellationToken token)
         {
             return GetDataFiles("mcd", token);
         }
@@ -2592,7 +2592,7 @@ namespace DataManagerMain
             return new ExperimentFileInfo() { FileName = path, FileDirectory = fileInfo.DirectoryName };
         }
         
-        private ResultTuple LoadNcdFile_McRack(ExperimentFileInfo fileInfo, out DataManagerSettingsFileInfoViewModel viewModel)
+        private ResultTuple LoadNcdFile_CmosMea(ExperimentFileInfo fileInfo, out DataManagerSettingsFileInfoViewModel viewModel)
         {
             viewModel = null;
 
@@ -2988,7 +2988,7 @@ namespace DataManagerMain
             }
         }
 
-        private ResultTuple LoadMctCmosMeaFile(ExperimentFileInfo fileInfo, bool manualSelection, out DataManagerSettingsFileInfoViewModel viewModel)
+        private ResultTuple LoadMcdFile_McRack(ExperimentFileInfo fileInfo, bool manualSelection, out DataManagerSettingsFileInfoViewModel viewModel)
         {
             viewModel = null;
 

@@ -219,7 +219,7 @@ namespace DataManager.Tests
             Assert.Equal(new[] { 4, 3, 2 }, block.Dims);
             reader.Close();
 
-            // HDF5 (.h5): samples x columns x rows; LoadNcdFile_McRack names frame streams electrode raw data
+            // HDF5 (.h5): samples x columns x rows; LoadNcdFile_CmosMea names frame streams electrode raw data
             var infos = ExportTestData.Infos(new[] { new StreamID(EnStreamType.SampledData, EnStreamSpecificType.ElectrodeRawData, "Electrode Raw Data") { Guid = stream } });
             string h5File = Path.Combine(dir, "cmos.h5");
             using (var h5 = new H5RawDataFile(h5File, new Dictionary<Filter.TypeId, Filter>(), new H5RawDataFile.MetaData("DM", "1")))

@@ -10,7 +10,7 @@ namespace DataManagerMain.MergeProgressDialog
     /// </summary>
     public class DlgMergeProgressViewModel : ViewModelBase
     {
-        readonly DlgMergeProgress dlgExport;
+        readonly DlgMergeProgress dlgMerge;
         readonly IMergeProgressOperation operation;
 
         string currentFilename;
@@ -73,7 +73,7 @@ namespace DataManagerMain.MergeProgressDialog
 
         public DlgMergeProgressViewModel( DlgMergeProgress dlg, IMergeProgressOperation operation )
         {
-            this.dlgExport = dlg;
+            this.dlgMerge = dlg;
             this.operation = operation;
             this.operation.EvtProgressChanged += this.OnProgressChanged;
             this.operation.EvtComplete += this.OnCompleted;
@@ -98,9 +98,9 @@ namespace DataManagerMain.MergeProgressDialog
         {
             this.BranelorSpinnerState = 0;
 
-            MessageBox.Show( this.dlgExport, mecea.MergeCompletedMessage );
+            MessageBox.Show( this.dlgMerge, mecea.MergeCompletedMessage );
 
-            this.dlgExport.Close( );
+            this.dlgMerge.Close( );
         }
 
         void OnProgressChanged( object sender, EventArgs e )
