@@ -85,7 +85,7 @@ namespace Branelor.MeaConfigurations
                                 }
                             }
                         }
-                        return -1;
+                        return MeaLayout.InvalidHardwareID;
                     }
 
                 public Dictionary<int, List<Tuple<int, int>>> GetChannelSlotLayout(bool alsoForVoid)
@@ -179,7 +179,7 @@ namespace Branelor.MeaConfigurations
                                 }
                             }
                         }
-                        return -1;
+                        return MeaLayout.InvalidHardwareID;
                     }
 
                 public void ChangeArrayIndex(int arrayIndex, MeaLayout meaLayout)

@@ -74,7 +74,7 @@ namespace Branelor.MeaConfigurations
                     var arrayid = int.Parse(routingChannel.Element("ArrayID").Value);
                     var elId = int.Parse(routingChannel.Element("SamplingElectrode").Value);
 
-                    if (hwid == -1)
+                    if (hwid == MeaLayout.InvalidHardwareID)
                     {
                         AdditionalChannels.Add(new MultiWellID(arrayid, elId));
                     }

@@ -151,7 +151,7 @@ namespace Branelor.MeaConfigurations
         public MeaElectrode(int id, int arrayIndex, string name, int gridRow, int gridColumn, EnElectrodeType electrodeType, int group = 0)
         {
             this.ID = id;
-            this.HardwareID = -1;
+            this.HardwareID = MeaLayout.InvalidHardwareID;
             this.ArrayIndex = arrayIndex;
             this.Name = name;
             this.GridColumn = gridColumn;
@@ -252,7 +252,7 @@ namespace Branelor.MeaConfigurations
             string type)
         {
             this.ID = int.Parse(iD);
-            this.HardwareID = -1;
+            this.HardwareID = MeaLayout.InvalidHardwareID;
             this.Name = name;
             this.ArrayIndex = int.Parse(arrayIndex);
             this.GridColumn = int.Parse(column);

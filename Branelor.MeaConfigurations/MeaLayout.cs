@@ -1055,7 +1055,7 @@ namespace Branelor.MeaConfigurations
                     // index of array is index of serial number in wells
                     return MultiWellInfo.ChannelRouting.ChannelRouting[hardwareID].ArrayID;
                 }
-                return -1;
+                return InvalidArrayIndex;
             }
 
             // single array: the electrode belongs to the first array if it exists
@@ -1067,7 +1067,7 @@ namespace Branelor.MeaConfigurations
                 }
             }
 
-            return -1;
+            return InvalidArrayIndex;
         }
 
         /// <summary>
@@ -1317,7 +1317,7 @@ namespace Branelor.MeaConfigurations
                     return idtuple.Item2;
                 }
             }
-            return -1;
+            return InvalidElectrodeID;
         }
 
         /// <summary>
@@ -1394,14 +1394,14 @@ namespace Branelor.MeaConfigurations
             {
                 return multiLinearInfo.GetHardwareIDsForSerialNumber(serialNumber);
             }
-            int arrayIndex = -1;
+            int arrayIndex = InvalidArrayIndex;
             for (int i = 0, N = GetNumberOfArrays(); i < N; ++i)
                 if (GetMultiwellArrayNameFromArrayIndex(i) == serialNumber)
                 {
                     arrayIndex = i;
                     break;
                 }
-            if (arrayIndex != -1)
+            if (arrayIndex != InvalidArrayIndex)
             { 
                 return GetHardwareIDsForArray(arrayIndex);
             }

@@ -215,7 +215,7 @@ namespace Branelor.MeaConfigurations
             for (int i = 0; i < mlcs.Count; i++)
                 if (mlcs[i].HwID - mlcs[i].Offset == hwid)
                     return mlcs[i].HwID;
-            return -1;
+            return MeaLayout.InvalidHardwareID;
         }
 
         /// <summary>
