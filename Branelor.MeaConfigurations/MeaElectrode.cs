@@ -262,8 +262,7 @@ namespace Branelor.MeaConfigurations
             this.PosZ = int.Parse(posZ);
             this.Diameter = int.Parse(diameter);
             this.Group = int.Parse(group);
-            EnElectrodeType electrodeType = GetElectrodeTypeFromString(type);
-            this.ElectrodeType = electrodeType;
+            this.ElectrodeType = GetElectrodeTypeFromString(type);
         }
 
         public string GetElectrodeTypeString()

@@ -28,8 +28,7 @@ namespace DataManagerMain
         {
             get 
             {
-                var path = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                return path;
+                return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             }
         }
 

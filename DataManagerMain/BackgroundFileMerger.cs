@@ -107,7 +107,7 @@ namespace DataManagerMain
             backgroundWorker.DoWork += DoWork;
             backgroundWorker.RunWorkerCompleted += RunWorkerCompleted;
             backgroundWorker.WorkerReportsProgress = true;
-            backgroundWorker.ProgressChanged += new ProgressChangedEventHandler(MergeProgressChanged);
+            backgroundWorker.ProgressChanged += MergeProgressChanged;
             backgroundWorker.RunWorkerAsync();
         }
 

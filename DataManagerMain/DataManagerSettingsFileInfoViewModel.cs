@@ -16,7 +16,7 @@ namespace DataManagerMain
 
         public FileSource.Type FileSourceProgram
         {
-            get { return (SettingsFileInfo as DataManagerSettingsFileInfo).FileSourceProgram; }
+            get { return SettingsFileInfo.FileSourceProgram; }
         }
 
         public DataManagerSettingsFileInfoViewModel(DataManagerSettingsFileInfo info) : base(info)

@@ -2347,9 +2347,9 @@ namespace DataManagerMain
                     {
                         foreach (var arrayName in settingsFileInfo.ArrayNames)
                         {
-                            var pathToDataFile = pathToDataFiles + "_" + (string)arrayName;
+                            var pathToDataFile = pathToDataFiles + "_" + arrayName;
                             var newFilePath = BuildFileName( pathToDataFile, settingsFileInfo.FileExtensionRawData);
-                            if (!((string)arrayName).StartsWith("?") && File.Exists(newFilePath))
+                            if (!arrayName.StartsWith("?") && File.Exists(newFilePath))
                             {
                                 FileInfo fi = new FileInfo(newFilePath);
                                 settingsFileInfo.FileSize = fi.Length;
