@@ -1,4 +1,4 @@
-// The DataManager names the HDF5 filter classes of Branelor.Hdf5.FileIO (004) by other names: these aliases join them.
+// The DataManager names the HDF5 filter classes of Branelor.Hdf5.FileIO by other names: these aliases join them.
 global using H5FilterPipelineFactory = Branelor.Hdf5.FileIO.FilterPipelineFactory;
 global using H5Filter = Branelor.Hdf5.FileIO.Filter;
 global using GzipFilter = Branelor.Hdf5.FileIO.GzipFilter;

@@ -11,7 +11,7 @@ using Xunit;
 namespace DataManager.Tests
 {
     /// <summary>
-    /// Stream data types (007): Info*/InfoStream* XML, DataQueue, Unit, DataBlock/Frame.
+    /// Stream data types (Branelor.DataStream): Info*/InfoStream* XML, DataQueue, Unit, DataBlock/Frame.
     /// </summary>
     public class DataStreamTests
     {

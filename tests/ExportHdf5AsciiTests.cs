@@ -208,7 +208,7 @@ namespace DataManager.Tests
             var conversionInfo = new AdditionalConversionInfo { DefaultAdcBits = 16 };
             int[] expected = (from s in Enumerable.Range(0, 4) from col in Enumerable.Range(0, 3) from row in Enumerable.Range(0, 2) select ExportTestData.FrameValue(s, col, row)).ToArray();
 
-            // HDF5New (.cmcr), read back with 004's Reader
+            // HDF5New (.cmcr), read back with Branelor.Hdf5.FileIO's Reader
             string cmcr = Path.Combine(dir, "cmos.cmcr");
             new H5RawDataFileNew(cmcr, Factory(5, true, true).GetConfiguredH5FilterPipeline()).ConvertData(rawFile, conversionInfo);
             var reader = new Branelor.Hdf5.FileIO.Reader();

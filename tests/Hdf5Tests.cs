@@ -11,7 +11,7 @@ using Xunit;
 namespace DataManager.Tests
 {
     /// <summary>
-    /// HDF5 stream files (004): Writer writes, Reader reads back, Replayer replays.
+    /// HDF5 stream files (Branelor.Hdf5.FileIO): Writer writes, Reader reads back, Replayer replays.
     /// </summary>
     public class Hdf5Tests
     {

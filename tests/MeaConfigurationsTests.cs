@@ -9,7 +9,7 @@ using Xunit;
 namespace DataManager.Tests
 {
     /// <summary>
-    /// L1: MEA layouts from the app's ConfigFiles (catalogue, layout files, channel routing), multiwell and multi-linear
+    /// MEA layouts from the app's ConfigFiles (catalogue, layout files, channel routing), multiwell and multi-linear
     /// layouts, YAX XML save/load.
     /// </summary>
     public class MeaConfigurationsTests

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace DataManager.Tests
 {
-    /// <summary>Job A11 (CmdMerge): BackgroundFileMerger.DoWork's library calls, in its order, with its arguments.</summary>
+    /// <summary>The merge command (CmdMerge): BackgroundFileMerger.DoWork's library calls, in its order, with its arguments.</summary>
     public class MergeTests : IDisposable
     {
         private readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "merge_" + Guid.NewGuid().ToString("N"))).FullName;

@@ -7,7 +7,7 @@ namespace DataManager.Tests
 {
     public class WebUpdateTests
     {
-        // A13: the check the main window makes at start-up, against the update server stand-in
+        // The update check the main window makes at start-up, against the update server stand-in
         [Theory]
         [InlineData("1.15.0.0", true)]
         [InlineData("1.14.10.23023", false)]
