@@ -95,13 +95,13 @@ namespace BranelorDataTools.EdfBdf
 
             // data records: a whole number of samples of every signal, about a second
             long lcm = signals.Aggregate(1L, (value, signal) => value / Gcd(value, signal.Channel.Tick) * signal.Channel.Tick);
-            long recordDuration = lcm * Math.Max(1, 1000000 / lcm);
+            long recordDuration = lcm * Math.Max(1, TimeSpan.MicrosecondsPerSecond / lcm);
             signals.ForEach(signal => signal.SamplesPerRecord = (int)(recordDuration / signal.Channel.Tick));
 
             // the header starts at a whole second; the first record at the rest of the first recording's start
             long StartOf(int recording) => isFromRack ? reader.RecordingHdr[recording].TimeStamp : 0;
-            DateTime fileStart = startTime.AddTicks(StartOf(recordings[0]) * 10);
-            long origin = StartOf(recordings[0]) - fileStart.Ticks % TimeSpan.TicksPerSecond / 10;
+            DateTime fileStart = startTime.AddTicks(StartOf(recordings[0]) * TimeSpan.TicksPerMicrosecond);
+            long origin = StartOf(recordings[0]) - fileStart.Ticks % TimeSpan.TicksPerSecond / TimeSpan.TicksPerMicrosecond;
             string Seconds(long microseconds) => (microseconds / 1e6).ToString("0.######", CultureInfo.InvariantCulture);
 
             // annotations, per data record: the record's onset first, then the events in it

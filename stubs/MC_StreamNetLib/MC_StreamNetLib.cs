@@ -192,7 +192,7 @@ namespace MC_StreamNetLib
         /// <summary>Size of the chunk's data in bytes.</summary>
         public int GetSize() => (stream.Chunks[Index].Length - 2) * 2;
         public void ReadData(short[] data) => Fields.Samples(stream.Chunks[Index], 2).CopyTo(data, 0);
-        public CMC_TimeStampNet GetTimeStampFrom() => new CMC_TimeStampNet(stream.StartTicks + Fields.Long(stream.Chunks[Index][1]) * 10);
+        public CMC_TimeStampNet GetTimeStampFrom() => new CMC_TimeStampNet(stream.StartTicks + Fields.Long(stream.Chunks[Index][1]) * TimeSpan.TicksPerMicrosecond);
     }
 
     /// <summary>An event of a stream; Next() moves to the following one, past the last it is null.</summary>
@@ -207,7 +207,7 @@ namespace MC_StreamNetLib
 
         public bool IsNull() => stream == null || index >= stream.Events.Count;
         public bool Next() => ++index < stream.Events.Count;
-        public CMC_TimeStampNet GetTimeStamp() => new CMC_TimeStampNet(stream.StartTicks + Fields.Long(F[1]) * 10);
+        public CMC_TimeStampNet GetTimeStamp() => new CMC_TimeStampNet(stream.StartTicks + Fields.Long(F[1]) * TimeSpan.TicksPerMicrosecond);
     }
 
     public class CMC_EvtSpikeNet : CMC_EvtNet
