@@ -17,7 +17,7 @@ namespace Branelor.Hdf5.FileIO
 	/// </summary>
 	static class BranelorHdf5Path
     {
-        public static bool AttributeExists(Hdf5Object parent, string linkName)
+        public static bool LinkExists(Hdf5Object parent, string linkName)
             { return H5L.exists (parent.ID, linkName) > 0;
             }
         /// <summary>

@@ -689,7 +689,7 @@ namespace Branelor.Hdf5.FileIO
         public string GetAcquisitionTargetPath()
         {
             string targetPath;
-            if (BranelorHdf5Path.AttributeExists(h5File, TypeAcquisition))
+            if (BranelorHdf5Path.LinkExists(h5File, TypeAcquisition))
             {
                 try
                 {
