@@ -155,11 +155,11 @@ namespace Branelor.Hdf5.FileIO
 
 			ulong pos = dataset0.Dims[1];
 
-			for (long dataCounter = 0, i = 0; i < channelIDs.Count; i++, dataCounter += (long) pos)
+			for (int i = 0; i < channelIDs.Count; i++)
 			{
 				T[] d0 = new T[(long)pos];
-				Buffer.BlockCopy(dataset0.Data, (int)i * Buffer.ByteLength(d0), d0, 0, Buffer.ByteLength(d0));
-				data.Add(channelIDs[(int)i], d0);
+				Buffer.BlockCopy(dataset0.Data, i * Buffer.ByteLength(d0), d0, 0, Buffer.ByteLength(d0));
+				data.Add(channelIDs[i], d0);
 			}
 
 			return data;
