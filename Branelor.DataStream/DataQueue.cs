@@ -93,13 +93,13 @@ namespace Branelor.DataStream
 
                 dataQueue.Clear();
 
-                dispatchThread = new Thread(DispatchThreadStartCondition);
-                dispatchThread.Name = Name;
-                dispatchThread.Start();
-
                 watchdogTimeStamp = watchdogTimerOffset;
                 watchdogTimer = new Timer(WatchdogTimerCondition);
                 watchdogTimer.Change((long)(watchdogTimerOffset / 1000.0), (long)(WatchdogTick / 1000.0));
+
+                dispatchThread = new Thread(DispatchThreadStartCondition);
+                dispatchThread.Name = Name;
+                dispatchThread.Start();
             }
         }
 

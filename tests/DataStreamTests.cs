@@ -156,6 +156,15 @@ namespace DataManager.Tests
             Assert.Equal(new[] { 10, 20, 30, 40, 50 }, received);
             Assert.Equal(new[] { enDataQueueState.Started, enDataQueueState.Finished }, states);
             Assert.False(queue.Running);
+
+            // stopped from its own start event, while Start may not have set up the watchdog timer yet
+            var stopped = new DataQueue<int>();
+            stopped.EvtState += (sender, state) => { if (state.State == enDataQueueState.Started) stopped.Break(); };
+            for (int i = 0; i < 20; i++)
+            {
+                stopped.Start();
+                Assert.True(SpinWait.SpinUntil(() => !stopped.Running, 5000));
+            }
         }
 
         [Fact]
