@@ -180,6 +180,25 @@ namespace Branelor.Hdf5.FileIO
                     }
                     EvtFrameData?.Invoke(new FrameDataEventArgs(guid, timeStamp, dataBlockDict));
                 }
+
+                if(File.Acquisition.ChannelData.ContainsKey(guid))
+                {
+                    foreach(DataIOChannels dataIO in File.Acquisition.ChannelData[guid].DataIO.Values)
+                    {
+                        var raw = dataIO.ReadEntityDataChunk<int>();
+                        if(raw == null) continue;  // this dataset is replayed completely
+
+                        timeStamp = dataIO.From;
+                        if(nextFrameTimeUs == -1) nextFrameTimeUs = dataIO.To - dataIO.From;  // frames keep their own pace
+
+                        var chunks = new Dictionary<int, DataChunk<int>>();
+                        foreach(KeyValuePair<int, int[]> channel in raw)
+                        {
+                            chunks.Add(channel.Key, new DataChunk<int>(channel.Key, timeStamp, true, channel.Value));
+                        }
+                        EvtChannelData?.Invoke(new ChannelDataEventArgs<int>(guid, timeStamp, new RawDataPacket<int>(dataIO.From, dataIO.To, chunks)));
+                    }
+                }
             }
 
             return nextFrameTimeUs;

@@ -105,6 +105,16 @@ namespace DataManager.Tests
             List<DataTimeValue> values = (await reader.ReadTimeValuesAsync(timeValues.Stream))[5];
             Assert.Equal(new[] { (1000L, 2.5), (2000L, -0.125) }, values.Select(v => (v.TimeStamp, v.Value)));
             reader.Close();
+
+            var replayer = new Replayer();
+            var packets = new List<Replayer.ChannelDataEventArgs<int>>();
+            replayer.EvtChannelData += packets.Add;
+            Assert.True(replayer.Open(file));
+            await replayer.DispatchAsync(new List<Guid> { analog.Stream }, CancellationToken.None, null);
+            replayer.Close();
+            Replayer.ChannelDataEventArgs<int> packet = Assert.Single(packets);
+            Assert.Equal((analog.Stream, 0L, 0L, 500L), (packet.Stream, packet.TimeStamp, packet.DataPacket.From, packet.DataPacket.To));
+            AssertChannels(packet.DataPacket.Data.ToDictionary(chunk => chunk.Key, chunk => chunk.Value.Data));
         }
 
         [Fact]
