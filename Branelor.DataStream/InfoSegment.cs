@@ -53,8 +53,9 @@ namespace Branelor.DataStream
             SourceFrame = null;
         }
 
-        public void Copy(InfoSegment info)
+        public override void Copy(InfoBase copyFrom)
         {
+            var info = (InfoSegment)copyFrom;
             base.Copy(info);
             PreInterval = info.PreInterval;
             PostInterval = info.PostInterval;

@@ -36,8 +36,9 @@ namespace Branelor.DataStream
             return info;
         }
 
-        public void Copy(InfoSpike info)
+        public override void Copy(InfoBase copyFrom)
         {
+            var info = (InfoSpike)copyFrom;
             base.Copy(info);
             Tick = info.Tick;
             PreInterval = info.PreInterval;

@@ -107,6 +107,14 @@ namespace DataManager.Tests
             InfoTimeValue valueRead = valuesRead.Entities[5];
             Assert.Equal((enTimeValueSubType.Analyzer, "Rate", enRawDataType.Double, "Hz", segments.Stream), (valuesRead.DataSubType, valueRead.Label, valueRead.DataType, valueRead.Unit.Symbol, valueRead.SourceStream));
             Assert.Equal(new[] { 3 }, valueRead.SourceChannels.Keys);
+
+            // a copy through InfoBase.Copy (StreamItems.CopyItem) keeps the spike's and the segment's own fields
+            var spikes = new InfoStreamSpike();
+            spikes.Entities.Add(new InfoSpike { ID = 2, Label = "S2", PreInterval = 300, PostInterval = 600, Tick = 100, DataType = enRawDataType.Short, Unit = new Unit(enUnit.V, -6) });
+            InfoSpike spikeCopy = spikes.Entities.CopyItem(2);
+            Assert.Equal(("S2", 300L, 600L, 100L, enRawDataType.Short, "µV"), (spikeCopy.Label, spikeCopy.PreInterval, spikeCopy.PostInterval, spikeCopy.Tick, spikeCopy.DataType, spikeCopy.Unit.Symbol));
+            InfoSegment segmentCopy = segments.Entities.CopyItem(0);
+            Assert.Equal((enSegmentType.Spike, 1000L, 2000L, 59608L), (segmentCopy.SegmentType, segmentCopy.PreInterval, segmentCopy.PostInterval, segmentCopy.SourceChannels[3].ConversionFactor));
         }
 
         [Fact]
