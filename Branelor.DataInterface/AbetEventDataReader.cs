@@ -18,6 +18,12 @@ namespace Branelor.DataInterface
 
     public List<DataEvent<int>> GetDataEvents(int recording, Guid stream, int eventID, long from, long to, long dispatchTo, bool stopAtDispatchTo)
     {
+      if (mapEventIdToChannelId.ContainsKey(stream))
+      {
+        long end = stopAtDispatchTo ? Math.Min(to, dispatchTo) : to;
+        return GetEvents<int>(recording, stream, eventID).Where(dataEvent => dataEvent.TimeStamp >= from && dataEvent.TimeStamp < end).ToList();
+      }
+
       return rawDataReader.GetDataEvents(recording, stream, eventID, from, to, dispatchTo, stopAtDispatchTo);
     }
 

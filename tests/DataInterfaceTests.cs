@@ -134,6 +134,8 @@ namespace DataManager.Tests
             // ABET times stretched onto the recorder's clock: 10 s between the triggers for a 5 s session
             Assert.Equal(new[] { (2000000L, 200000L, false), (8000000L, 100000L, true) }, reader.GetEvents<int>(0, listedStreams[0], 0).Select(e => (e.TimeStamp, e.Duration, e.Last)));
             Assert.Equal(new[] { 11000000L }, reader.GetEvents<int>(0, stopTrigger, 0).Select(e => e.TimeStamp));
+            Assert.Equal(new[] { 8000000L }, reader.GetDataEvents(0, listedStreams[0], 0, 3000000, 9000000, 0, false).Select(e => e.TimeStamp));
+            Assert.Empty(reader.GetDataEvents(0, listedStreams[0], 0, 3000000, 9000000, 5000000, true));
             reader.FileClose();
         }
 
