@@ -38,11 +38,11 @@ namespace Branelor.Tools
         {
             this.fileName = fileName;
             this.readOnly = readOnly;
+            IniSection section = this[string.Empty]; // the root section comes first, so Save writes its keys before any header
             if (!File.Exists(fileName))
             {
                 return;
             }
-            IniSection section = this[string.Empty];
             foreach (string line in File.ReadAllLines(fileName))
             {
                 string text = line.Trim();

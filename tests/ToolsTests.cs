@@ -26,6 +26,15 @@ namespace DataManager.Tests
             Assert.False(reloaded["GUI"].GetBool("RestoreMainWindow", true));
             Assert.Equal(321, reloaded["GUI"].GetInt("WindowHeight", 0));
             Assert.Equal(5, reloaded["HDF5Export"].GetInt("GzipCompressionLevel", 5));
+
+            // a new file whose root key is set after a named section
+            string second = Path.Combine(Path.GetDirectoryName(file), "Second.ini");
+            var fresh = new IniFileHandler(second, false);
+            fresh["GUI"].SetInt("WindowHeight", 5);
+            fresh[string.Empty].SetString("Version", "2");
+            fresh.Save();
+            var freshReloaded = new IniFileHandler(second, false);
+            Assert.Equal(("2", "none"), (freshReloaded[string.Empty].GetString("Version", "none"), freshReloaded["GUI"].GetString("Version", "none")));
             Directory.Delete(Path.GetDirectoryName(file), true);
         }
 
