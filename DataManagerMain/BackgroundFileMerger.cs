@@ -313,6 +313,9 @@ namespace DataManagerMain
                     totalDurations[readerIndex] += writerStopTimes[readerIndex] - readerStartTimes[readerIndex];
                 }
 
+                // the input files of this recording are read completely
+                readers.ForEach(reader => reader.FileClose());
+
                 exportedFiles = fileCounter + 1;
 
                 if (isCancellationPending)
