@@ -53,7 +53,7 @@ namespace Branelor.WebUpdate
 
         /// <summary>
         /// Checks for an update and asks the user (Windows message box) whether to download it;
-        /// the download goes to the temp folder and raises EvtDownloadFinished.
+        /// the download, only from the update server's own address, goes to the temp folder and raises EvtDownloadFinished.
         /// </summary>
         /// <param name="owner">the owner window (unused)</param>
         public async Task ShowDialogAndCheck(object owner)
@@ -73,8 +73,11 @@ namespace Branelor.WebUpdate
             if (MessageBox(IntPtr.Zero, question, settings.Product, MB_YESNO | MB_ICONINFORMATION) != IDYES)
                 return;
 
-            string fileName = Path.Combine(Path.GetTempPath(), Path.GetFileName(new Uri(updateInfo.NewestVersion.DownloadUrl).LocalPath));
-            File.WriteAllBytes(fileName, await httpClient.GetByteArrayAsync(updateInfo.NewestVersion.DownloadUrl));
+            var downloadUri = new Uri(updateInfo.NewestVersion.DownloadUrl);
+            if (!new Uri(settings.ServerAddress).IsBaseOf(downloadUri))
+                throw new InvalidDataException("The update server offers the download from another address: " + downloadUri);
+            string fileName = Path.Combine(Path.GetTempPath(), Path.GetFileName(downloadUri.LocalPath));
+            File.WriteAllBytes(fileName, await httpClient.GetByteArrayAsync(downloadUri));
             EvtDownloadFinished?.Invoke(this, new FileDownloadFinishedEventArgs(fileName));
         }
     }
